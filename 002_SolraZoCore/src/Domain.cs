@@ -1,0 +1,20 @@
+namespace SolraZo.Core;
+public enum SourcePreset { BuildingOnly, BuildingAndSite, BuildingLinksAndSite, Custom }
+public enum PreparationMode { ExteriorSolid, DetailedArchitecture, SolidMassing }
+public enum PresentationFace { Unspecified, PositiveY, NegativeY, PositiveX, NegativeX }
+public enum WindowTreatment { Coarse, Original, RectangularFrame }
+public enum PrintabilityStatus { TooThin, Marginal, PrintsWell }
+public enum MassingNoteKind { Blocking, Decision, Info }
+public enum ScopeChoice { Review, Include, Exclude }
+public enum NavigationOutcome { None, Continue, Back, Cancel, ReturnToScope, Completed }
+/// <summary>
+/// Steps of the preparation workflow, in the order they are listed.
+/// </summary>
+public enum WorkflowStep { SourceSelection, Setup, ScopeReview, AnalysisReport, PreparationMode, ExteriorReview, RemodelingRules, BatchRepresentation, ExportOptions, PrintModel, Completed }
+public enum ThinPartPolicy { Thicken, Keep }
+public enum LicenseState { Licensed, Trial, TrialExpired, Expired, Invalid, WrongMachine, SignedOut }
+/// <summary>
+/// Whole-model output is one STL; the other mode is a zip of separate parts.
+/// </summary>
+public enum ExportMode { WholeModelStl, SplitPartsZip }
+public enum GeometryExtentMode { Active3DView, CurrentSelection }

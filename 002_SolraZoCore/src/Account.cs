@@ -4,11 +4,11 @@ namespace SolraZo.Core;
 
 public sealed record AccountResult(bool Ok, string Message);
 
+/// <summary>The licence function's answer: its outcome, the lease as raw JSON text, and the paid-until date.</summary>
 public sealed record LeaseResult(
-    string State,
-    string Message,
-    string? Plan = null,
-    string? ActiveMachine = null);
+    LeaseOutcome Outcome,
+    string? Lease = null,
+    DateTime? PaidUntil = null);
 
 public static class AccountConfig
 {

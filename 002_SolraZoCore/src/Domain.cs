@@ -18,3 +18,9 @@ public enum LicenseState { Licensed, Trial, TrialExpired, Expired, Invalid, Wron
 /// </summary>
 public enum ExportMode { WholeModelStl, SplitPartsZip }
 public enum GeometryExtentMode { Active3DView, CurrentSelection }
+/// <summary>What a captured mesh stands for, where the engine treats it apart.</summary>
+public enum MeshRole { Other }
+/// <summary>How railings print; the studio's railings box lists them in this order.</summary>
+public enum RailingStyle { Auto, Omit, AsModelled }
+/// <summary>What the licence function answered for this machine.</summary>
+public enum LeaseOutcome { SignedOut, Active, Trial, Held, NetworkFault }

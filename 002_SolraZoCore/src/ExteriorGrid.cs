@@ -21,7 +21,7 @@ public sealed class ExteriorGrid
             throw new ExteriorResolutionException(cells>long.MaxValue?long.MaxValue:(long)cells,h,h*Math.Pow(cells/(MaxCells*0.90),1.0/3.0),null);
         X=(int)fx;Y=(int)fy;Z=(int)fz;Cells=new byte[checked(X*Y*Z)];
     }
-    public (int,int,int)At(Point3 p)=>(
+    public (int x,int y,int z)At(Point3 p)=>(
         (int)Math.Floor((p.X-Origin.X)/H),
         (int)Math.Floor((p.Y-Origin.Y)/H),
         (int)Math.Floor((p.Z-Origin.Z)/H));

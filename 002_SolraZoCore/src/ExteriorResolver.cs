@@ -23,8 +23,13 @@ public record ExteriorResult(IReadOnlyList<PrintPart> Parts, IReadOnlyList<Trian
 /// Thrown when automatic gap filling would exceed the configured maximum. The
 /// user must increase the pitch and re-preview.
 /// </summary>
-public sealed class ExteriorResolutionException(long cells, double suggestedPitch) : Exception($"Resolving this exterior would require at least {cells} grid voxels. Increase the pitch to at least {suggestedPitch:0.#} mm\u00b2 and preview again; this job cannot be printed unchanged without exceeding the configured grid bound.")
+public sealed class ExteriorResolutionException(long cells, double suggestedPitch) : Exception($"Resolving this exterior would require at least {cells} grid voxels. Increase the pitch to at least {suggestedPitch:0.#} mm and preview again; this job cannot be printed unchanged without exceeding the configured grid bound.")
 {
+    /// <summary>With the pitch that was tried and, where set, a message that says what ran over.</summary>
+    public ExteriorResolutionException(long cells, double pitch, double suggestedPitch, string? message)
+        : this(cells, suggestedPitch) => detail = message;
+    readonly string? detail;
+    public override string Message => detail ?? base.Message;
     public long Cells { get; } = cells;
     public double SuggestedPitch { get; } = suggestedPitch;
 }

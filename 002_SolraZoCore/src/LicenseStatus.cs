@@ -8,7 +8,10 @@ public sealed record LicenseStatus(
     string? Licensee = null,
     string? Plan = null,
     DateTime? Expires = null,
-    bool FromServer = false)
+    bool FromServer = false,
+    int FreeLeft = 0,
+    int FreeLimit = 0,
+    DateTime? FreeRenews = null)
 {
     /// <summary>Whether saving may go through.</summary>
     public bool CanSave => State is LicenseState.Trial or LicenseState.Licensed;

@@ -52,6 +52,13 @@ namespace SolraZo.Core
         /// <summary>Some slicers get sick near this; the export lib is safely beyond it.</summary>
         public const int MaxTriangles = 4_000_000;
 
+        /// <summary>Ceiling on grid cells.</summary>
+        public const long DefaultMaxCells = 110_000_000L;
+
+        /// <summary>Resolution this printer can resolve: half its nozzle, capped by a quarter of its smallest
+        /// printable wall, and kept between 0.05 and 1 mm.</summary>
+        public static double PreferredPitch(PrintProfile p) => Math.Clamp(Math.Min(p.Nozzle / 2, p.MinWall / 4), 0.05, 1);
+
         /// <summary>
         /// 2 x nozzle, rounded to a thousandth of a mm.
         /// </summary>

@@ -354,7 +354,7 @@ public static class MassingWire
         return ms.ToArray();
     }
 
-    public static (string message, double suggested) ReadError(ReadOnlySpan<byte> bytes)
+    public static (string Message, double Suggested) ReadError(ReadOnlySpan<byte> bytes)
     {
         using var r = new BinaryReader(new MemoryStream(bytes.ToArray()), Encoding.UTF8);
         return (r.ReadString(), r.ReadDouble());

@@ -19,7 +19,7 @@ public sealed class RepresentationSession {
     /// Pending never counts as resolved, and an approximate replacement counts only once
     /// ReplacementApproved is set.
     /// </summary>
-    public static bool IsResolved(RepresentationDecision d)=>d.Action!=RepresentationAction.Pending&&(d.Action!=RepresentationAction.ReviewApproximateReplacements||d.ReplacementApproved);
+    public static bool IsResolved(RepresentationDecision d)=>d.Action!=RepresentationAction.ChooseAction&&(d.Action!=RepresentationAction.ReviewApproximateReplacements||d.ReplacementApproved);
     public void Commit(IEnumerable<RepresentationDecision> batch){
         var items=batch.ToArray();
         // The whole batch is checked before any write, so one unresolved item throws and stores
@@ -54,7 +54,8 @@ public static class ScopeRules {
         if(!scope.Any(s=>s.Choice==ScopeChoice.Include))throw new ArgumentException("Include at least one architectural element.");
     }
 }
-public sealed class ExportBudgetException:Exception{public ExportCounts Counts{get;}public string Limit{get;}}
+public sealed class ExportBudgetException:Exception{public ExportCounts Counts{get;}public string Limit{get;}
+    public ExportBudgetException(string limit,ExportCounts counts):base($"This export passes the {limit} limit ({counts.Parts} parts, {counts.Triangles:N0} triangles). Narrow the selection or use a coarser pitch."){Limit=limit;Counts=counts;}}
 public static class ExportBudget{
     public const int ReviewParts=512,MaxParts=2048,MaxTriangles=2_000_000,MaxCells=256;
     public static bool RequiresReview(int parts)=>parts>ReviewParts;

@@ -45,8 +45,8 @@ public static class SplitPlanner
             warnings.Add("Preferred seams are selected only when compatible with build volume and the minimum grid cell count; other cuts use balanced spacing.");
             // Front and back faces are crossed by X cuts, and left and right faces by Y cuts; Z
             // cuts never trigger this warning.
-            if ((preferences.Facade == PresentationFace.Front || preferences.Facade == PresentationFace.Back) && nx > 1 ||
-                (preferences.Facade == PresentationFace.Left || preferences.Facade == PresentationFace.Right) && ny > 1)
+            if ((preferences.Facade == PresentationFace.NegativeY || preferences.Facade == PresentationFace.PositiveY) && nx > 1 ||
+                (preferences.Facade == PresentationFace.NegativeX || preferences.Facade == PresentationFace.PositiveX) && ny > 1)
                 warnings.Add("FACADE REVIEW: build volume requires cuts across the selected presentation face. Review or change the physical scale/hidden-seam coordinates.");
         }
         return new SplitPlan(nx, ny, nz, cells, warnings);

@@ -51,7 +51,7 @@ namespace SolraZo.Core
                 WorkflowStep.AnalysisReport => mode == PreparationMode.SolidMassing
                     ? WorkflowStep.PrintModel
                     : WorkflowStep.PreparationMode,
-                WorkflowStep.PreparationMode => mode == PreparationMode.Exterior
+                WorkflowStep.PreparationMode => mode == PreparationMode.ExteriorSolid
                     ? WorkflowStep.ExteriorReview
                     : WorkflowStep.RemodelingRules,
                 WorkflowStep.RemodelingRules => hasBatchIssues

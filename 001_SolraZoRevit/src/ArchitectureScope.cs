@@ -54,7 +54,7 @@ internal static class ArchitectureScope
         var idObj = new SourceIdentity(docTitle, linkInstancePath, e.Id.Value);
         string key = idObj.ToString();
         return new ScopeDecision(e.Id.Value, e.Category?.Name ?? "Unknown", family, typeName,
-            choice, reason, Manual: false, Original: null, Key: key, Document: string.IsNullOrEmpty(docTitle) ? e.Document.Title : docTitle, LinkInstance: linkInstanceName,
+            choice, reason, UserOverride: false, EnclosureChoice: null, SourceKey: key, DocumentTitle: string.IsNullOrEmpty(docTitle) ? e.Document.Title : docTitle, LinkInstanceName: linkInstanceName,
             IsSite: isSite);
     }
     public static ScopeDecision Describe(Element e) => Describe(e, "", "", "", false, false);
@@ -119,8 +119,8 @@ internal static class ArchitectureScope
             // The box corners are moved by the accumulated link transform before the extents are
             // taken, so bounds sit in host coordinates. A rotated link can make the box larger
             // than the element.
-            var raw = ReplacementFactory.Corners(box).Select(p => res.AccumulatedTransform.OfPoint(p)).ToArray();
-            var b = ReplacementFactory.BoundsOf(raw);
+            var raw = RevitBounds.Corners(box).Select(p => res.AccumulatedTransform.OfPoint(p)).ToArray();
+            var b = RevitBounds.BoundsOf(raw);
             // Only basic walls report a thickness; curtain and stacked walls leave it null.
             double? wallFt = e is Wall w && w.WallType.Kind == WallKind.Basic ? w.Width : (double?)null;
             // For floors the thickness parameter replaces the value, when it exists and holds a
@@ -150,7 +150,7 @@ internal static class ArchitectureScope
             }
             // Unlike the overload above, bounds stay in the element's own document coordinates
             // with no transform.
-            var b = ReplacementFactory.BoundsOf(ReplacementFactory.Corners(box));
+            var b = RevitBounds.BoundsOf(RevitBounds.Corners(box));
             double? wallFt = e is Wall w && w.WallType.Kind == WallKind.Basic ? w.Width : (double?)null;
             if (e is Floor)
             {

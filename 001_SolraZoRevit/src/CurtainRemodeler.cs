@@ -82,7 +82,7 @@ internal static class CurtainRemodeler
         // A panel with no materials, or a mix of transparent and opaque ones, gets no guess; it is
         // sent for review.
         if (materials.Length == 0 || materials.Any(m => m.Transparency > 0) && materials.Any(m => m.Transparency == 0))
-            throw new RepresentationReviewException(panel.Id.Value, "Curtain panel materials are ambiguous. Review before removing its surfaces.", RepresentationReason.AmbiguousMaterial);
+            throw new RepresentationReviewException(panel.Id.Value, "Curtain panel materials are ambiguous. Review before removing its surfaces.", RepresentationReason.AmbiguousMaterials);
         return materials.All(m => m.Transparency > 0);
     }
 
@@ -116,7 +116,7 @@ internal static class CurtainRemodeler
         }
         catch (Exception ex) when (ex is not OperationCanceledException && ex is not ExportBudgetException)
         {
-            throw new RepresentationReviewException(element.Id.Value, ex.Message, ex is UndersizedOpeningException ? RepresentationReason.UndersizedOpening : RepresentationReason.IrregularGeometry);
+            throw new RepresentationReviewException(element.Id.Value, ex.Message, ex is UndersizedOpeningException ? RepresentationReason.UndersizedOpening : RepresentationReason.UnsupportedShape);
         }
     }
 
@@ -205,7 +205,7 @@ internal static class CurtainRemodeler
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException && ex is not ExportBudgetException)
                     {
-                        throw new RepresentationReviewException(id, "Curtain cell needs review: " + ex.Message, RepresentationReason.IrregularGeometry);
+                        throw new RepresentationReviewException(id, "Curtain cell needs review: " + ex.Message, RepresentationReason.UnsupportedShape);
                     }
                 }
             }
@@ -270,8 +270,9 @@ internal static class CurtainRemodeler
 }
 
 /// <summary>Shared geometry traversal intentionally excludes opening decoration.</summary>
-internal static class DoorGeometryFilter
+internal static partial class DoorGeometryFilter
 {
+#if false // IsDoor and Exclude: the same members stand in DoorGeometryFilter.cs, which the build takes.
     internal static bool IsDoor(Element e) => e.Category?.Id.Value == (long)BuiltInCategory.OST_Doors;
     internal static bool Exclude(Element owner, GeometryObject geometry)
     {
@@ -294,6 +295,7 @@ internal static class DoorGeometryFilter
         }
         return false;
     }
+#endif
     internal static Bounds PhysicalBounds(Element door)
     {
         List<Solid> solids = CurtainRemodeler.Read(door);
@@ -303,11 +305,11 @@ internal static class DoorGeometryFilter
             foreach (Solid s in solids)
             {
                 using BoundingBoxXYZ b = s.GetBoundingBox();
-                corners.AddRange(ReplacementFactory.Corners(b));
+                corners.AddRange(RevitBounds.Corners(b));
             }
             // An empty corner list means only swing or clearance geometry was found, so there are
             // no bounds to report.
-            return corners.Count == 0 ? throw new InvalidOperationException("Door has no physical solid bounds after removing swing and clearance geometry.") : ReplacementFactory.BoundsOf(corners);
+            return corners.Count == 0 ? throw new InvalidOperationException("Door has no physical solid bounds after removing swing and clearance geometry.") : RevitBounds.BoundsOf(corners);
         }
         finally { foreach (Solid s in solids) s.Dispose(); }
     }

@@ -8,7 +8,7 @@ namespace SolraZo.Revit;
 /// must not be printed as part of the door. Silently omitting physical geometry is worse, because
 /// the print would then misrepresent the building.
 /// </summary>
-internal static class DoorGeometryFilter
+internal static partial class DoorGeometryFilter
 {
     /// <summary>
     /// Only doors are ever excluded; every other element returns false immediately.

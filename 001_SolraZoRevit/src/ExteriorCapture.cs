@@ -11,7 +11,7 @@ internal static class ExteriorCapture
         // Revit internal lengths are in feet; 304.8 converts to millimetres, then divides by the
         // print scale. Example: at scale 100 one foot becomes 3.048 model millimetres.
         double factor = 304.8 / profile.Scale;
-        var elements = scope.Where(s => s.Choice == ScopeChoice.Exterior && !s.IsSite)
+        var elements = scope.Where(s => s.Choice == ScopeChoice.Include && !s.IsSite)
             .Select(s => doc.GetElement(new ElementId(s.ElementId))).Where(e => e != null).ToDictionary(e => e.Id.Value);
         var wallPanels = new Dictionary<long, Wall>();
         foreach (Wall wall in new FilteredElementCollector(doc).OfClass(typeof(Wall)).Cast<Wall>().Where(w => w.CurtainGrid != null))
@@ -23,7 +23,7 @@ internal static class ExteriorCapture
         var consumed = new List<long>();
         // Bounds of every chosen element, including mullions and skipped curtain walls, form the
         // shared origin; elements without a box are ignored.
-        Bounds[] boundsValues = elements.Values.Select(e => { using var b = e.get_BoundingBox(null); return b == null ? null : ReplacementFactory.BoundsOf(ReplacementFactory.Corners(b)); }).OfType<Bounds>().ToArray();
+        Bounds[] boundsValues = elements.Values.Select(e => { using var b = e.get_BoundingBox(null); return b == null ? null : RevitBounds.BoundsOf(RevitBounds.Corners(b)); }).OfType<Bounds>().ToArray();
         // An empty selection has no origin to place the print, so it is rejected before any
         // capture begins.
         if (boundsValues.Length == 0) throw new InvalidOperationException("No architectural bounds.");

@@ -21,7 +21,7 @@ internal sealed class GeometrySnapshot : IDisposable
     public Dictionary<long, long> TriangleContributions { get; } = new();
     public int JoinFallbacks { get; set; }
     public Point3 SourceOriginMm { get; set; }
-    public RemodelingOptions Remodeling { get; set; } = new(WindowTreatment.RemoveInteriors, true, true, true, true, true);
+    public RemodelingOptions Remodeling { get; set; } = new(WindowTreatment.RectangularFrame, true, true, true, true, true);
     public Bounds PrintBounds { get; set; } = new(0, 0, 0, 0, 0, 0);
 
     public void Dispose()

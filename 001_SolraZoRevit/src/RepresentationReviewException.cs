@@ -7,7 +7,7 @@ namespace SolraZo.Revit;
 /// </summary>
 internal sealed class RepresentationReviewException : Exception
 {
-    public RepresentationReviewException(long id, string detail, RepresentationReason reason = RepresentationReason.Geometry) : base(detail)
+    public RepresentationReviewException(long id, string detail, RepresentationReason reason = RepresentationReason.UnsupportedShape) : base(detail)
     {
         ElementId = id; Reason = reason;
     }

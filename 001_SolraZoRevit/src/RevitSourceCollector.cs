@@ -116,7 +116,7 @@ internal static class RevitSourceCollector
 
         // An empty selection falls back to the active view even when the mode asks for selected
         // elements.
-        bool useSelection = draft.ExtentMode == GeometryExtentMode.SelectedElements && selectedIds.Count > 0;
+        bool useSelection = draft.ExtentMode == GeometryExtentMode.CurrentSelection && selectedIds.Count > 0;
         // The clip stays in feet so it compares directly with Revit bounding boxes. It applies
         // only when not working from the selection, and is scaled to millimetres only at the end.
         Bounds? clip = (!useSelection && cut is not null) ? RevitBounds.BoundsOf(RevitBounds.Corners(cut)) : null;
@@ -204,7 +204,7 @@ internal static class RevitSourceCollector
 
         // Intersect returning null means the included bounds and the cut box are disjoint. In that
         // case the unclipped union is kept.
-        if (draft.ExtentMode == GeometryExtentMode.CurrentCutRegion && clip is not null && allBounds.Count > 0)
+        if (draft.ExtentMode == GeometryExtentMode.SectionBox && clip is not null && allBounds.Count > 0)
             combinedBounds = combinedBounds.Intersect(new Bounds(clip.MinX*304.8, clip.MinY*304.8, clip.MinZ*304.8,
                 clip.MaxX*304.8, clip.MaxY*304.8, clip.MaxZ*304.8)) ?? combinedBounds;
 

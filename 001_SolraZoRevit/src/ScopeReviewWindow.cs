@@ -88,7 +88,7 @@ public sealed class ScopeReviewWindow : Window
         // type with two different incoming choices or reasons becomes two separate cards. A null
         // DocumentTitle is grouped under "Host". Cards are sorted with Needs decision first, then
         // Include, then Exclude, and within each by category and family.
-        rows = [.. source.GroupBy(s => new { s.Category, s.Family, s.Type, s.Choice, s.Reason, Source = s.DocumentTitle ?? "Host" }).Select(g => new ScopeRow { Category = g.Key.Category, Family = g.Key.Family, Type = g.Key.Type, Source = g.Key.Source, Choice = g.Key.Choice, Reason = g.Key.Reason, Count = g.Count(), ElementIds = string.Join(", ", g.Select(s => s.ElementId)), Items = [.. g] }).OrderBy(r => r.Choice == ScopeChoice.Resolve ? 0 : r.Choice == ScopeChoice.Include ? 1 : 2).ThenBy(r => r.Category).ThenBy(r => r.Family)];
+        rows = [.. source.GroupBy(s => new { s.Category, s.Family, s.Type, s.Choice, s.Reason, Source = s.DocumentTitle ?? "Host" }).Select(g => new ScopeRow { Category = g.Key.Category, Family = g.Key.Family, Type = g.Key.Type, Source = g.Key.Source, Choice = g.Key.Choice, Reason = g.Key.Reason, Count = g.Count(), ElementIds = string.Join(", ", g.Select(s => s.ElementId)), Items = [.. g] }).OrderBy(r => r.Choice == ScopeChoice.Review ? 0 : r.Choice == ScopeChoice.Include ? 1 : 2).ThenBy(r => r.Category).ThenBy(r => r.Family)];
         
         // Empty categories and sources are left out of the filter lists, and each list is sorted
         // alphabetically after its "All" entry.
@@ -167,7 +167,7 @@ public sealed class ScopeReviewWindow : Window
                     errorText.Text = "";
                     // The automatic-choice button stays enabled only while at least one group is
                     // undecided.
-                    recommend.IsEnabled = rows.Any(r => r.Choice == ScopeChoice.Resolve);
+                    recommend.IsEnabled = rows.Any(r => r.Choice == ScopeChoice.Review);
                     UpdateCounters();
                     // Re-filtering after a change hides the card at once if it no longer matches
                     // the active status or unresolved-only filter.
@@ -177,7 +177,7 @@ public sealed class ScopeReviewWindow : Window
         }
         // Setting SelectedItem runs each picker's SelectionChanged handler, so badges, counters
         // and filters refresh through that path.
-        recommend.Click += (_, _) => { foreach (var row in rows.Where(r => r.Choice == ScopeChoice.Resolve)) row.ActionPicker.SelectedItem = ScopeChoice.Include; errorText.Foreground = Brush(Muted); errorText.Text = "SolraZo included the undecided items. Switch to Professional to inspect or change any choice."; recommend.IsEnabled = rows.Any(r => r.Choice == ScopeChoice.Resolve); };
+        recommend.Click += (_, _) => { foreach (var row in rows.Where(r => r.Choice == ScopeChoice.Review)) row.ActionPicker.SelectedItem = ScopeChoice.Include; errorText.Foreground = Brush(Muted); errorText.Text = "SolraZo included the undecided items. Switch to Professional to inspect or change any choice."; recommend.IsEnabled = rows.Any(r => r.Choice == ScopeChoice.Review); };
 
         unresolvedOnlyCheck.Click += (_, _) => ApplyFilter();
         categoryFilter.SelectionChanged += (_, _) => ApplyFilter();
@@ -186,7 +186,7 @@ public sealed class ScopeReviewWindow : Window
 
         findNextBtn.Click += (_, _) => {
             ((RadioButton)((WrapPanel)mode).Children[1]).IsChecked = true;
-            var unresolved = rows.Where(r => r.Choice == ScopeChoice.Resolve).ToList();
+            var unresolved = rows.Where(r => r.Choice == ScopeChoice.Review).ToList();
             if (unresolved.Count == 0)
             {
                 errorText.Foreground = Brush(Muted);
@@ -224,7 +224,7 @@ public sealed class ScopeReviewWindow : Window
             // guidance text. Setting SelectedItem fires each picker's handler, which updates the
             // row choice. The list is materialised first so the Where is not re-evaluated while
             // choices change.
-            if (!preferences.Professional && rows.Any(r => r.Choice == ScopeChoice.Resolve)) { foreach (var row in rows.Where(r => r.Choice == ScopeChoice.Resolve).ToList()) row.ActionPicker.SelectedItem = ScopeChoice.Include; UpdateCounters(); }
+            if (!preferences.Professional && rows.Any(r => r.Choice == ScopeChoice.Review)) { foreach (var row in rows.Where(r => r.Choice == ScopeChoice.Review).ToList()) row.ActionPicker.SelectedItem = ScopeChoice.Include; UpdateCounters(); }
             var decisions = CollectDecisions();
             try { ScopeRules.Validate(decisions); Decisions = decisions; Outcome = NavigationOutcome.Continue; DialogResult = true; Close(); }
             catch (ArgumentException ex) { errorText.Foreground = Brush(StudioTheme.Light.Bad); errorText.Text = ex.Message; findNextBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); }
@@ -232,7 +232,7 @@ public sealed class ScopeReviewWindow : Window
         // Counters, mode and filter are applied once after all cards exist, because each of them
         // walks the rows.
         UpdateCounters(); ApplyMode(); ApplyFilter();
-        recommend.IsEnabled = rows.Any(r => r.Choice == ScopeChoice.Resolve);
+        recommend.IsEnabled = rows.Any(r => r.Choice == ScopeChoice.Review);
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ public sealed class ScopeReviewWindow : Window
     {
         switch (row.Choice)
         {
-            case ScopeChoice.Resolve:
+            case ScopeChoice.Review:
                 row.StatusBadge.Background = Brush(StudioTheme.Light.WarnBack);
                 row.StatusText.Text = "Needs decision";
                 row.StatusText.Foreground = Brush(StudioTheme.Light.Warn);
@@ -274,7 +274,7 @@ public sealed class ScopeReviewWindow : Window
     {
         // Counts are element totals summed over groups, not group counts.
         int included = rows.Where(r => r.Choice == ScopeChoice.Include).Sum(r => r.Count);
-        int unresolved = rows.Where(r => r.Choice == ScopeChoice.Resolve).Sum(r => r.Count);
+        int unresolved = rows.Where(r => r.Choice == ScopeChoice.Review).Sum(r => r.Count);
         int excluded = rows.Where(r => r.Choice == ScopeChoice.Exclude).Sum(r => r.Count);
         int total = rows.Sum(r => r.Count);
         readyCounter.Text = $"✓ Included: {included}";
@@ -317,11 +317,11 @@ public sealed class ScopeReviewWindow : Window
         {
             bool match = true;
             // Conditions are combined with AND; once one fails, the later checks are skipped.
-            if (unOnly && row.Choice != ScopeChoice.Resolve) match = false;
+            if (unOnly && row.Choice != ScopeChoice.Review) match = false;
             if (match && selectedCategory != "All categories" && row.Category != selectedCategory) match = false;
             if (match && selectedStatus != "All statuses")
             {
-                if (selectedStatus == "Needs decision" && row.Choice != ScopeChoice.Resolve) match = false;
+                if (selectedStatus == "Needs decision" && row.Choice != ScopeChoice.Review) match = false;
                 else if (selectedStatus == "Include" && row.Choice != ScopeChoice.Include) match = false;
                 else if (selectedStatus == "Exclude" && row.Choice != ScopeChoice.Exclude) match = false;
             }
@@ -333,7 +333,7 @@ public sealed class ScopeReviewWindow : Window
     /// <summary>
     /// Expands each group back into one decision per element, all carrying the group's current
     /// choice. UserOverride stays true if it was already true, and also becomes true when the
-    /// choice differs from the element's incoming one. Example: an element that arrived as Resolve
+    /// choice differs from the element's incoming one. Example: an element that arrived as Review
     /// and was set to Include gets UserOverride true and the reason "User scope decision; " plus
     /// its old reason. An element whose choice is unchanged keeps its reason as it was.
     /// </summary>

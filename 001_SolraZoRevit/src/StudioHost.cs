@@ -207,7 +207,7 @@ internal sealed class StudioHost : IStudioHost
         var selection = UI.Selection.GetElementIds().ToList();
 
         // The selection extent with a selection doesn't need a printable view.
-        bool selectionExtent = draft.ExtentMode == GeometryExtentMode.SelectedElements && selection.Count > 0;
+        bool selectionExtent = draft.ExtentMode == GeometryExtentMode.CurrentSelection && selection.Count > 0;
         var view = View;
         if (!selectionExtent && !Printable(view))
             return new StudioScope([], new Bounds(0, 0, 0, 0, 0, 0),
@@ -233,8 +233,8 @@ internal sealed class StudioHost : IStudioHost
             Owner = owner
         };
         review.ShowDialog();
-        // Any outcome other than Next cancels the review.
-        return review.Outcome != NavigationOutcome.Next ? null : review.Decisions;
+        // Any outcome other than Continue cancels the review.
+        return review.Outcome != NavigationOutcome.Continue ? null : review.Decisions;
     }
 
     public MassingInput Capture(IReadOnlyList<ScopeDecision> decisions, bool clipToSectionBox,

@@ -19,6 +19,6 @@ public sealed record StudioScope(
     /// gives zero for all three.
     /// </summary>
     public int Included => Decisions.Count(d => d.Choice == ScopeChoice.Include);
-    public int Undecided => Decisions.Count(d => d.Choice == ScopeChoice.Undecided);
+    public int Undecided => Decisions.Count(d => d.Choice == ScopeChoice.Review);
     public int Excluded => Decisions.Count(d => d.Choice == ScopeChoice.Exclude);
 }

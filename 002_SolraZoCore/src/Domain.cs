@@ -17,7 +17,7 @@ public enum LicenseState { Licensed, Trial, TrialExpired, Expired, Invalid, Wron
 /// Whole-model output is one STL; the other mode is a zip of separate parts.
 /// </summary>
 public enum ExportMode { WholeModelStl, SplitPartsZip }
-public enum GeometryExtentMode { Active3DView, CurrentSelection }
+public enum GeometryExtentMode { Active3DView, CurrentSelection, SectionBox }
 /// <summary>What a captured mesh stands for, where the engine treats it apart.</summary>
 public enum MeshRole { Other }
 /// <summary>How railings print; the studio's railings box lists them in this order.</summary>

@@ -20,8 +20,13 @@ internal static class Layout
         window.FontFamily = new FontFamily("Segoe UI");
     }
 
-    public static TextBlock Text(string text, double size) =>
-        new() { Text = text, FontSize = size, Foreground = Ink, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
+    /// <summary>Wrapped text in the theme's ink; <paramref name="system"/> sets it in the system's message font.</summary>
+    public static TextBlock Text(string text, double size = 13, bool system = false)
+    {
+        var block = new TextBlock { Text = text, FontSize = size, Foreground = Ink, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
+        if (system) block.FontFamily = SystemFonts.MessageFontFamily;
+        return block;
+    }
 
     public static Button Button(string text) =>
         new() { Content = text, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(6, 0, 0, 0), MinWidth = 90 };
@@ -38,6 +43,18 @@ internal static class Layout
         Padding = new Thickness(8, 2, 8, 2),
         VerticalAlignment = VerticalAlignment.Center,
         Child = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = StudioTheme.Light.Brush(ink) },
+    };
+
+    /// <summary>A white panel with a thin frame around one block of content.</summary>
+    public static Border Card(UIElement content) => new()
+    {
+        Background = StudioTheme.Light.Brush(StudioTheme.Light.Panel),
+        BorderBrush = StudioTheme.Light.Brush(StudioTheme.Light.Border),
+        BorderThickness = new Thickness(1),
+        CornerRadius = new CornerRadius(8),
+        Padding = new Thickness(16, 12, 16, 12),
+        Margin = new Thickness(0, 0, 0, 12),
+        Child = content,
     };
 
     /// <summary>

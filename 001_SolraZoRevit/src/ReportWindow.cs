@@ -12,12 +12,12 @@ public class ReportWindow : Window
     /// </summary>
     public List<long> SelectedIds { get; } = [];
     /// <summary>
-    /// Closing by the title bar leaves this at Cancelled, so only Back and Build change the
+    /// Closing by the title bar leaves this at Cancel, so only Back and Build change the
     /// caller's path.
     /// </summary>
-    public NavigationOutcome Outcome { get; private set; } = NavigationOutcome.Cancelled;
+    public NavigationOutcome Outcome { get; private set; } = NavigationOutcome.Cancel;
     /// <summary>
-    /// Set only together with Outcome Next by the build button.
+    /// Set only together with Outcome Continue by the build button.
     /// </summary>
     public bool ExportRequested { get; private set; }
     public ReportWindow(AnalysisReport report, string context)
@@ -61,8 +61,8 @@ public class ReportWindow : Window
         Button save2=Layout.Button("Save report."); save2.Click+=(_,_)=>{Microsoft.Win32.SaveFileDialog f=new(){Filter="JSON report (*.json)|*.json",FileName="SolraZo-print-report.json"};if(f.ShowDialog(this)!=true)return;try{File.WriteAllText(f.FileName,System.Text.Json.JsonSerializer.Serialize(new{schemaVersion=1,generatedUtc=DateTime.UtcNow,context,disclaimer="Preflight only; not a printability certification. Whole-element bounding boxes and nominal thickness only.",report},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));MessageBox.Show(this,"Report saved.","SolraZo");}catch(Exception e){MessageBox.Show(this,e.Message,"Could not save report");}}; actions.Children.Add(save2);
         // IsDefault makes Enter trigger the build. The handler closes without setting
         // DialogResult, so callers must read Outcome.
-        Button build=Layout.Button("Build print model →"); build.Name="BuildButton"; build.IsDefault=true; build.Background=Layout.Accent;build.Foreground=Brushes.White;build.BorderBrush=Layout.Accent; build.Click+=(_,_)=>{ExportRequested=true;Outcome=NavigationOutcome.Next;Close();}; actions.Children.Add(build);
-        Button cancel=Layout.Button("Cancel");cancel.IsCancel=true;cancel.Click+=(_,_)=>{Outcome=NavigationOutcome.Cancelled;Close();}; actions.Children.Add(cancel);
+        Button build=Layout.Button("Build print model →"); build.Name="BuildButton"; build.IsDefault=true; build.Background=Layout.Accent;build.Foreground=Brushes.White;build.BorderBrush=Layout.Accent; build.Click+=(_,_)=>{ExportRequested=true;Outcome=NavigationOutcome.Continue;Close();}; actions.Children.Add(build);
+        Button cancel=Layout.Button("Cancel");cancel.IsCancel=true;cancel.Click+=(_,_)=>{Outcome=NavigationOutcome.Cancel;Close();}; actions.Children.Add(cancel);
         // Detail takes the leftover width as a star column with a 220 minimum. Other columns are
         // fixed with a 60 minimum, and all cells wrap text.
         foreach((var h,var b,var w) in new[]{("ID","ElementId",90.0),("Element","Element",180.0),("Category","Category",110.0),("Check","Check",160.0),("Detail","Detail",550.0)}) grid.Columns.Add(new DataGridTextColumn{Header=h,Binding=new Binding(b),Width=b=="Detail"?new DataGridLength(1,DataGridLengthUnitType.Star):new DataGridLength(w),MinWidth=b=="Detail"?220:60,ElementStyle=new Style(typeof(TextBlock)){Setters={new Setter(TextBlock.TextWrappingProperty,TextWrapping.Wrap),new Setter(FrameworkElement.MarginProperty,new Thickness(5))}}});

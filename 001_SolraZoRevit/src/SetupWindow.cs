@@ -372,7 +372,7 @@ public class SetupWindow : Window {
 
         (Color bg, Color fg) = statusLevel switch {
             PrintabilityStatus.PrintsWell => (Color.FromRgb(212, 239, 223), Color.FromRgb(14, 98, 81)),
-            PrintabilityStatus.MayNotPrint => (Color.FromRgb(252, 243, 207), Color.FromRgb(125, 102, 8)),
+            PrintabilityStatus.Marginal => (Color.FromRgb(252, 243, 207), Color.FromRgb(125, 102, 8)),
             _ => (Color.FromRgb(250, 219, 216), Color.FromRgb(120, 40, 31))
         };
 

@@ -29,7 +29,7 @@ namespace SolraZo.Revit
         private readonly Action<string> updateRailSummary;
 
         public SourceScopeDraft Draft { get; private set; }
-        public NavigationOutcome Outcome { get; private set; } = NavigationOutcome.Cancelled;
+        public NavigationOutcome Outcome { get; private set; } = NavigationOutcome.Cancel;
         /// <summary>
         /// These are placeholder dimensions shown until an initial summary or SetBounds supplies
         /// real bounds.
@@ -48,7 +48,7 @@ namespace SolraZo.Revit
             selectedElementCount = selectedCount;
             // The default draft is building only, with the view extent, no terrain base and 50 mm
             // thickness.
-            Draft = draft ?? new SourceScopeDraft(SourcePreset.BuildingOnly, true, false, null, GeometryExtentMode.CurrentView, false, 50.0);
+            Draft = draft ?? new SourceScopeDraft(SourcePreset.BuildingOnly, true, false, null, GeometryExtentMode.Active3DView, false, 50.0);
             if (initialSummary != null) currentBounds = initialSummary.CombinedBoundsMm;
 
             Layout.Style(this, "SolraZo | What would you like to print?", width: 1040, height: 740);
@@ -111,7 +111,7 @@ namespace SolraZo.Revit
             cancel.Click += delegate
             {
                 // DialogResult is left unset here, so a modal caller gets false.
-                Outcome = NavigationOutcome.Cancelled;
+                Outcome = NavigationOutcome.Cancel;
                 Close();
             };
             var continueButton = Name(Layout.Button("Continue to print setup →"), "ContinueButton");
@@ -311,11 +311,11 @@ namespace SolraZo.Revit
                     buildingCheck.IsChecked == true,
                     siteCheck.IsChecked == true,
                     selectedLinkInstancePaths,
-                    extentPicker.SelectedIndex == 1 ? GeometryExtentMode.CurrentSelection : GeometryExtentMode.CurrentView,
+                    extentPicker.SelectedIndex == 1 ? GeometryExtentMode.CurrentSelection : GeometryExtentMode.Active3DView,
                     terrainBaseApprovalCheck.IsChecked == true,
                     baseThickness);
 
-                Outcome = NavigationOutcome.Next;
+                Outcome = NavigationOutcome.Continue;
                 // Setting DialogResult is only valid when the window was opened with ShowDialog.
                 DialogResult = true;
                 Close();
@@ -399,7 +399,7 @@ namespace SolraZo.Revit
                     check.IsChecked = link.IsLoaded && selectedPaths.Contains(link.InstancePath);
                 }
             }
-            else if (draft.Preset == SourcePreset.BuildingPlusLinksPlusSite)
+            else if (draft.Preset == SourcePreset.BuildingLinksAndSite)
             {
                 foreach (var (link, check) in linkCheckboxes)
                 {
@@ -431,12 +431,12 @@ namespace SolraZo.Revit
                     siteCheck.IsChecked = false;
                     foreach (var (_, check) in linkCheckboxes) check.IsChecked = false;
                     break;
-                case SourcePreset.BuildingPlusSite:
+                case SourcePreset.BuildingAndSite:
                     buildingCheck.IsChecked = true;
                     siteCheck.IsChecked = true;
                     foreach (var (_, check) in linkCheckboxes) check.IsChecked = false;
                     break;
-                case SourcePreset.BuildingPlusLinksPlusSite:
+                case SourcePreset.BuildingLinksAndSite:
                     buildingCheck.IsChecked = true;
                     siteCheck.IsChecked = true;
                     // Unloaded links stay unchecked, even under the "all links" preset.
@@ -464,11 +464,11 @@ namespace SolraZo.Revit
             var allLinks = linkCheckboxes.Where(lc => lc.Link.IsLoaded).All(lc => lc.Check.IsChecked == true);
 
             if (building && !site && !anyLinks) return SourcePreset.BuildingOnly;
-            if (building && site && !anyLinks) return SourcePreset.BuildingPlusSite;
+            if (building && site && !anyLinks) return SourcePreset.BuildingAndSite;
             // This is reached only when building and site are both on and at least one link is
             // checked. All loaded links must be checked. With no links at all, line 412 has
             // already matched.
-            if (building && site && allLinks && (linkCheckboxes.Count == 0 || anyLinks)) return SourcePreset.BuildingPlusLinksPlusSite;
+            if (building && site && allLinks && (linkCheckboxes.Count == 0 || anyLinks)) return SourcePreset.BuildingLinksAndSite;
             
             return SourcePreset.Custom;
         }
@@ -518,8 +518,8 @@ namespace SolraZo.Revit
             var presetLabel = DetermineCurrentPreset() switch
             {
                 SourcePreset.BuildingOnly => "Building only",
-                SourcePreset.BuildingPlusSite => "Building + site",
-                SourcePreset.BuildingPlusLinksPlusSite => "Building + links + site",
+                SourcePreset.BuildingAndSite => "Building + site",
+                SourcePreset.BuildingLinksAndSite => "Building + links + site",
                 _ => "Custom sources"
             };
             updateRailSummary?.Invoke(presetLabel);

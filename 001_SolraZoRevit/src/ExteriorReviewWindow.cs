@@ -25,7 +25,7 @@ public sealed class ExteriorReviewWindow : Window
         closures ??= Array.Empty<ClosureProposal>();
         approvedClosures ??= new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The count is of part entries in the result, not of mesh triangles.
-        var partCount = result?.Triangles.Count ?? 0;
+        var partCount = result?.Parts.Count ?? 0;
         Title = "SolraZo Finished envelope review";
         Width = 980; Height = 640; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var root = new Grid { Margin = new Thickness(12) };
@@ -45,7 +45,7 @@ public sealed class ExteriorReviewWindow : Window
         partsGrid.Columns.Add(new DataGridTextColumn { Header = "Built from", Binding = new System.Windows.Data.Binding(nameof(ExteriorPart.Material)) });
         partsGrid.Columns.Add(new DataGridTextColumn { Header = "Visibility", Binding = new System.Windows.Data.Binding(nameof(ExteriorPart.Visibility)) });
         partsGrid.Columns.Add(new DataGridTextColumn { Header = "Reference", Binding = new System.Windows.Data.Binding(nameof(ExteriorPart.Confidence)) });
-        partsGrid.ItemsSource = result?.Triangles;
+        partsGrid.ItemsSource = result?.Parts;
         Grid.SetRow(partsGrid, 1); root.Children.Add(partsGrid);
         var attention = new ItemsControl { ItemsSource = issues };
         var attentionPanel = new Border { BorderBrush = new SolidColorBrush(issues.Any(i => i.Blocking) ? WinMedia.Colors.DarkRed : WinMedia.Colors.DarkOrange), BorderThickness = new Thickness(2), Padding = new Thickness(8), Margin = new Thickness(0,4,0,0), Child = attention, Visibility = issues.Count > 0 ? Visibility.Visible : Visibility.Collapsed };
@@ -143,8 +143,8 @@ public sealed class ExteriorReviewWindow : Window
         accept.Unchecked += (_, _) => save.IsEnabled = false;
         Refresh();
         save.Click += (_, _) => { Outcome = NavigationOutcome.Completed; DialogResult = true; Close(); };
-        cancel.Click += (_, _) => { Outcome = NavigationOutcome.Cancelled; DialogResult = false; Close(); };
-        scope.Click += (_, _) => { ReturnToScope = true; Outcome = NavigationOutcome.ChangeScope; DialogResult = false; Close(); };
+        cancel.Click += (_, _) => { Outcome = NavigationOutcome.Cancel; DialogResult = false; Close(); };
+        scope.Click += (_, _) => { ReturnToScope = true; Outcome = NavigationOutcome.ReturnToScope; DialogResult = false; Close(); };
         // The detailed scope request closes with a false dialog result. Callers check Detailed
         // rather than the dialog result.
         detail.Click += (_,_) => { Detailed = true; Outcome = NavigationOutcome.Completed; DialogResult = false; Close(); };
@@ -158,9 +158,10 @@ public sealed class ExteriorReviewWindow : Window
         // in the same cell.
         viewHost.Children.Add(view);
         if (result == null) {
-            viewHost.Children.Add(new TextBlock { Text = failure?.Message ?? "No finished-envelope result is available for this selection.", Margin = new Thickness(16) });
+            viewHost.Children.Add(new TextBlock { Text = failure?.Detail ?? "No finished-envelope result is available for this selection.", Margin = new Thickness(16) });
         } else {
-            var mesh = result.FinishedMesh;
+            // The finished envelope is the print parts, each shifted back by its assembly offset into the shared frame.
+            var mesh = new EnvelopeMesh([], [.. result.Parts.SelectMany(p => p.Triangles.Select(t => new Triangle(t.A + p.AssemblyOffsetMm, t.B + p.AssemblyOffsetMm, t.C + p.AssemblyOffsetMm)))]);
             Action<string, IReadOnlyList<Triangle>, WinMedia.Color, bool>? add = null;
             Action<Vector3D, Vector3D>? setCamera = null;
             var group = new Model3DGroup();
@@ -198,9 +199,8 @@ public sealed class ExteriorReviewWindow : Window
                 toggles.Children.Add(c);
             };
             add("Completed envelope", mesh.Triangles, Colors.SteelBlue, true);
-            // Each part's triangles are shifted by its assembly offset so they line up with the
-            // finished mesh in the shared frame.
-            add("Evidence clouds (Source)", result.Triangles.SelectMany(p => p.Triangles.Select(t => new Triangle(t.A + p.AssemblyOffsetMm, t.B + p.AssemblyOffsetMm, t.C + p.AssemblyOffsetMm))).ToArray(), Colors.ForestGreen, true);
+            // The source triangles the envelope was resolved from, in the same frame.
+            add("Evidence clouds (Source)", result.Original, Colors.ForestGreen, true);
             // Openings are boxed with their seal depth set to the result pitch. The with copy
             // leaves the original openings unchanged.
             add("Aperture expansion", result.Openings.SelectMany(o => ExteriorGeometry.Box(o with {SealDepth = result.PitchMm})).ToArray(), Colors.Goldenrod, true);

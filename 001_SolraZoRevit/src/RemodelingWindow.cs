@@ -1,11 +1,11 @@
 using System.Windows; using System.Windows.Controls; using SolraZo.Core;
 namespace SolraZo.Revit;
 /// <summary>
-/// Outcome starts as Accepted, so closing the window by its frame leaves Accepted with the incoming
-/// default options and no DialogResult.
+/// Outcome starts as Continue, so closing the window by its frame leaves Continue with the incoming
+/// options and no DialogResult.
 /// </summary>
-public sealed class RemodelingWindow:Window{public RemodelingOptions Options{get;private set;}=new();public NavigationOutcome Outcome{get;private set;}=NavigationOutcome.Accepted;
- public RemodelingWindow(RemodelingOptions current,PrintProfile profile){Title="SolraZo · Remodeling";Width=560;Height=600;WindowStartupLocation=WindowStartupLocation.CenterScreen;
+public sealed class RemodelingWindow:Window{public RemodelingOptions Options{get;private set;}public NavigationOutcome Outcome{get;private set;}=NavigationOutcome.Continue;
+ public RemodelingWindow(RemodelingOptions current,PrintProfile profile){Options=current;Title="SolraZo · Remodeling";Width=560;Height=600;WindowStartupLocation=WindowStartupLocation.CenterScreen;
  var panel=new StackPanel{Margin=new Thickness(18)};panel.Children.Add(new TextBlock{Text="Remodeling",FontSize=22,FontWeight=FontWeights.Bold});panel.Children.Add(new TextBlock{Text="Declare semantic replacements of original BIM details. These are not visual approximations.",Margin=new Thickness(0,4,0,14)});
  // Combo positions are cast straight to WindowTreatment, so the catalogue order must match the
  // enum values from zero.
@@ -16,10 +16,10 @@ public sealed class RemodelingWindow:Window{public RemodelingOptions Options{get
  void UpdateText(){explanation.Text=combo.SelectedIndex switch{0=>"Requests the family's coarse representation. Detail reduction depends on its authoring. If unavailable, SolraZo retains fine geometry and reports it.",1=>"Retains original detail. Small features may remain fragile and joins may require fallback.",_=>$"Replaces each supported upright window with an OPEN rectangular frame. Bar width and depth: {profile.MinWall:g} mm at print scale. Removes glazing, mullions, handles, sills and decoration. Width/height use family parameters; placement uses the bounds center and can be approximate. Arched/asymmetric windows change shape. Verify the host opening. Unsupported windows require review; openings will never be filled silently."};}
  // Calling once after subscribing fills the text for the initial selection.
  combo.SelectionChanged+=(_,_)=>UpdateText();UpdateText();
- var doors=new CheckBox{Content="Doors: original geometry + host opening",IsChecked=current.Doors,Margin=new Thickness(0,4,0,0)};var fallback=new CheckBox{Content="Exporter fallback: split a fragile feature only when original export fails",IsChecked=current.AllowDetailFallback};panel.Children.Add(doors);panel.Children.Add(fallback);
- var walls=new CheckBox{Content="Coarsen user-declared simple wall types",IsChecked=current.CoarsenWalls,ToolTip="Does not modify the model. Uses authored wall geometry only."};
- var floors=new CheckBox{Content="Coarsen user-declared simple floor/ceiling types with ≤ 4 boundary points (see note)",IsChecked=current.CoarsenFloors,ToolTip="Underside soffits, gables and multi-point layouts are always kept as authored."};
- var mullions=new CheckBox{Content="Detail-reduce supported glazing mullions when their authored section is too small for printing (see note)",IsChecked=current.ThickenMullions,ToolTip="These profiles are scaled up before the glazing instance is bridged to the frame host and are restored afterwards."};
+ var doors=new CheckBox{Content="Doors: original geometry + host opening",IsChecked=current.CoarseDoors,Margin=new Thickness(0,4,0,0)};var fallback=new CheckBox{Content="Exporter fallback: split a fragile feature only when original export fails",IsChecked=current.KeepFailedJoins};panel.Children.Add(doors);panel.Children.Add(fallback);
+ var walls=new CheckBox{Content="Coarsen user-declared simple wall types",IsChecked=current.ThickenExteriorWalls,ToolTip="Does not modify the model. Uses authored wall geometry only."};
+ var floors=new CheckBox{Content="Coarsen user-declared simple floor/ceiling types with ≤ 4 boundary points (see note)",IsChecked=current.ThickenFloors,ToolTip="Underside soffits, gables and multi-point layouts are always kept as authored."};
+ var mullions=new CheckBox{Content="Detail-reduce supported glazing mullions when their authored section is too small for printing (see note)",IsChecked=current.FilterMullions,ToolTip="These profiles are scaled up before the glazing instance is bridged to the frame host and are restored afterwards."};
  panel.Children.Add(walls);
  panel.Children.Add(floors);
  panel.Children.Add(mullions);
@@ -29,15 +29,15 @@ public sealed class RemodelingWindow:Window{public RemodelingOptions Options{get
  var remoldScream=new Button{Content="Remold and print",Height=40,Margin=new Thickness(0,16,0,0),Background=System.Windows.Media.Brushes.Goldenrod};
   // Accepting rebuilds the options from every control; the constructor argument order must match
   // the options record.
-  remoldScream.Click+=(_,_)=>{ Options=new((WindowTreatment)combo.SelectedIndex,doors.IsChecked==true,fallback.IsChecked==true,walls.IsChecked==true,floors.IsChecked==true,mullions.IsChecked==true); Outcome=NavigationOutcome.Accepted;DialogResult=true;Close(); };
+  remoldScream.Click+=(_,_)=>{ Options=new((WindowTreatment)combo.SelectedIndex,doors.IsChecked==true,fallback.IsChecked==true,walls.IsChecked==true,floors.IsChecked==true,mullions.IsChecked==true); Outcome=NavigationOutcome.Continue;DialogResult=true;Close(); };
  panel.Children.Add(remoldScream);
  // Revert sets no DialogResult and keeps the options passed in, so callers must read Outcome
  // rather than the dialog result.
  var revert=new Button{Content="Revert to unmodified geometry",Height=32,Margin=new Thickness(0,8,0,0),ToolTip="Remove any prior replacement; document remains unchanged otherwise."};revert.Click+=(_,_)=>{Outcome=NavigationOutcome.Revert;Close();};panel.Children.Add(revert);
  var apply=new Button{Content="Save and return (you still choose the print window and scale)",Height=38,Margin=new Thickness(0,8,0,0),Background=System.Windows.Media.Brushes.LightGreen};
- // Saving stores the chosen options but returns a false dialog result with GoBack, so the caller
+ // Saving stores the chosen options but returns a false dialog result with Back, so the caller
  // can tell it apart from printing.
- apply.Click+=(_,_)=>{ Options=new((WindowTreatment)combo.SelectedIndex,doors.IsChecked==true,fallback.IsChecked==true,walls.IsChecked==true,floors.IsChecked==true,mullions.IsChecked==true); Outcome=NavigationOutcome.GoBack;DialogResult=false;Close(); };panel.Children.Add(apply);
+ apply.Click+=(_,_)=>{ Options=new((WindowTreatment)combo.SelectedIndex,doors.IsChecked==true,fallback.IsChecked==true,walls.IsChecked==true,floors.IsChecked==true,mullions.IsChecked==true); Outcome=NavigationOutcome.Back;DialogResult=false;Close(); };panel.Children.Add(apply);
  // The scroll viewer keeps the long note and buttons reachable within the fixed 600-pixel height.
  Content=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
  }}

@@ -6,7 +6,7 @@ public enum WindowTreatment { Coarse, Original, RectangularFrame }
 public enum PrintabilityStatus { TooThin, Marginal, PrintsWell }
 public enum MassingNoteKind { Blocking, Decision, Info }
 public enum ScopeChoice { Review, Include, Exclude }
-public enum NavigationOutcome { None, Continue, Back, Cancel, ReturnToScope, Completed }
+public enum NavigationOutcome { None, Continue, Back, Cancel, ReturnToScope, Completed, Revert }
 /// <summary>
 /// Steps of the preparation workflow, in the order they are listed.
 /// </summary>

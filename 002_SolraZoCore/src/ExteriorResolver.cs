@@ -37,6 +37,8 @@ public sealed class ExteriorResolutionException(long cells, double suggestedPitc
 public static class ExteriorGeometry
 {
     public static Point3 Multiply(Point3 p, double t) => new(p.X * t, p.Y * t, p.Z * t);
+    /// <summary>Reports an exception thrown while the exterior was exported, naming no element or cell.</summary>
+    public static GeometryFailure Failure(Exception error) => new([], null, "Export", error.Message);
     public static IReadOnlyList<Triangle> Box(EnvelopeOpening o)
     {
         var c = new Point3[8];

@@ -31,6 +31,46 @@ internal static class Layout
     public static Button Button(string text) =>
         new() { Content = text, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(6, 0, 0, 0), MinWidth = 90 };
 
+    /// <summary>Adds a numbered step heading to the panel.</summary>
+    public static void Step(Panel panel, string number, string title)
+    {
+        var heading = Text(number + "  " + title, 16);
+        heading.FontWeight = FontWeights.SemiBold;
+        heading.Margin = new Thickness(0, 14, 0, 6);
+        panel.Children.Add(heading);
+    }
+
+    /// <summary>Smaller text in the muted colour, for explaining the control above it.</summary>
+    public static TextBlock Hint(string text)
+    {
+        var hint = Text(text, 12);
+        hint.Foreground = StudioTheme.Light.Brush(StudioTheme.Light.Muted);
+        return hint;
+    }
+
+    /// <summary>A drop-down of the items; SelectedItem is the chosen item itself.</summary>
+    public static ComboBox Choice<T>(IEnumerable<T> items, int selected) =>
+        new() { ItemsSource = items.ToArray(), SelectedIndex = selected, MinWidth = 180, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 2, 0, 8) };
+
+    public static TextBox TextBox(string? text) =>
+        new() { Text = text ?? "", Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0, 2, 0, 8) };
+
+    /// <summary>
+    /// A read-only table whose columns come from its rows' properties, in their order; column i takes
+    /// headers[i] and widths[i].
+    /// </summary>
+    public static DataGrid Grid(string[] headers, double[] widths)
+    {
+        var grid = new DataGrid { IsReadOnly = true, CanUserAddRows = false, HeadersVisibility = DataGridHeadersVisibility.Column, Margin = new Thickness(0, 2, 0, 8) };
+        grid.AutoGeneratingColumn += (_, e) =>
+        {
+            var i = grid.Columns.Count;
+            e.Column.Header = headers[i];
+            e.Column.Width = widths[i];
+        };
+        return grid;
+    }
+
     /// <summary>A quiet button without a frame, for going back a step.</summary>
     public static Button BackButton(string text) =>
         new() { Content = text, Padding = new Thickness(8, 6, 8, 6), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = Accent };

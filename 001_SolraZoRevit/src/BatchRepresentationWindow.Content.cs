@@ -33,7 +33,7 @@ public sealed partial class BatchRepresentationWindow
             // current choices.
             foreach(var issue in group)replacementErrors.Remove((issue.ElementId,issue.Reason));
             try{
-                foreach(var issue in group.Where(i=>choices[(i.ElementId,i.Reason)].Action==RepresentationAction.RetainApproximateReplacement))
+                foreach(var issue in group.Where(i=>choices[(i.ElementId,i.Reason)].Action==RepresentationAction.ReviewApproximateReplacements))
                 {try{summaries.Children.Add(Layout.Text(prepareReplacement(issue),12));}
                 catch(OperationCanceledException)
                 {
@@ -53,7 +53,7 @@ public sealed partial class BatchRepresentationWindow
         }
         void updateApprovalState()
         {
-            var approvableIssues=group.Where(i=>choices[(i.ElementId,i.Reason)].Action==RepresentationAction.RetainApproximateReplacement&&!errors.Contains(i.ElementId)).ToList();
+            var approvableIssues=group.Where(i=>choices[(i.ElementId,i.Reason)].Action==RepresentationAction.ReviewApproximateReplacements&&!errors.Contains(i.ElementId)).ToList();
             // With nothing approvable the box is hidden and unchecked under the guard, so its
             // Unchecked handler does not rewrite approvals.
             if(approvableIssues.Count==0){approve.Visibility=Visibility.Collapsed;syncingApproval=true;approve.IsChecked=false;syncingApproval=false;}
@@ -67,7 +67,7 @@ public sealed partial class BatchRepresentationWindow
             foreach(var issue in group)
             {
                 var decision=choices[(issue.ElementId,issue.Reason)];
-                if(decision.Action==RepresentationAction.RetainApproximateReplacement)
+                if(decision.Action==RepresentationAction.ReviewApproximateReplacements)
                     choices[(issue.ElementId,issue.Reason)]=decision with{ReplacementApproved=approve.IsChecked==true&&!errors.Contains(issue.ElementId)};
             }
             Refresh();
@@ -89,7 +89,7 @@ public sealed partial class BatchRepresentationWindow
             individual.Children.Add(previewButton);
             previewButtons[key]=previewButton;
             var approveOne=Layout.Button("Approve this replacement");
-            approveOne.IsEnabled=choices[key].Action==RepresentationAction.RetainApproximateReplacement&&!errors.Contains(issue.ElementId);
+            approveOne.IsEnabled=choices[key].Action==RepresentationAction.ReviewApproximateReplacements&&!errors.Contains(issue.ElementId);
             individual.Children.Add(approveOne);
             approvalButtons[key]=approveOne;
             // Single approval leaves other items as they were; the group box is then resynced to
@@ -97,8 +97,8 @@ public sealed partial class BatchRepresentationWindow
             approveOne.Click+=(_,_)=>{if(approveOne.IsEnabled){choices[key]=choices[key] with{ReplacementApproved=true};updateApprovalState();Refresh();}};
             // Expanding triggers a rebuild that replaces this delegate, so the recursive call runs
             // the new version with real row controls.
-            reveal[key]=()=>{if(!expand.IsExpanded){expand.IsExpanded=true;reveal[key]();return;} rowLabel.Text=$"{issue.ElementId} · {issue.Reason}: {UnresolvedReason(key)}";rowLabel.Background=Brushes.LightGoldenrodYellow;individual.UpdateLayout();rowLabel.BringIntoView();if(choices[key].Action==RepresentationAction.RetainApproximateReplacement&&!replacementErrors.Contains(key))approveOne.Focus();else one.Focus();};
-            previewButton.Click+=(_,_)=>{if(choices[(issue.ElementId,issue.Reason)].Action==RepresentationAction.RetainApproximateReplacement&&!errors.Contains(issue.ElementId))preview(issue.ElementId);};
+            reveal[key]=()=>{if(!expand.IsExpanded){expand.IsExpanded=true;reveal[key]();return;} rowLabel.Text=$"{issue.ElementId} · {issue.Reason}: {UnresolvedReason(key)}";rowLabel.Background=Brushes.LightGoldenrodYellow;individual.UpdateLayout();rowLabel.BringIntoView();if(choices[key].Action==RepresentationAction.ReviewApproximateReplacements&&!replacementErrors.Contains(key))approveOne.Focus();else one.Focus();};
+            previewButton.Click+=(_,_)=>{if(choices[(issue.ElementId,issue.Reason)].Action==RepresentationAction.ReviewApproximateReplacements&&!errors.Contains(issue.ElementId))preview(issue.ElementId);};
             }
             syncing=false;
             Refresh();

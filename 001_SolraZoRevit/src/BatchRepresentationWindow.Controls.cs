@@ -7,14 +7,14 @@ public sealed partial class BatchRepresentationWindow
     /// otherwise the item starts pending and unapproved.
     /// </summary>
     static RepresentationDecision InitialDecision(Dictionary<(long,RepresentationReason), RepresentationDecision> prevMap, RepresentationIssue issue)
-        =>prevMap!=null&&prevMap.TryGetValue((issue.ElementId,issue.Reason),out var previous)?previous:new RepresentationDecision(issue,RepresentationAction.Choose,false);
+        =>prevMap!=null&&prevMap.TryGetValue((issue.ElementId,issue.Reason),out var previous)?previous:new RepresentationDecision(issue,RepresentationAction.ChooseAction,false);
 
     /// <summary>
     /// Group cards and the unresolved navigation exist only in professional mode; beginner mode
     /// shows guidance instead.
     /// </summary>
     void UpdateControlsVisibility(WinControls.Button recommend, StackPanel guidance, StackPanel unresolvedActions)
-    {recommend.IsEnabled=choices.Values.Any(d=>d.Action==RepresentationAction.Choose);guidance.Visibility=preferences.Professional?Visibility.Collapsed:Visibility.Visible;foreach(var groupCard in groupCards)groupCard.Visibility=preferences.Professional?Visibility.Visible:Visibility.Collapsed;unresolvedActions.Visibility=preferences.Professional?Visibility.Visible:Visibility.Collapsed;Refresh();}
+    {recommend.IsEnabled=choices.Values.Any(d=>d.Action==RepresentationAction.ChooseAction);guidance.Visibility=preferences.Professional?Visibility.Collapsed:Visibility.Visible;foreach(var groupCard in groupCards)groupCard.Visibility=preferences.Professional?Visibility.Visible:Visibility.Collapsed;unresolvedActions.Visibility=preferences.Professional?Visibility.Visible:Visibility.Collapsed;Refresh();}
 
     /// <summary>
     /// Relies on the mode panel holding the professional radio button as its second child;
@@ -27,5 +27,5 @@ public sealed partial class BatchRepresentationWindow
     /// combo is resynced before counts refresh.
     /// </summary>
     void DecideRemaining(WinControls.Button recommend)
-    {foreach(var key in choices.Keys.ToArray())if(choices[key].Action==RepresentationAction.Choose)choices[key]=choices[key] with{Action=RepresentationAction.RetainOriginalGeometry};foreach(var group in refreshGroups)group();Refresh();recommend.IsEnabled=choices.Values.Any(d=>d.Action==RepresentationAction.Choose);}
+    {foreach(var key in choices.Keys.ToArray())if(choices[key].Action==RepresentationAction.ChooseAction)choices[key]=choices[key] with{Action=RepresentationAction.RetainOriginals};foreach(var group in refreshGroups)group();Refresh();recommend.IsEnabled=choices.Values.Any(d=>d.Action==RepresentationAction.ChooseAction);}
 }

@@ -60,6 +60,7 @@ public class App : IExternalApplication
     public Result OnShutdown(UIControlledApplication app) => Result.Succeeded;
 }
 
+#if false // An older ArchitectureScope whose architectural set lists MEP, furniture and site; ArchitectureScope.cs holds the one the build takes.
 /// <summary>Semantic classification shared by preview, scope review and watertight analysis.</summary>
 internal static class ArchitectureScope
 {
@@ -214,3 +215,4 @@ internal static class ArchitectureScope
         return Analyzer.Analyze(list, profile);
     }
 }
+#endif

@@ -30,7 +30,7 @@ public static class PrintPackage{
          representationDecisionGroups=RepresentationSession.Summarize(representationDecisions??Array.Empty<RepresentationDecision>()),
          scope=scope??Array.Empty<ScopeDecision>(),
          touchedElements=new{parts=parts.Count,triangles=parts.Sum(p=>(long)p.Triangles.Count)},
-         exportLimits=new{maxParts=512,maxTriangles=2048,maxMeshTriangles=2000000,maxElementsPerPart=256},
+         exportLimits=new{maxParts=ExportBudget.MaxParts,maxTriangles=ExportBudget.MaxTriangles,maxMeshTriangles=2000000,maxElementsPerPart=256},
          failures=failures??Array.Empty<GeometryFailure>(),
          replacements=replacements??Array.Empty<GeometryReplacement>(),
 concept="0.5.0",
@@ -38,7 +38,7 @@ modelState=requiresSlicerRepair?"RequiresSlicerUnionRepair":"ExportedForSlicerRe
          remodeling=remodeling,
          units="millimeters",project,generated=DateTime.UtcNow,sourceOriginMm,
          transform="STL local vertex + AssemblyOffsetMm = assembled print coordinate. Multiply by scale and add SourceOriginMm to recover Revit model millimeters.",
-         profile=report.Profile,grid=new{plan.Columns,plan.Rows,plan.Layers},cells=plan.Cells,plan.Notes,
+         profile=report.Profile,grid=new{plan.Columns,plan.Rows,plan.Layers},cells=plan.Cells,planNotes=plan.Notes,
          parts=parts.Select(p=>new{
              id=p.Id,path=p.Id+".stl",cell=p.Cell,
              p.AssemblyOffsetMm,

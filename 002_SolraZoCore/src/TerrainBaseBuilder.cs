@@ -192,11 +192,11 @@ namespace SolraZo.Core
                     var p2 = pts[(i + 1) % pts.Count];
                     var p1Base = new Point3(p1.X, p1.Y, baseZ);
                     var p2Base = new Point3(p2.X, p2.Y, baseZ);
-                    // Each wall segment becomes a quad split along the p1 to p2Base diagonal. The
-                    // winding follows the loop direction, so outer walls and hole walls face
-                    // opposite ways.
-                    sideWalls.Add(new Triangle(p1, p2, p2Base));
-                    sideWalls.Add(new Triangle(p1, p2Base, p1Base));
+                    // Each wall segment becomes a quad split along the p1 to p2Base diagonal. Its
+                    // top edge runs against the loop, opposite the terrain edge it meets, so outer
+                    // walls and hole walls face opposite ways.
+                    sideWalls.Add(new Triangle(p1, p2Base, p2));
+                    sideWalls.Add(new Triangle(p1, p1Base, p2Base));
                 }
             }
 

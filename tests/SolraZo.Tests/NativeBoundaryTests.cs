@@ -82,7 +82,7 @@ public class LicenseGateTests
 }
 
 /// <summary>Job: remembering the quote-service connection in its protected file (AlrevioConnection).</summary>
-public class AlrevioConnectionTests
+public class AlrevioConnectionFileTests
 {
     [Fact]
     public void Save_then_Load_round_trips_through_the_protected_file()

@@ -158,7 +158,7 @@ internal static class RevitSourceCollector
             var resolved = new SourceResolvedElement(e, hostDoc, Transform.Identity, path, isSite, "", isTgl);
             resolvedMap[path] = resolved;
 
-            var decision = ArchitectureScope.Describe(e, hostDoc.Title, "", "", isSite, isPav);
+            var decision = ArchitectureScope.Describe(e, hostDoc.Title, "", "", isSite, isTgl || isPav);
             decisions.Add(decision);
             if (decision.Choice == ScopeChoice.Include)
                 allBounds.Add(new Bounds(bounds.MinX*304.8, bounds.MinY*304.8, bounds.MinZ*304.8,
@@ -243,7 +243,7 @@ internal static class RevitSourceCollector
             var resolved = new SourceResolvedElement(e, linkDoc, transform, path, isSite, linkPath, isTgl);
             resolvedMap[path] = resolved;
 
-            var decision = ArchitectureScope.Describe(e, linkDoc.Title, linkPath, instanceName, isSite, isPav);
+            var decision = ArchitectureScope.Describe(e, linkDoc.Title, linkPath, instanceName, isSite, isTgl || isPav);
             decisions.Add(decision);
             if (decision.Choice == ScopeChoice.Include)
                 allBounds.Add(new Bounds(bounds.MinX*304.8, bounds.MinY*304.8, bounds.MinZ*304.8,

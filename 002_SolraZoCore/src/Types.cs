@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace SolraZo.Core;
 
-/// <summary>One extracted triangle mesh: world-space vertices (x,y,z triples, Revit feet)
+/// <summary>One extracted triangle mesh: world-space vertices (x,y,z triples, model millimetres)
 /// plus identity for the model cross-reference.
 /// SiteDetail marks site-detail geometry; Role and KeepUnderside qualify how the mesh is used.
 /// RailPath (world-space polyline) is an optional rail profile; null = no rail path.</summary>

@@ -2,7 +2,7 @@
 // the attribute and the exceptions the SolraZo add-in names, written from those uses.
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual, ReadOnly }
+    public enum TransactionMode { ReadOnly }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute

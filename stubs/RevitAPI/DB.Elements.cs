@@ -273,7 +273,7 @@ public enum BuiltInParameter
 }
 
 public enum CategoryType { Model, Annotation }
-public enum StorageType { None, Integer, Double }
-public enum WallKind { Basic, Curtain, Stacked }
+public enum StorageType { Integer, Double }
+public enum WallKind { Basic, Curtain }
 public enum ViewType { ThreeD, Section }
-public enum ShellLayerType { Exterior, Interior }
+public enum ShellLayerType { Exterior }

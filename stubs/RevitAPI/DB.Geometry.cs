@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB;
 /// <summary>A point or vector in feet.</summary>
 public class XYZ
 {
-    public XYZ() { }
     public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
     public double X { get; }
     public double Y { get; }
@@ -42,7 +41,7 @@ public class Transform : IDisposable
     public static Transform CreateTranslation(XYZ vector) => new() { Origin = vector };
 
     public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
-    public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+    internal XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
 
     /// <summary>This transform applied after <paramref name="right"/>.</summary>
     public Transform Multiply(Transform right) => new()
@@ -90,7 +89,7 @@ public class Options : IDisposable
     public void Dispose() { }
 }
 
-public enum ViewDetailLevel { Coarse, Medium, Fine }
+public enum ViewDetailLevel { Fine }
 
 public abstract class GeometryObject : IDisposable
 {
@@ -312,7 +311,7 @@ public static class BooleanOperationsUtils
         throw new Exceptions.InvalidOperationException("The Revit API stand-in does not compute Boolean operations.");
 }
 
-public enum BooleanOperationsType { Union, Difference, Intersect }
+public enum BooleanOperationsType { Union }
 
 public static class HostObjectUtils
 {

@@ -53,7 +53,7 @@ internal static class Layout
         new() { ItemsSource = items.ToArray(), SelectedIndex = selected, MinWidth = 180, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 2, 0, 8) };
 
     public static TextBox TextBox(string? text) =>
-        new() { Text = text ?? "", Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0, 2, 0, 8) };
+        new() { Text = text ?? "", Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0, 0, 0, 8) };
 
     /// <summary>
     /// A read-only table whose columns come from its rows' properties, in their order; column i takes

@@ -21,6 +21,8 @@ public class App : IExternalApplication
 
     public Result OnStartup(UIControlledApplication app)
     {
+        // Revit looks for the add-in's own assemblies only in its own folder; SolraZo looks beside itself.
+        FrameworkAssemblies.Install();
         var panel = app.CreateRibbonPanel("SolraZo");
         // The button runs the command class by its full name from this same assembly file, so
         // AnalyzeCommand has to stay in this assembly.

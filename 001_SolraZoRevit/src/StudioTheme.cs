@@ -13,6 +13,9 @@ internal sealed record StudioTheme(Color Back, Color Panel, Color Border, Color 
         Good: Color.FromRgb(30, 120, 80), GoodBack: Color.FromRgb(225, 245, 234),
         Warn: Color.FromRgb(150, 95, 0), WarnBack: Color.FromRgb(253, 243, 220), Bad: Color.FromRgb(180, 40, 40));
 
+    /// <summary>Text set on the accent colour.</summary>
+    public Color AccentText { get; init; } = Colors.White;
+
     /// <summary>A frozen brush of the colour, safe to share between controls.</summary>
     public SolidColorBrush Brush(Color color)
     {

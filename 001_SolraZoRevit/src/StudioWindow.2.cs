@@ -378,7 +378,7 @@ public sealed partial class StudioWindow : Window
         loading = true;
         pitchBox.Text = options.PitchMm is { } p ? F(p) : "";
         sealBox.Text = options.SealGapsMm is { } g ? F(g) : "";
-        // Any policy other than Keep shows as index 1, and reading it back gives Hide.
+        // Any policy other than Keep shows as index 1, and reading it back gives Thicken.
         thinBox.SelectedIndex = options.ThinParts != ThinPartPolicy.Keep ? 1 : 0;
         splitBox.IsChecked = options.SplitToFit;
         flatBox.IsChecked = options.FlatBase;
@@ -431,7 +431,7 @@ public sealed partial class StudioWindow : Window
             var o = new MassingOptions(
                 Parse(pitchBox.Text),
                 Parse(sealBox.Text),
-                thinBox.SelectedIndex == 1 ? ThinPartPolicy.Hide : ThinPartPolicy.Keep,
+                thinBox.SelectedIndex == 1 ? ThinPartPolicy.Thicken : ThinPartPolicy.Keep,
                 splitBox.IsChecked == true,
                 flatBox.IsChecked == true,
                 site,
@@ -474,7 +474,7 @@ public sealed partial class StudioWindow : Window
         try
         {
             var p = new PrintProfile(
-                Layout.ParseScale(scale.Text.Replace(',', '.')),
+                SetupWindow.ParseScale(scale.Text.Replace(',', '.')),
                 N(bedX.Text), N(bedY.Text), N(bedZ.Text),
                 N(wall.Text), N(nozzle.Text),
                 printer.SelectedItem?.ToString() ?? "Custom printer");

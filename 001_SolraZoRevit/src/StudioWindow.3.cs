@@ -238,7 +238,7 @@ public sealed partial class StudioWindow : Window
         // second refresh; the draft is set once here instead.
         loading = true;
         UpdateExtentItems();
-        // Extent indexes are 0 crop box, 1 whole model, 2 section box. If a section is chosen but
+        // Extent indexes are 0 visible in the view, 1 selected elements, 2 section box. If a section is chosen but
         // the crop box is shown, or the new view has no active section box while the section box
         // is shown, the extent moves to 2 or 0.
         if (SectionChosen && extent.SelectedIndex == 0 || !host.SectionBoxActive && extent.SelectedIndex == 2)
@@ -248,9 +248,9 @@ public sealed partial class StudioWindow : Window
         {
             ExtentMode = extent.SelectedIndex switch
             {
-                1 => GeometryExtentMode.WholeModel,
+                1 => GeometryExtentMode.CurrentSelection,
                 2 => GeometryExtentMode.SectionBox,
-                _ => GeometryExtentMode.CropBox
+                _ => GeometryExtentMode.Active3DView
             }
         };
         RefreshScope(false);
@@ -264,9 +264,9 @@ public sealed partial class StudioWindow : Window
             {
                 ExtentMode = extent.SelectedIndex switch
                 {
-                    1 => GeometryExtentMode.WholeModel,
+                    1 => GeometryExtentMode.CurrentSelection,
                     2 => GeometryExtentMode.SectionBox,
-                    _ => GeometryExtentMode.CropBox
+                    _ => GeometryExtentMode.Active3DView
                 }
             };
             RefreshScope(false);
@@ -321,6 +321,7 @@ public sealed partial class StudioWindow : Window
         // The box's item order must match the RailingStyle values, since the index is cast
         // straight to the enum.
         project.Railings = (RailingStyle)railingsBox.SelectedIndex;
+        options = options with { Railings = project.Railings };
         Persist();
         Changed();
     }
@@ -388,14 +389,14 @@ public sealed partial class StudioWindow : Window
     private RoutedEventHandler PresetChecked(SourcePreset preset) => (_, _) =>
     {
         if (loading) return;
-        // The site is included for every preset except SelectedViewOnly. Only ViewWithLinks
+        // The site is included for every preset except BuildingOnly. Only BuildingLinksAndSite
         // selects links, taking every loaded one. Any other preset replaces the list with an empty
         // one, and the link list and scope are then rebuilt.
         draft = draft with
         {
             Preset = preset,
-            IncludeSite = preset != SourcePreset.SelectedViewOnly,
-            SelectedLinkInstancePaths = preset == SourcePreset.ViewWithLinks
+            IncludeSite = preset != SourcePreset.BuildingOnly,
+            SelectedLinkInstancePaths = preset == SourcePreset.BuildingLinksAndSite
                 ? host.Links.Where(l => l.IsLoaded).Select(l => l.InstancePath).ToList()
                 : new List<string>()
         };

@@ -32,6 +32,9 @@ public sealed class StudioSettings
     // next time starts in the same folder.
     public string? LastSaveFolder { get; set; }
 
+    // The preview's colouring: "Added" shows what SolraZo added in colour, "Model" the model alone.
+    public string ColourBy { get; set; } = "Added";
+
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
     public PrintProfile Profile(double scale) =>
@@ -91,4 +94,21 @@ public sealed class StudioProjectSettings
     public SourcePreset Preset { get; set; }
     public GeometryExtentMode Extent { get; set; }
     public List<string> Links { get; set; } = new();
+    /// <summary>
+    /// The view printed from; 0 until one is chosen.
+    /// </summary>
+    public long ViewId { get; set; }
+    public RailingStyle Railings { get; set; }
+    // A pick in Revit offers generic models only.
+    public bool PickGenericOnly { get; set; } = true;
+    /// <summary>
+    /// What the user chose against the rules, by decision key; a left-out category chosen whole is
+    /// keyed "Category|" and its name.
+    /// </summary>
+    public Dictionary<string, StudioChoice> Choices { get; set; } = new();
+    // Elements kept as modelled underneath: printable overhangs fill nothing in under them.
+    public List<long> KeepUndersides { get; set; } = new();
 }
+
+/// <summary>One choice the user made in the studio, and the reason the scope shows for it.</summary>
+public sealed record StudioChoice(ScopeChoice Choice, string Reason);

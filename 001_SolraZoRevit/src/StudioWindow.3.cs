@@ -238,8 +238,8 @@ public sealed partial class StudioWindow : Window
         // second refresh; the draft is set once here instead.
         loading = true;
         UpdateExtentItems();
-        // Extent indexes are 0 visible in the view, 1 selected elements, 2 section box. If a section is chosen but
-        // the crop box is shown, or the new view has no active section box while the section box
+        // Extent indexes are 0 visible in the view, 1 selected elements, 2 section box. If a section
+        // is chosen but the crop box is shown, or the new view has no active section box while the section box
         // is shown, the extent moves to 2 or 0.
         if (SectionChosen && extent.SelectedIndex == 0 || !host.SectionBoxActive && extent.SelectedIndex == 2)
             extent.SelectedIndex = SectionChosen ? 2 : 0;

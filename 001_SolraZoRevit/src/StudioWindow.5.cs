@@ -104,7 +104,11 @@ public sealed partial class StudioWindow : Window
             Children =
             {
                 new System.Windows.Shapes.Path { Data = Brand.Logomark, Fill = B(Brand.Forest), Width = 22, Height = 22, Stretch = Stretch.Uniform },
-                new TextBlock { Text = "Print Studio", FontSize = 18, FontWeight = FontWeights.Bold, Margin = new Thickness(10, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center },
+                new TextBlock
+                {
+                    Text = "Print Studio", FontSize = 18, FontWeight = FontWeights.Bold, Margin = new Thickness(10, 0, 12, 0),
+                    VerticalAlignment = VerticalAlignment.Center,
+                },
                 UnitText(host.ProjectTitle, 0),
             },
         });
@@ -152,7 +156,11 @@ public sealed partial class StudioWindow : Window
         reviewButton = Command("Review elements…", ReviewClicked);
         Row(what, "Elements", "elements", new StackPanel
         {
-            Children = { scopeSummary, new WrapPanel { Children = { reviewButton, Command("Pick in Revit…", PickClicked), Command("Refresh", RefreshClicked) } } },
+            Children =
+            {
+                scopeSummary,
+                new WrapPanel { Children = { reviewButton, Command("Pick in Revit…", PickClicked), Command("Refresh", RefreshClicked) } },
+            },
         }, top: true);
         leftOutLabel = HelpLabel("Left out by default: click a category to print it", "left-out");
         leftOutPanel = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
@@ -264,7 +272,10 @@ public sealed partial class StudioWindow : Window
         proPanel.Children.Add(resetAdvanced);
 
         // The status line and the actions, under the settings.
-        statusDot = new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Margin = new Thickness(0, 5, 8, 0), VerticalAlignment = VerticalAlignment.Top };
+        statusDot = new Border
+        {
+            Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Margin = new Thickness(0, 5, 8, 0), VerticalAlignment = VerticalAlignment.Top,
+        };
         statusTitle = new TextBlock { FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
         statusDetail = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = B(theme.Muted), MaxHeight = 54, TextTrimming = TextTrimming.CharacterEllipsis };
         statusTip = Tip("");
@@ -296,7 +307,11 @@ public sealed partial class StudioWindow : Window
         overlayToggles = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
         foreach (var (name, y, p) in new[] { ("3D", -38d, 28d), ("Top", 0d, 89.9), ("Front", 0d, 0d), ("Side", 90d, 0d) })
             overlayToggles.Children.Add(Command(name, CameraPreset(y, p)));
-        colourBy = new ComboBox { Items = { "What SolraZo did", "Model" }, SelectedIndex = settings.ColourBy == "Model" ? 1 : 0, Margin = new Thickness(8, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
+        colourBy = new ComboBox
+        {
+            Items = { "What SolraZo did", "Model" }, SelectedIndex = settings.ColourBy == "Model" ? 1 : 0,
+            Margin = new Thickness(8, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center,
+        };
         AttachHelp(colourBy, "colour-by");
         layerCheck = new CheckBox { Content = "Layer lines", VerticalAlignment = VerticalAlignment.Center };
         AttachHelp(layerCheck, "layer-lines");
@@ -363,7 +378,10 @@ public sealed partial class StudioWindow : Window
             Visibility = Visibility.Collapsed, Children = { cutLabel, cutSlider },
         };
         cutTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
-        viewHost = new Grid { Background = B(theme.Back), ClipToBounds = true, Children = { view, emptyState, previewHint, legendPanel, cutPanel, progressOverlay } };
+        viewHost = new Grid
+        {
+            Background = B(theme.Back), ClipToBounds = true, Children = { view, emptyState, previewHint, legendPanel, cutPanel, progressOverlay },
+        };
         var previewFrame = new Border { BorderBrush = B(theme.Border), BorderThickness = new Thickness(1), Child = viewHost };
         notesPanel = new StackPanel();
         var notesScroll = new ScrollViewer { Content = notesPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 8, 0, 0) };
@@ -588,8 +606,10 @@ public sealed partial class StudioWindow : Window
         if (error != null) ShowStatus(Level.Bad, "Check the printer and scale", error);
         else if (optionsError != null) ShowStatus(Level.Bad, "Check the print model settings", optionsError);
         else if (collected.Problem != null) ShowStatus(Level.Warn, "Nothing to print yet", collected.Problem);
-        else if (scope.Included == 0) ShowStatus(Level.Warn, "Nothing to print yet", "Every element is left out. Click a category, review the elements or pick in Revit.");
-        else if (result != null) ShowStatus(Level.Neutral, scopeStale ? "What to print changed" : "Settings changed", "Press Rebuild to bring the preview up to date.");
+        else if (scope.Included == 0)
+            ShowStatus(Level.Warn, "Nothing to print yet", "Every element is left out. Click a category, review the elements or pick in Revit.");
+        else if (result != null)
+            ShowStatus(Level.Neutral, scopeStale ? "What to print changed" : "Settings changed", "Press Rebuild to bring the preview up to date.");
         else ShowStatus(Level.Good, "Ready", "Press Build preview to see the model as it will print.");
     }
 
@@ -876,7 +896,11 @@ public sealed partial class StudioWindow : Window
                 Margin = new Thickness(0, 0, 0, 8),
                 Children =
                 {
-                    new TextBlock { Text = note.Title, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Foreground = B(note.Kind == MassingNoteKind.Blocking ? theme.Bad : theme.Ink) },
+                    new TextBlock
+                    {
+                        Text = note.Title, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap,
+                        Foreground = B(note.Kind == MassingNoteKind.Blocking ? theme.Bad : theme.Ink),
+                    },
                     new TextBlock { Text = note.Detail, TextWrapping = TextWrapping.Wrap, Foreground = B(theme.Muted) },
                     links,
                 },

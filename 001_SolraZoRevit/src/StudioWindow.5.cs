@@ -462,7 +462,7 @@ public sealed partial class StudioWindow : Window
         loading = false;
         ModeChanged();
         ShowLicense();
-        var problem = "chosen in the settings";
+        var problem = "forced";
         if (!ForceWpfPreview) gpu = GpuPreview.Open(viewHost, GpuFailed, out problem);
         if (gpu == null) UseWpfPreview(problem);
         RefreshScope(false);
@@ -823,13 +823,13 @@ public sealed partial class StudioWindow : Window
     {
         cutCancel?.Cancel();
         var version = ++cutVersion;
+        if (gpu != null) return;
         var layers = Layers();
         var lines = layerLines ? LayerPitch(modelBounds.Z) : 0;
-        if (gpu != null) return;
         if (cutSlider.Value >= cutSlider.Maximum)
         {
             section = null;
-            Show(layers.Select(l => (l.Key, new[] { Geometry(l.Mesh, l.Color, lines, 0) })).ToList());
+            Draw(layers.Select(l => (l.Key, new[] { Geometry(l.Mesh, l.Color, lines, 0) })).ToList());
             return;
         }
         var z = modelBounds.MinZ + cutSlider.Value;
@@ -847,12 +847,12 @@ public sealed partial class StudioWindow : Window
             GeometryModel3D[] Of(params string[] keys) => cut.Where(c => keys.Contains(c.Key)).SelectMany(c => c.Item2).ToArray();
             // Overhang fill is what stands in for supports; closed gaps bridge openings.
             section = (Of("Model", "Thickened", "Furniture"), Of("Overhang"), Of("Sealed"));
-            Show(cut);
+            Draw(cut);
         }
         catch (OperationCanceledException) { }
     }
 
-    void Show(List<(string Key, GeometryModel3D[] Models)> layers)
+    void Draw(List<(string Key, GeometryModel3D[] Models)> layers)
     {
         scene.Children.Clear();
         foreach (var model in layers.SelectMany(l => l.Models)) scene.Children.Add(model);

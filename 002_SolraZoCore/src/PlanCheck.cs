@@ -49,6 +49,22 @@ namespace SolraZo.Core
             return null;
         }
 
+        /// <summary>
+        /// The plan a save goes out under: the licence's own plan while it may save, the Free plan
+        /// otherwise (signed out, expired, or a plan this build does not know), which is the plan the
+        /// Free plan's one export is checked against.
+        /// </summary>
+        public static PlanLimits Limits(LicenseStatus licence)
+        {
+            if (!licence.CanSave) return PlanLimits.Free;
+            return licence.Plan switch
+            {
+                "Studio" => PlanLimits.Studio,
+                "Pro" => PlanLimits.Pro,
+                _ => PlanLimits.Free,
+            };
+        }
+
         /// <summary>True when a fetch key asks for the linked-model scope.</summary>
         public static bool IsLinkedKey(string key)
         {

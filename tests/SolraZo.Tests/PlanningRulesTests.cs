@@ -124,6 +124,27 @@ public class PlanCheckTests
     }
 }
 
+/// <summary>Job: the licence and plan gate before a print file is written (LicenseGate.Status, PlanCheck.Limits).</summary>
+public class SaveGateTests
+{
+    [Fact]
+    public void An_unpaid_licence_is_held_to_the_Free_plan()
+    {
+        var plan = PlanCheck.Limits(LicenseGate.Status());
+        Assert.Same(PlanLimits.Free, plan);
+        Assert.Contains("Upgrade to Pro", PlanCheck.Check(plan, 30, 10, false, false)!.Detail);
+    }
+
+    [Fact]
+    public void Limits_follow_the_plan_only_while_the_licence_saves()
+    {
+        Assert.Same(PlanLimits.Studio, PlanCheck.Limits(new LicenseStatus(LicenseState.Licensed, "", "", Plan: "Studio")));
+        Assert.Same(PlanLimits.Pro, PlanCheck.Limits(new LicenseStatus(LicenseState.Trial, "", "", Plan: "Pro")));
+        Assert.Same(PlanLimits.Free, PlanCheck.Limits(new LicenseStatus(LicenseState.Expired, "", "", Plan: "Studio")));
+        Assert.Same(PlanLimits.Free, PlanCheck.Limits(new LicenseStatus(LicenseState.Licensed, "", "", Plan: "Enterprise")));
+    }
+}
+
 /// <summary>Job: the preflight report and bed fit (Analyzer.Analyze / Fits).</summary>
 public class AnalyzerTests
 {

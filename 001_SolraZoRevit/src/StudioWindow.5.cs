@@ -885,6 +885,21 @@ public sealed partial class StudioWindow : Window
                 more.Click += (_, _) => OpenHelp(topic);
                 links.Children.Add(more);
             }
+            // An opening the engine kept or closed has Keep it open / Close it: the answer is kept in the
+            // project's choices under the opening's code, and the next build takes it.
+            if (MassingEngine.ParseOpeningCode(note.Code, true) is { } opening)
+                foreach (var (text, open) in new[] { ("Keep it open", true), ("Close it", false) })
+                {
+                    var answer = Layout.BackButton(text);
+                    answer.Click += (_, _) =>
+                    {
+                        project.Choices[MassingEngine.OpeningCode(opening.X, opening.Y, opening.Z, false)] =
+                            new(open ? ScopeChoice.Include : ScopeChoice.Exclude, ChosenInReview);
+                        Persist();
+                        Changed();
+                    };
+                    links.Children.Add(answer);
+                }
             if (note.ElementIds.Count > 0)
             {
                 var select = Layout.BackButton($"Select in Revit ({note.ElementIds.Count:N0})");

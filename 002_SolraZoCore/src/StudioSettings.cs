@@ -103,7 +103,8 @@ public sealed class StudioProjectSettings
     public bool PickGenericOnly { get; set; } = true;
     /// <summary>
     /// What the user chose against the rules, by decision key; a left-out category chosen whole is
-    /// keyed "Category|" and its name.
+    /// keyed "Category|" and its name; an opening answered in the notes is keyed by its opening code,
+    /// Include keeping it open.
     /// </summary>
     public Dictionary<string, StudioChoice> Choices { get; set; } = new();
     // Elements kept as modelled underneath: printable overhangs fill nothing in under them.

@@ -45,23 +45,32 @@ internal static class NativeEngine
     static readonly nint progressPointer = Marshal.GetFunctionPointerForDelegate(progressCallback);
 
     // The native module is loaded once and its exports looked up by explicit name.
-    static readonly BuildFn build;
-    static readonly LicenseFn license;
-    static readonly FreeFn free;
+    static readonly BuildFn build = null!;
+    static readonly LicenseFn license = null!;
+    static readonly FreeFn free = null!;
+    /// <summary>
+    /// Why the engine did not load, thrown by every call: thrown from the type initializer it would
+    /// reach callers as a TypeInitializationException, without the engine's own message.
+    /// </summary>
+    static readonly Exception? missing;
 
     static unsafe NativeEngine()
     {
-        var folder = Path.GetDirectoryName(typeof(NativeEngine).Assembly.Location)!;
-        var path = Path.Combine(folder, "SolraZo.Engine.dll");
-        if (!File.Exists(path))
-            throw new DllNotFoundException("SolraZo.Engine.dll is missing from the SolraZo installation. Reinstall SolraZo.");
-        var module = LoadLibraryW(path);
-        if (module == 0)
-            throw new DllNotFoundException(
-                $"SolraZo.Engine.dll could not be loaded (Windows error {Marshal.GetLastWin32Error()}). Reinstall SolraZo.");
-        build = Export<BuildFn>(module, "solrazo_build");
-        license = Export<LicenseFn>(module, "solrazo_license");
-        free = Export<FreeFn>(module, "solrazo_free");
+        try
+        {
+            var folder = Path.GetDirectoryName(typeof(NativeEngine).Assembly.Location)!;
+            var path = Path.Combine(folder, "SolraZo.Engine.dll");
+            if (!File.Exists(path))
+                throw new DllNotFoundException("SolraZo.Engine.dll is missing from the SolraZo installation. Reinstall SolraZo.");
+            var module = LoadLibraryW(path);
+            if (module == 0)
+                throw new DllNotFoundException(
+                    $"SolraZo.Engine.dll could not be loaded (Windows error {Marshal.GetLastWin32Error()}). Reinstall SolraZo.");
+            build = Export<BuildFn>(module, "solrazo_build");
+            license = Export<LicenseFn>(module, "solrazo_license");
+            free = Export<FreeFn>(module, "solrazo_free");
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { missing = ex; }
     }
 
     static T Export<T>(nint handle, string name) where T : Delegate
@@ -81,6 +90,7 @@ internal static class NativeEngine
     public static unsafe (int Status, byte[] Payload) Build(
         byte[] request, Action<string>? progress, CancellationToken cancel)
     {
+        if (missing != null) throw missing;
         lock (gate)
         {
             currentProgress = progress;
@@ -120,6 +130,7 @@ internal static class NativeEngine
     /// </summary>
     public static unsafe byte[] License(int op, string argument)
     {
+        if (missing != null) throw missing;
         var bytes = Encoding.UTF8.GetBytes(argument);
         byte* output = null;
         long length = 0;

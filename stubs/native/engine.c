@@ -3,7 +3,9 @@
    the MassingWire version-15 bytes (002_SolraZoCore/src/MassingWire.cs).
    Build reads the request and answers from it: one tile holding the captured triangles scaled to
    print millimetres, with its check figures computed from those triangles. It FILLS, SEALS AND
-   THICKENS NOTHING, clips nothing and splits nothing: an open source mesh comes back open.
+   THICKENS NOTHING, clips nothing and splits nothing: an open source mesh comes back open, with a
+   blocking note that gives its counts. The detail it weighs against maxDetail is the cells of the
+   print bounds at the detail resolution.
    Licence: every answer is unpaid (signed out, Free plan). Activate refuses every key; nothing
    here ever answers licensed. */
 #include <math.h>
@@ -16,6 +18,7 @@
 enum { RequestMagic = 0x51504D4D, ResultMagic = 0x52504D4D, Version = 15 };
 enum { Ok = 0, Cancelled = 1, TooLarge = 2, BadInput = 3, Failed = 4 };
 enum { SignedOut = 6 }; /* LicenseState.SignedOut */
+enum { Blocking = 0 }; /* MassingNoteKind.Blocking */
 
 /* ---- reading the request, as BinaryReader does ---- */
 
@@ -44,8 +47,8 @@ static void text(Reader *r)
     take(r, NULL, n);
 }
 
-/* Walks the source meshes; with `out` set it also writes their whole triangles scaled by `inverse`
-   and widens `raw` (min x, y, z, max x, y, z) with the unscaled coordinates. Returns the triangles. */
+/* Walks the source meshes; with `out` set it writes their whole triangles scaled by `inverse`, with
+   `raw` set it widens it (min x, y, z, max x, y, z) with the unscaled coordinates. Returns the triangles. */
 static int64_t meshes(Reader *r, int32_t count, float *out, double inverse, double *raw)
 {
     int64_t triangles = 0;
@@ -56,12 +59,12 @@ static int64_t meshes(Reader *r, int32_t count, float *out, double inverse, doub
         take(r, NULL, (int64_t)floats * 4);
         if (r->bad) break;
         int64_t whole = floats / 9 * 9;
-        for (int64_t i = 0; out && i < whole; i++) {
+        for (int64_t i = 0; (out || raw) && i < whole; i++) {
             float v;
             memcpy(&v, xyz + i * 4, 4);
-            out[triangles * 9 + i] = (float)(v * inverse);
-            if (v < raw[i % 3]) raw[i % 3] = v;
-            if (v > raw[3 + i % 3]) raw[3 + i % 3] = v;
+            if (out) out[triangles * 9 + i] = (float)(v * inverse);
+            if (raw && v < raw[i % 3]) raw[i % 3] = v;
+            if (raw && v > raw[3 + i % 3]) raw[3 + i % 3] = v;
         }
         triangles += whole / 9;
         flag(r); i32(r); flag(r);
@@ -223,6 +226,12 @@ static int check(const float *p, int32_t triangles, Check *c)
     return okay;
 }
 
+/* The cells of the print bounds at a detail resolution, as doubles so the product cannot overflow. */
+static double cells(const double *print, double pitch)
+{
+    return ceil((print[3] - print[0]) / pitch) * ceil((print[4] - print[1]) / pitch) * ceil((print[5] - print[2]) / pitch);
+}
+
 /* ---- the exports ---- */
 
 static void say(void (*progress)(const char *, int), const char *message)
@@ -252,7 +261,8 @@ int solrazo_build(const unsigned char *request, int64_t length, void (*progress)
     take(&r, NULL, 24 + 4 + 1 + 48 + 1); /* origin, source elements, clip flag and box, section view */
     int32_t meshCount = i32(&r);
     Reader first = r;
-    int64_t triangles = meshes(&r, meshCount, NULL, 0, NULL);
+    double raw[6] = { INFINITY, INFINITY, INFINITY, -INFINITY, -INFINITY, -INFINITY }, print[6];
+    int64_t triangles = meshes(&r, meshCount, NULL, 0, raw);
     int32_t problems = i32(&r);
     for (int32_t i = 0; i < problems && !r.bad; i++) { text(&r); i64(&r); text(&r); text(&r); text(&r); flag(&r); }
     int32_t openings = i32(&r);
@@ -265,20 +275,24 @@ int solrazo_build(const unsigned char *request, int64_t length, void (*progress)
 
     if (!hasPitch) pitch = fmin(fmax(fmin(nozzle / 2, minWall / 4), 0.05), 1);
     if (!hasGaps) gaps = nearbyint(2 * nozzle * 1000) / 1000;
-    if (triangles > maxDetail || triangles > INT32_MAX / 9) {
-        /* Surface detail grows with the square of the pitch, so this pitch would bring it under. */
-        double suggested = ceil(pitch * sqrt((double)triangles / (double)(maxDetail > 0 ? maxDetail : 1)) * 100) / 100;
-        char message[200];
-        snprintf(message, sizeof message, "The model has %lld triangles, more than the %lld this build allows. Try a resolution of %.2f mm.",
-                 (long long)triangles, (long long)maxDetail, suggested);
+    for (int k = 0; k < 6; k++) print[k] = raw[k] * (1.0 / scale);
+    /* The detail is the cells of the print bounds at the detail resolution; the suggestion is the
+       coarser resolution, in hundredths of a millimetre, at which they fit. */
+    double detail = cells(print, pitch), limit = maxDetail > 0 ? (double)maxDetail : 1;
+    if (detail > limit) {
+        double suggested = ceil(pitch * cbrt(detail / limit) * 100) / 100;
+        while (cells(print, suggested) > limit) suggested = nearbyint(suggested * 100 + 1) / 100;
+        char message[240];
+        snprintf(message, sizeof message, "At a detail resolution of %.2f mm the model takes %.0f cells, more than the %lld this build allows. Try %.2f mm.",
+                 pitch, detail, (long long)maxDetail, suggested);
         return hand(&w, error(&w, TooLarge, message, suggested), output, outputLength);
     }
+    if (triangles > INT32_MAX / 9)
+        return hand(&w, error(&w, Failed, "The model has more triangles than one build can hold.", 0), output, outputLength);
 
     float *scaled = malloc(triangles * 36);
     if (!scaled) return Failed;
-    double raw[6] = { INFINITY, INFINITY, INFINITY, -INFINITY, -INFINITY, -INFINITY }, print[6];
-    meshes(&first, meshCount, scaled, 1.0 / scale, raw);
-    for (int k = 0; k < 6; k++) print[k] = raw[k] * (1.0 / scale);
+    meshes(&first, meshCount, scaled, 1.0 / scale, NULL);
     say(progress, "Checking the print model");
     Check c;
     if (!check(scaled, (int32_t)triangles, &c)) { free(scaled); return Failed; }
@@ -297,7 +311,19 @@ int solrazo_build(const unsigned char *request, int64_t length, void (*progress)
     put32(&w, 1); put32(&w, 1); put32(&w, 1); /* spans */
     for (int i = 0; i < 6; i++) put64(&w, 0); /* surface, filled, sealed, thickened, repaired, solid: none done */
     box(&w, print);
-    put32(&w, 0); put32(&w, 0); put64(&w, 0); put32(&w, 0); /* notes, stages, peak bytes, sealed regions */
+    /* A tile that is not watertight, as MeshCheck.Watertight judges it, gets one blocking note. */
+    int watertight = c.open == 0 && c.degenerate == 0 && c.finite && c.inverted == 0 && c.triangles > 0;
+    put32(&w, !watertight);
+    if (!watertight) {
+        char detail[300];
+        snprintf(detail, sizeof detail, "It has %d open or non-manifold edges, %d degenerate triangles and %d inverted shells. "
+                 "This engine fuses and seals nothing: solids that touch and meshes open in the model stay as they are.",
+                 c.open, c.degenerate, c.inverted);
+        puts7(&w, "NotWatertight"); put32(&w, Blocking);
+        puts7(&w, "The print model is not watertight"); puts7(&w, detail);
+        put32(&w, 0); /* element ids */
+    }
+    put32(&w, 0); put64(&w, 0); put32(&w, 0); /* stages, peak bytes, sealed regions */
     mesh(&w, scaled, (int32_t)triangles); /* the preview's model */
     mesh(&w, NULL, 0); mesh(&w, NULL, 0); /* thickened, sealed */
     put32(&w, 1); /* factor */

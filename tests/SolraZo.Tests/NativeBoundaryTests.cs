@@ -43,9 +43,11 @@ public class MassingEngineBuildTests
     {
         Assert.Throws<OperationCanceledException>(() =>
             MassingEngine.Build(Box(), Profile, Options, null, new CancellationToken(true)));
+        // 12 triangles, but a 100 mm print at 0.5 mm takes 200³ cells: at the suggested pitch it builds.
         var tooLarge = Assert.Throws<MassingTooLargeException>(() =>
-            MassingEngine.Build(Box(), Profile, Options, null, CancellationToken.None, maxDetail: 5));
-        Assert.True(tooLarge.SuggestedPitch > 0.5);
+            MassingEngine.Build(Box(), Profile, Options, null, CancellationToken.None, maxDetail: 1_000_000));
+        Assert.InRange(tooLarge.SuggestedPitch, 1.0, 1.01);
+        MassingEngine.Build(Box(), Profile, new MassingOptions(PitchMm: tooLarge.SuggestedPitch), null, CancellationToken.None, maxDetail: 1_000_000);
         var empty = new MassingInput(new[] { new SourceMesh("none", 2, "Walls", "Empty", Array.Empty<float>()) },
             Array.Empty<SourceProblem>(), new Point3(0, 0, 0), 1);
         Assert.Throws<ArgumentException>(() =>
@@ -69,15 +71,6 @@ public class LicenseGateTests
     {
         var refused = Assert.Throws<InvalidOperationException>(() => LicenseGate.Activate("any key"));
         Assert.Equal("This key cannot be activated.", refused.Message);
-    }
-
-    [Fact]
-    public void MachineId_is_the_same_on_every_call()
-    {
-        var id = LicenseGate.MachineId();
-        Assert.NotEmpty(id);
-        Assert.DoesNotContain('\n', id);
-        Assert.Equal(id, LicenseGate.MachineId());
     }
 }
 

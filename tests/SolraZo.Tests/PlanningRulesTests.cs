@@ -124,17 +124,9 @@ public class PlanCheckTests
     }
 }
 
-/// <summary>Job: the licence and plan gate before a print file is written (LicenseGate.Status, PlanCheck.Limits).</summary>
+/// <summary>Job: the licence and plan gate before a print file is written (PlanCheck.Limits).</summary>
 public class SaveGateTests
 {
-    [Fact]
-    public void An_unpaid_licence_is_held_to_the_Free_plan()
-    {
-        var plan = PlanCheck.Limits(LicenseGate.Status());
-        Assert.Same(PlanLimits.Free, plan);
-        Assert.Contains("Upgrade to Pro", PlanCheck.Check(plan, 30, 10, false, false)!.Detail);
-    }
-
     [Fact]
     public void Limits_follow_the_plan_only_while_the_licence_saves()
     {

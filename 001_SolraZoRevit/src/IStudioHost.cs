@@ -16,6 +16,7 @@ public interface IStudioHost
     string SettingsPath { get; }
     IReadOnlyList<LinkInstanceModel> Links { get; }
     StudioScope CollectScope(SourceScopeDraft draft, Action<string> progress);
+    Bounds IncludedBoundsMm(IReadOnlyList<ScopeDecision> decisions);
     IReadOnlyList<ScopeDecision>? ReviewScope(IReadOnlyList<ScopeDecision> decisions, bool professional,
         System.Windows.Window owner);
     MassingInput Capture(IReadOnlyList<ScopeDecision> decisions, bool clipToSectionBox, Action<string> progress,

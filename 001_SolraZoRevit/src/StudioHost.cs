@@ -16,6 +16,10 @@ internal sealed class StudioHost : IStudioHost
     /// This instance is passed to both scope collection and capture.
     /// </summary>
     private readonly Dictionary<string, SourceResolvedElement> available = new();
+    /// <summary>
+    /// The section box the last scope's bounds were cut to, in model mm; null when they were not.
+    /// </summary>
+    private Bounds? cutMm;
 
     public StudioHost(UIApplication app)
     {
@@ -216,6 +220,7 @@ internal sealed class StudioHost : IStudioHost
         progress("Finding architectural elements");
         // The selection extent needs no cut box. A null in the using declaration is allowed.
         using var cut = selectionExtent ? null : CutBox(view!, null);
+        cutMm = draft.ExtentMode == GeometryExtentMode.SectionBox && cut is not null ? Millimetres(RevitBounds.Corners(cut)) : null;
         // Under the selection extent the chosen view may be null, so the active view is used.
         var decisions = RevitSourceCollector.CollectScope(Doc, view ?? UI.ActiveView, selection, draft, available,
             out var cutBounds, cut, progress);
@@ -224,6 +229,24 @@ internal sealed class StudioHost : IStudioHost
                 "No printable elements were found in this view. Show walls, floors or roofs, or change the extent.");
         return new StudioScope(decisions, cutBounds);
     }
+
+    /// <summary>
+    /// The box in model mm around the elements the decisions include, cut to the section box as the
+    /// collected scope's bounds are; a zero box when nothing is included.
+    /// </summary>
+    public Bounds IncludedBoundsMm(IReadOnlyList<ScopeDecision> decisions)
+    {
+        var boxes = new List<Bounds>();
+        foreach (var r in MassingCapture.Included(Doc, decisions, available))
+            using (var bb = r.Element.get_BoundingBox(null))
+                if (bb is not null) boxes.Add(Millimetres(RevitBounds.Corners(bb).Select(r.AccumulatedTransform.OfPoint)));
+        if (boxes.Count == 0) return new Bounds(0, 0, 0, 0, 0, 0);
+        var all = Bounds.Union(boxes);
+        return cutMm is { } cut ? all.Intersect(cut) ?? all : all;
+    }
+
+    /// <summary>The box around points in feet, in millimetres.</summary>
+    private static Bounds Millimetres(IEnumerable<XYZ> feet) => RevitBounds.BoundsOf(feet.Select(p => p * 304.8));
 
     public IReadOnlyList<ScopeDecision>? ReviewScope(IReadOnlyList<ScopeDecision> decisions, bool professional,
         System.Windows.Window owner)

@@ -238,12 +238,21 @@ public sealed partial class StudioWindow : Window
         // second refresh; the draft is set once here instead.
         loading = true;
         UpdateExtentItems();
+        FitExtent();
+        loading = wasLoading;
+        RefreshScope(false);
+    }
+
+    /// <summary>
+    /// Fits the extent to the view, at open and when the view changes, and sets the draft's from it.
+    /// </summary>
+    private void FitExtent()
+    {
         // Extent indexes are 0 visible in the view, 1 selected elements, 2 section box. If a section
         // is chosen but the crop box is shown, or the new view has no active section box while the section box
         // is shown, the extent moves to 2 or 0.
         if (SectionChosen && extent.SelectedIndex == 0 || !host.SectionBoxActive && extent.SelectedIndex == 2)
             extent.SelectedIndex = SectionChosen ? 2 : 0;
-        loading = wasLoading;
         draft = draft with
         {
             ExtentMode = extent.SelectedIndex switch
@@ -253,7 +262,6 @@ public sealed partial class StudioWindow : Window
                 _ => GeometryExtentMode.Active3DView
             }
         };
-        RefreshScope(false);
     }
 
     private void ExtentChanged(object sender, SelectionChangedEventArgs e)

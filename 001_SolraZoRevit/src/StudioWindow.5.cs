@@ -147,6 +147,7 @@ public sealed partial class StudioWindow : Window
             SelectedIndex = draft.ExtentMode switch { GeometryExtentMode.CurrentSelection => 1, GeometryExtentMode.SectionBox => 2, _ => 0 },
         };
         UpdateExtentItems();
+        FitExtent();
         Row(what, "Extent", "extent", extent);
         linksPanel = new StackPanel();
         linksRow = Row(what, "Linked models", "linked-models", linksPanel, studio: true, top: true);
@@ -174,7 +175,11 @@ public sealed partial class StudioWindow : Window
 
         // 2: printer and scale.
         var printing = Card(settingsPanel, "2", "Printer and scale");
-        profiles = new ComboBox { IsEditable = true, MinWidth = 170, ItemsSource = settings.Profiles.Select(p => p.Name).ToList() };
+        // No text search: a new name typed for Save as… must not pick the saved profile it begins like.
+        profiles = new ComboBox
+        {
+            IsEditable = true, IsTextSearchEnabled = false, MinWidth = 170, ItemsSource = settings.Profiles.Select(p => p.Name).ToList(),
+        };
         profileRow = Row(printing, "Profile", "profile", new StackPanel
         {
             Orientation = Orientation.Horizontal, Children = { profiles, Command("Save as…", SaveProfileClicked) },
@@ -533,7 +538,8 @@ public sealed partial class StudioWindow : Window
 
     /// <summary>
     /// The collected scope with the user's choices: an element's own choice first, then its
-    /// category's, which only reaches elements the rules leave out.
+    /// category's, which only reaches elements the rules leave out. Its bounds are those of what
+    /// is included now, which Best fit and the printed size measure.
     /// </summary>
     void ShowScope()
     {
@@ -544,6 +550,7 @@ public sealed partial class StudioWindow : Window
                 || d.Choice == ScopeChoice.Exclude && project.Choices.TryGetValue(CategoryKey + d.Category, out c)
                     ? d with { Choice = c.Choice, Reason = c.Reason, UserOverride = true } : d).ToList(),
         };
+        scope = scope with { ModelBoundsMm = host.IncludedBoundsMm(scope.Decisions) };
         scopeSummary.Text = collected.Problem ?? $"{scope.Included:N0} elements print, {scope.Excluded:N0} are left out"
             + (scope.Undecided > 0 ? $" and {scope.Undecided:N0} generic models wait for you to pick them." : ".");
         reviewButton.IsEnabled = scope.Decisions.Count > 0;
@@ -707,10 +714,11 @@ public sealed partial class StudioWindow : Window
         loading = true;
         (bedX.Text, bedY.Text, bedZ.Text) = (F(p.BedX), F(p.BedY), F(p.BedZ));
         (nozzle.Text, wall.Text, scale.Text) = (F(p.Nozzle), F(p.MinWall), "1:" + F(p.Scale));
+        // The profile's own printer, by name, as LoadPrinter selects the saved one.
+        printer.SelectedIndex = Math.Max(0, PrinterPresets.All.ToList().FindIndex(x => x.Name == p.Printer));
         options = saved.Options with { Railings = project.Railings };
         LoadOptions();
         loading = false;
-        SyncPrinterName();
         ModeChanged();
         Changed();
     }
@@ -798,6 +806,9 @@ public sealed partial class StudioWindow : Window
                 var share = UnitText($"{row.Share:0%}", 0);
                 Recolour(name, IsRowShown(row.Key) ? null : theme.Muted)();
                 SetTip(name, row.Explanation);
+                // Handled, so the press does not start a turn of the view, whose capture would keep the
+                // release from the row.
+                name.MouseLeftButtonDown += (_, e) => e.Handled = true;
                 name.MouseLeftButtonUp += (_, _) =>
                 {
                     if (!hiddenRows.Remove(row.Key)) hiddenRows.Add(row.Key);

@@ -64,6 +64,21 @@ public class ScopeCollectionTests
     }
 }
 
+/// <summary>Job: Best fit and the printed size measure what is included now (StudioHost.IncludedBoundsMm).</summary>
+public class IncludedBoundsTests
+{
+    [Fact]
+    public void Leaving_the_terrain_out_shrinks_the_bounds_to_the_building()
+    {
+        var host = RevitModel.Host(RevitModel.Small());
+        var scope = host.CollectScope(new SourceScopeDraft(IncludeSite: true), _ => { });
+        var noTerrain = scope.Decisions.Select(d => d.Type == "Existing ground" ? d with { Choice = ScopeChoice.Exclude } : d).ToList();
+
+        Assert.Equal(scope.ModelBoundsMm, host.IncludedBoundsMm(scope.Decisions));
+        Assert.Equal(RevitModel.Feet(0, 0, -1, 10, 10, 10), host.IncludedBoundsMm(noTerrain));
+    }
+}
+
 /// <summary>Job: resolving the included decisions to elements across sources (ArchitectureScope.Resolve).</summary>
 public class ScopeResolveTests
 {

@@ -168,10 +168,15 @@ public sealed class AccountClient
                 // This goes first, while the access token is still valid; after the logout call
                 // below the token would be rejected.
                 await Function(new JsonObject { ["action"] = "sign-out", ["machine"] = LicenseGate.MachineId() }, cancel);
-                using var request = new HttpRequestMessage(HttpMethod.Post, url + "/auth/v1/logout");
-                request.Headers.Add("apikey", anonKey);
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
-                await http.SendAsync(request, cancel); // best-effort; local forget regardless
+                // A rejected refresh token or a 401 there has already dropped the session: the
+                // server ended it, so there is nothing to log out.
+                if (session is not null)
+                {
+                    using var request = new HttpRequestMessage(HttpMethod.Post, url + "/auth/v1/logout");
+                    request.Headers.Add("apikey", anonKey);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
+                    await http.SendAsync(request, cancel); // best-effort; local forget regardless
+                }
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException) { }

@@ -142,9 +142,9 @@ internal static class ExteriorPlanarReduction
                     for (int i = 0; i < ring.Count; i++)
                         fan.Add(new Triangle(centrePoint, ring[i], ring[(i + 1) % ring.Count]));
                     // The fan uses one triangle per ring vertex, which may not beat the original
-                    // count.
+                    // count; ear clipping still needs two fewer.
                     if (fan.Count >= original.Count)
-                        return null;
+                        return EarClip(ring, keys, normal, original.Count);
                     return fan;
                 }
                 return EarClip(ring, keys, normal, original.Count);

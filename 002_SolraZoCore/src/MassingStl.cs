@@ -113,7 +113,7 @@ public static class MassingStl
                     {
                         Project = project,
                         Units = "millimetres",
-                        Scale = $"1:{profile.Scale:g}",
+                        Scale = "1:" + profile.Scale.ToString("g", CultureInfo.InvariantCulture),
                         DetailMm = result.PitchMm,
                         Parts = manifest,
                         Kit = result.KitPieces.Select(k => new { k.Number, k.Name, k.Floor,
@@ -248,6 +248,7 @@ public static class MassingStl
                 double ny = (double)(bz - az) * (cx - ax) - (double)(bx - ax) * (cz - az);
                 double nz = (double)(bx - ax) * (cy - ay) - (double)(by - ay) * (cx - ax);
                 double length = Math.Sqrt(nx * nx + ny * ny + nz * nz);
+                if (length == 0) length = 1; // a zero-area triangle gets a zero normal, not NaN
                 writer.Write((float)(nx / length));
                 writer.Write((float)(ny / length));
                 writer.Write((float)(nz / length));

@@ -79,7 +79,7 @@ public static class MassingStl
                 using (var manifest = new StreamWriter(archive.CreateEntry("manifest.json").Open(), new System.Text.UTF8Encoding(false)))
                     manifest.Write(JsonSerializer.Serialize(new
                     {
-                        scaleModel = project, units = "millimetres", scale = $"1:{profile.Scale:g}", pitchMm = result.PitchMm,
+                        scaleModel = project, units = "millimetres", scale = "1:" + profile.Scale.ToString("g", CultureInfo.InvariantCulture), pitchMm = result.PitchMm,
                         parts,
                         instructions = "Every STL keeps its assembled position. Import all parts together to see the full model; print them separately and glue."
                     }, new JsonSerializerOptions { WriteIndented = true }));
@@ -157,6 +157,7 @@ public static class MassingStl
                 double uy = (double)(bz - az) * (cx - ax) - (double)(bx - ax) * (cz - az);
                 double uz = (double)(bx - ax) * (cy - ay) - (double)(by - ay) * (cx - ax);
                 double length = Math.Sqrt(ux * ux + uy * uy + uz * uz);
+                if (length == 0) length = 1; // a zero-area triangle gets a zero normal, not NaN
                 writer.Write((float)(ux / length)); writer.Write((float)(uy / length)); writer.Write((float)(uz / length));
                 writer.Write(ax); writer.Write(ay); writer.Write(az);
                 writer.Write(bx); writer.Write(by); writer.Write(bz);

@@ -49,8 +49,14 @@ public class AccountClientTests
         await again.FreeExportSaved();
         Assert.False(File.Exists(pending));
 
+        using var elsewhere = new Shapes.TempDir();
+        var other = new AccountClient(service.Url, Key, elsewhere.Path);
+        await other.SignIn("ben@studio.test", "correct horse");
         await again.SignOut();
         Assert.False(again.SignedIn);
+        // That sign-out ended the other machine's session too; its own sign-out still forgets it.
+        await other.SignOut();
+        Assert.False(other.SignedIn || File.Exists(elsewhere.File("session.dat")));
         Assert.Equal(LeaseOutcome.SignedOut, (await new AccountClient(service.Url, Key, dir.Path).RefreshLease()).Outcome);
     }
 }

@@ -31,6 +31,19 @@ public class ExteriorBuilderTests
 
         Assert.Contains(result.Issues, i => i.Code == "NoEnclosedInterior" && i.Blocking);
     }
+
+    [Fact]
+    public void Extract_cuts_a_flat_face_into_two_triangles_fewer_than_its_corners()
+    {
+        // A block of 2 x 2 x 2 solid cells: its face at x = 2 mm is one flat patch with twelve corners.
+        var grid = new ExteriorGrid(new Bounds(0, 0, 0, 2, 2, 2), 1);
+        for (int z = 2; z < 4; z++) for (int y = 2; y < 4; y++) for (int x = 2; x < 4; x++) grid.Cells[grid.Index(x, y, z)] = 1;
+
+        var face = ExteriorSurface.Extract(grid, c => c == 1, _ => { }, default).Where(t => t.A.X == 2 && t.B.X == 2 && t.C.X == 2).ToList();
+
+        Assert.Equal(12, face.SelectMany(t => new[] { t.A, t.B, t.C }).Distinct().Count());
+        Assert.Equal(10, face.Count);
+    }
 }
 
 /// <summary>Job: preparing the filled interior with its closures (InteriorPreparation.Build / RequireApproval).</summary>

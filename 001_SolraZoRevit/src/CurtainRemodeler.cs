@@ -263,10 +263,11 @@ internal static class CurtainRemodeler
 
     /// <summary>
     /// Coordinates are rounded to six decimal places of feet and printed with the invariant
-    /// culture, so corners shared by neighbouring cells give identical keys on any machine locale.
+    /// culture, so corners shared by neighbouring cells give identical keys on any machine locale;
+    /// adding zero turns a rounded -0 into 0.
     /// </summary>
     internal static string Key(XYZ p) =>
-        string.Create(CultureInfo.InvariantCulture, $"{Math.Round(p.X, 6):R},{Math.Round(p.Y, 6):R},{Math.Round(p.Z, 6):R}");
+        string.Create(CultureInfo.InvariantCulture, $"{Math.Round(p.X, 6) + 0:R},{Math.Round(p.Y, 6) + 0:R},{Math.Round(p.Z, 6) + 0:R}");
 }
 
 /// <summary>Shared geometry traversal intentionally excludes opening decoration.</summary>

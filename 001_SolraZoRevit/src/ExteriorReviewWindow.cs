@@ -53,9 +53,9 @@ public sealed class ExteriorReviewWindow : Window
         var foot = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new Thickness(0, 8, 0, 0) };
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
         var accept = new CheckBox { Content = $"I have reviewed {partCount} print part(s).", Margin = new Thickness(0, 8, 0, 0) };
-        // With zero parts the confirmation starts unchecked and cannot be checked, so export stays
-        // disabled.
-        accept.IsChecked = partCount > 0; accept.IsEnabled = partCount > 0;
+        // The confirmation starts unchecked, so export waits for the user to confirm the review;
+        // with zero parts it cannot be checked, so export stays disabled.
+        accept.IsChecked = false; accept.IsEnabled = partCount > 0;
         var save = new Button { Content = "Continue to export", Margin = new Thickness(0, 8, 0, 0), IsEnabled = false };
         var detail = new Button { Content = "Show detailed scope", Margin = new Thickness(0, 10, 0, 0), IsEnabled = detailAvailable };
         var scope = new Button { Content = "Change scope", Margin = new Thickness(0, 10, 0, 0), IsEnabled = !busy };
@@ -140,7 +140,7 @@ public sealed class ExteriorReviewWindow : Window
         }
 
         accept.Checked += (_, _) => Refresh();
-        accept.Unchecked += (_, _) => save.IsEnabled = false;
+        accept.Unchecked += (_, _) => Refresh();
         Refresh();
         save.Click += (_, _) => { Outcome = NavigationOutcome.Completed; DialogResult = true; Close(); };
         cancel.Click += (_, _) => { Outcome = NavigationOutcome.Cancel; DialogResult = false; Close(); };

@@ -26,7 +26,7 @@ internal static class RevitSourceCollector
     private static readonly HashSet<long> SiteDetailCategories = new()
     {
         (long)BuiltInCategory.OST_Retaining, (long)BuiltInCategory.OST_FlexPipeCurves,
-        (long)BuiltInCategory.OST_GenericModel, (long)BuiltInCategory.OST_ElectricalCircuit, (long)BuiltInCategory.OST_PlumbingFixtures,
+        (long)BuiltInCategory.OST_ElectricalCircuit, (long)BuiltInCategory.OST_PlumbingFixtures,
         (long)BuiltInCategory.OST_LightingFixtures, (long)BuiltInCategory.OST_MechanicalEquipment,
         (long)BuiltInCategory.OST_MechanicalEquipmentSet, (long)BuiltInCategory.OST_ElectricalEquipment,
     };

@@ -29,7 +29,7 @@ public sealed class RepresentationSession {
         // one.
         foreach(var d in items)decisions[(d.Issue.ElementId,d.Issue.Reason)]=d;
     }
-    public static IEnumerable<IGrouping<(string,string,string,RepresentationReason),RepresentationIssue>> Group(IEnumerable<RepresentationIssue> issues)
+    public static IEnumerable<IGrouping<(string Category,string Family,string Type,RepresentationReason Reason),RepresentationIssue>> Group(IEnumerable<RepresentationIssue> issues)
         =>issues.GroupBy(i=>(i.Category,i.Family,i.Type,i.Reason));
     public static RepresentationDecisionGroup[] Summarize(IEnumerable<RepresentationDecision> items)=>
         items.GroupBy(d=>(d.Issue.Category,d.Issue.Family,d.Issue.Type,d.Issue.Reason,d.Action))

@@ -29,7 +29,7 @@ internal static class AlrevioSnapshots
         // This check stops the bounds of an empty mesh from staying at their inverted starting
         // values.
         if (mesh.TriangleCount == 0) return files;
-        var bounds = Bounds(mesh);
+        var bounds = BoundsOf(mesh);
         var model = StudioWindow.Geometry(mesh, ModelColor, StudioWindow.LayerPitch(bounds.Z), 0d);
         foreach (var (name, yaw, pitch) in Views)
             files.Add(new AlrevioPreviewFile(name, Jpeg(Draw(model, bounds, yaw, pitch, width, height)), "image/jpeg"));
@@ -38,8 +38,8 @@ internal static class AlrevioSnapshots
 
     private static BitmapSource Draw(GeometryModel3D model, Bounds b, double yawDeg, double pitchDeg, int width, int height)
     {
-        double yaw = yawDeg * Math.PI / 180, pitchR = pitchDeg * Math.PI / 180;
-        var front = new Vector3D(Math.Sin(yaw) * Math.Cos(pitchR), -Math.Cos(yaw) * Math.Cos(pitchR), Math.Sin(pitchR));
+        double yaw = yawDeg * Math.PI / 180, pitch = pitchDeg * Math.PI / 180;
+        var front = new Vector3D(Math.Sin(yaw) * Math.Cos(pitch), -Math.Cos(yaw) * Math.Cos(pitch), Math.Sin(pitch));
         var view = -front;
         // a fully downward view leaves the vertical up vector degenerate,
         // so fall back to the compass heading there
@@ -72,20 +72,20 @@ internal static class AlrevioSnapshots
         // times the largest extent, so no part of the model falls behind it. The width floor keeps
         // a zero-size box from giving the camera a zero view width.
         var camera = new OrthographicCamera(center + right * ((rmin + rmax) / 2) + up * ((umin + umax) / 2) + front * depth * 3, view, up, Math.Max(scale, 1e-3));
-        var light = new Model3DGroup();
-        light.Children.Add(new AmbientLight(Color.FromRgb(112, 112, 112)));
+        var scene = new Model3DGroup();
+        scene.Children.Add(new AmbientLight(Color.FromRgb(112, 112, 112)));
         // one light turned with the view's yaw, one along the view direction tilted down
         double lyaw = (yawDeg + 38) * Math.PI / 180;
         var fill = new Vector3D(-0.4 * Math.Cos(lyaw) - 0.7 * Math.Sin(lyaw), -0.4 * Math.Sin(lyaw) + 0.7 * Math.Cos(lyaw), -0.6);
-        light.Children.Add(new DirectionalLight(Color.FromRgb(150, 150, 150), fill));
-        light.Children.Add(new DirectionalLight(Color.FromRgb(80, 80, 80), view + new Vector3D(0, 0, -0.5)));
-        light.Children.Add(model);
+        scene.Children.Add(new DirectionalLight(Color.FromRgb(150, 150, 150), fill));
+        scene.Children.Add(new DirectionalLight(Color.FromRgb(80, 80, 80), view + new Vector3D(0, 0, -0.5)));
+        scene.Children.Add(model);
         var viewport = new Viewport3D { Camera = camera, Width = width, Height = height, ClipToBounds = true };
-        viewport.Children.Add(new ModelVisual3D { Content = light });
+        viewport.Children.Add(new ModelVisual3D { Content = scene });
         var host = new Border { Background = new SolidColorBrush(Back), Width = width, Height = height, Child = viewport };
         // The host is never placed in a window, so it must be measured and arranged here, or it
         // renders at zero size.
-        host.Measure(new System.Windows.Size(width, height));
+        host.Measure(new Size(width, height));
         host.Arrange(new Rect(0, 0, width, height));
         host.UpdateLayout();
         // At 96 DPI one device-independent unit is one pixel, so the bitmap matches the layout
@@ -105,7 +105,7 @@ internal static class AlrevioSnapshots
         return stream.ToArray();
     }
 
-    private static Bounds Bounds(MassingMesh mesh)
+    private static Bounds BoundsOf(MassingMesh mesh)
     {
         var v = mesh.Vertices;
         double minX = double.MaxValue, minY = double.MaxValue, minZ = double.MaxValue;

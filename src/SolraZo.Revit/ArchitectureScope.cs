@@ -51,8 +51,7 @@ internal static class ArchitectureScope
             };
         // The key joins document title, link path and element id so elements from different links
         // with equal ids stay distinct.
-        var idObj = new SourceIdentity(docTitle, linkInstancePath, e.Id.Value);
-        string key = idObj.ToString();
+        string key = new SourceIdentity(docTitle, linkInstancePath, e.Id.Value).ToString();
         return new ScopeDecision(e.Id.Value, e.Category?.Name ?? "Unknown", family, typeName,
             choice, reason, UserOverride: false, EnclosureChoice: null, SourceKey: key, DocumentTitle: string.IsNullOrEmpty(docTitle) ? e.Document.Title : docTitle, LinkInstanceName: linkInstanceName,
             IsSite: isSite);
@@ -88,16 +87,16 @@ internal static class ArchitectureScope
         // entry.
         foreach (var d in decisions.Where(s => s.Choice == ScopeChoice.Include))
             if (available.TryGetValue(d.Key, out var r)) selected[d.Key] = r;
-        foreach (var wall in selected.Values
+        foreach (var host in selected.Values
                      .Where(r => r.Element is Wall w && w.CurtainGrid != null)
                      .ToArray())
         {
-            var w = (Wall)wall.Element;
+            var w = (Wall)host.Element;
             foreach (var id in w.CurtainGrid.GetPanelIds().Concat(w.CurtainGrid.GetMullionIds()))
             {
                 // Child keys are built with the wall's own document and link path so they match
                 // the keys of its panels and mullions.
-                string child = new SourceIdentity(wall.Document.Title, wall.LinkInstancePath, id.Value).ToString();
+                string child = new SourceIdentity(host.Document.Title, host.LinkInstancePath, id.Value).ToString();
                 selected.Remove(child);
             }
         }
@@ -122,19 +121,19 @@ internal static class ArchitectureScope
             var raw = RevitBounds.Corners(box).Select(p => res.AccumulatedTransform.OfPoint(p)).ToArray();
             var b = RevitBounds.BoundsOf(raw);
             // Only basic walls report a thickness; curtain and stacked walls leave it null.
-            double? wallFt = e is Wall w && w.WallType.Kind == WallKind.Basic ? w.Width : (double?)null;
+            double? thicknessFt = e is Wall w && w.WallType.Kind == WallKind.Basic ? w.Width : null;
             // For floors the thickness parameter replaces the value, when it exists and holds a
             // number.
             if (e is Floor)
             {
-                Parameter? structural = e.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
-                if (structural != null && structural.StorageType == StorageType.Double) wallFt = structural.AsDouble();
+                Parameter? thickness = e.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
+                if (thickness != null && thickness.StorageType == StorageType.Double) thicknessFt = thickness.AsDouble();
             }
             // Revit feet become millimetres: 1 ft × 304.8 = 304.8 mm, so a 0.5 ft wall is 152.4 mm
             // thick.
             models.Add(new ModelElement(e.Id.Value, e.Name, e.Category?.Name ?? "Unknown",
                 new Core.Bounds(b.MinX * 304.8, b.MinY * 304.8, b.MinZ * 304.8, b.MaxX * 304.8, b.MaxY * 304.8, b.MaxZ * 304.8),
-                wallFt == null ? null : wallFt.Value * 304.8));
+                thicknessFt * 304.8));
         }
         return Analyzer.Analyze(models, profile);
     }
@@ -151,15 +150,15 @@ internal static class ArchitectureScope
             // Unlike the overload above, bounds stay in the element's own document coordinates
             // with no transform.
             var b = RevitBounds.BoundsOf(RevitBounds.Corners(box));
-            double? wallFt = e is Wall w && w.WallType.Kind == WallKind.Basic ? w.Width : (double?)null;
+            double? thicknessFt = e is Wall w && w.WallType.Kind == WallKind.Basic ? w.Width : null;
             if (e is Floor)
             {
-                Parameter? structural = e.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
-                if (structural != null && structural.StorageType == StorageType.Double) wallFt = structural.AsDouble();
+                Parameter? thickness = e.get_Parameter(BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM);
+                if (thickness != null && thickness.StorageType == StorageType.Double) thicknessFt = thickness.AsDouble();
             }
             models.Add(new ModelElement(e.Id.Value, e.Name, e.Category?.Name ?? "Unknown",
                 new Core.Bounds(b.MinX * 304.8, b.MinY * 304.8, b.MinZ * 304.8, b.MaxX * 304.8, b.MaxY * 304.8, b.MaxZ * 304.8),
-                wallFt == null ? null : wallFt.Value * 304.8));
+                thicknessFt * 304.8));
         }
         return Analyzer.Analyze(models, profile);
     }

@@ -32,9 +32,9 @@ public sealed partial class BatchRepresentationWindow
         stack.Children.Add(Layout.Text("Some details cannot print as modelled at this scale. Choose how each prints; your Revit model stays unchanged.", 13));
         var badges = new WrapPanel { Margin = new Thickness(0, 10, 0, 10) }; stack.Children.Add(badges);
         TextBlock Badge(string text, Color back, Color ink) { var badge = Layout.Badge(text, back, ink); badge.Margin = new Thickness(0, 0, 10, 0); badges.Children.Add(badge); return (TextBlock)badge.Child; }
-        readyBadgeText = Badge("✓ Resolved: 0", StudioTheme.Light.GoodBack, StudioTheme.Light.Good);
+        resolvedBadgeText = Badge("✓ Resolved: 0", StudioTheme.Light.GoodBack, StudioTheme.Light.Good);
         needsBadgeText = Badge("⚠ Needs decision: 0", StudioTheme.Light.WarnBack, StudioTheme.Light.Warn);
-        blockedBadgeText = Badge("✕ Failed: 0", Color.FromRgb(250, 219, 216), StudioTheme.Light.Bad);
+        failedBadgeText = Badge("✕ Failed: 0", Color.FromRgb(250, 219, 216), StudioTheme.Light.Bad);
 
         var guidance = new StackPanel();
         guidance.Children.Add(Layout.Text("Let SolraZo decide the pending details: they keep their original geometry. Replacements still need your approval in Professional mode.", 13));
@@ -55,8 +55,8 @@ public sealed partial class BatchRepresentationWindow
         {
             var items = group.ToArray();
             var card = new StackPanel();
-            var heading = Layout.Text($"{group.Key.Item1} · {group.Key.Item2} · {group.Key.Item3} ({items.Length})", 15); heading.FontWeight = FontWeights.SemiBold; card.Children.Add(heading);
-            card.Children.Add(Layout.Text($"{group.Key.Item4}: {items[0].Explanation}", 12));
+            var heading = Layout.Text($"{group.Key.Category} · {group.Key.Family} · {group.Key.Type} ({items.Length})", 15); heading.FontWeight = FontWeights.SemiBold; card.Children.Add(heading);
+            card.Children.Add(Layout.Text($"{group.Key.Reason}: {items[0].Explanation}", 12));
             var actionBox = new ComboBox { ItemsSource = Labels, Margin = new Thickness(0, 6, 0, 6) }; card.Children.Add(actionBox);
             var approve = new CheckBox { Content = "Approve these replacements" }; card.Children.Add(approve);
             var summaries = new StackPanel(); card.Children.Add(summaries);

@@ -1,12 +1,12 @@
 namespace SolraZo.Revit;
-using System;using System.Collections.Generic;using System.Linq;using System.Windows;using System.Windows.Controls;using WinControls=System.Windows.Controls;using System.Windows.Media;using SolraZo.Core;
+using System;using System.Collections.Generic;using System.Linq;using System.Windows;using System.Windows.Controls;using System.Windows.Media;using SolraZo.Core;
 public sealed partial class BatchRepresentationWindow
 {
     /// <summary>
     /// Returns the resync action so callers can update this card after decisions change elsewhere;
     /// group and per-item handlers share the closure state below.
     /// </summary>
-    Action WireGroupCard(RepresentationIssue[] group,WinControls.CheckBox approve,ComboBox actionBox,Expander expand,StackPanel summaries,StackPanel individual,Func<RepresentationIssue,string> prepareReplacement,Action finishPreparation,Action<long> preview)
+    Action WireGroupCard(RepresentationIssue[] group,CheckBox approve,ComboBox actionBox,Expander expand,StackPanel summaries,StackPanel individual,Func<RepresentationIssue,string> prepareReplacement,Action finishPreparation,Action<long> preview)
     {
         // Errors are tracked per element id here, but per id and reason in the window-wide set.
         var errors=new HashSet<long>();

@@ -1,5 +1,5 @@
 namespace SolraZo.Revit;
-using System.Collections.Generic;using System.Linq;using System.Windows;using System.Windows.Controls;using SolraZo.Core;using WinControls=System.Windows.Controls;
+using System.Collections.Generic;using System.Linq;using System.Windows;using System.Windows.Controls;using SolraZo.Core;
 public sealed partial class BatchRepresentationWindow
 {
     /// <summary>
@@ -13,7 +13,7 @@ public sealed partial class BatchRepresentationWindow
     /// Group cards and the unresolved navigation exist only in professional mode; beginner mode
     /// shows guidance instead.
     /// </summary>
-    void UpdateControlsVisibility(WinControls.Button recommend, StackPanel guidance, StackPanel unresolvedActions)
+    void UpdateControlsVisibility(Button recommend, StackPanel guidance, StackPanel unresolvedActions)
     {recommend.IsEnabled=choices.Values.Any(d=>d.Action==RepresentationAction.ChooseAction);guidance.Visibility=preferences.Professional?Visibility.Collapsed:Visibility.Visible;foreach(var groupCard in groupCards)groupCard.Visibility=preferences.Professional?Visibility.Visible:Visibility.Collapsed;unresolvedActions.Visibility=preferences.Professional?Visibility.Visible:Visibility.Collapsed;Refresh();}
 
     /// <summary>
@@ -26,6 +26,6 @@ public sealed partial class BatchRepresentationWindow
     /// Only pending items change, so manual choices and approvals made earlier survive; every group
     /// combo is resynced before counts refresh.
     /// </summary>
-    void DecideRemaining(WinControls.Button recommend)
+    void DecideRemaining(Button recommend)
     {foreach(var key in choices.Keys.ToArray())if(choices[key].Action==RepresentationAction.ChooseAction)choices[key]=choices[key] with{Action=RepresentationAction.RetainOriginals};foreach(var group in refreshGroups)group();Refresh();recommend.IsEnabled=choices.Values.Any(d=>d.Action==RepresentationAction.ChooseAction);}
 }

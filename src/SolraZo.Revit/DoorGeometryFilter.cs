@@ -13,7 +13,7 @@ internal static partial class DoorGeometryFilter
     /// <summary>
     /// Only doors are ever excluded; every other element returns false immediately.
     /// </summary>
-    internal static bool IsDoor(Element e) => e.Category?.Id.Value == (int)BuiltInCategory.OST_Doors;
+    internal static bool IsDoor(Element e) => e.Category?.Id.Value == (long)BuiltInCategory.OST_Doors;
 
     /// <summary>
     /// True  = named non-physical subcategory (Swing/Clearance) → skip the mass;

@@ -83,10 +83,8 @@ internal static class ExteriorCapture
                     FamilyInstance fi = e as FamilyInstance ?? throw new InvalidOperationException("Opening does not have a supported wall host.");
                     if (fi.Host is not Wall host || host.CurtainGrid != null) throw new InvalidOperationException("Opening does not have a supported wall host.");
                     var sideFaceReferences = HostObjectUtils.GetSideFaces(host, ShellLayerType.Exterior);
-                    PlanarFace? face;
-                    if (sideFaceReferences.Count != 1 || host.GetGeometryObjectFromReference(sideFaceReferences[0]) is not PlanarFace selectedFace || Math.Abs(selectedFace.FaceNormal.Z) > 1e-7)
+                    if (sideFaceReferences.Count != 1 || host.GetGeometryObjectFromReference(sideFaceReferences[0]) is not PlanarFace face || Math.Abs(face.FaceNormal.Z) > 1e-7)
                     { throw new InvalidOperationException("Host needs one upright planar facade."); }
-                    face = selectedFace;
                     using BoundingBoxXYZ? box = e.get_BoundingBox(null);
                     if (box == null) throw new InvalidOperationException("Opening placement unavailable.");
                     XYZ point = (box.Transform.OfPoint(box.Min) + box.Transform.OfPoint(box.Max)) * .5;
@@ -227,12 +225,11 @@ internal static class ExteriorCapture
         var result = new List<Solid>();
         try
         {
-            var options = new Options { DetailLevel = ViewDetailLevel.Fine };
-            using Options disposeOptions = options;
+            using var options = new Options { DetailLevel = ViewDetailLevel.Fine };
             using GeometryElement? original = fi.GetOriginalGeometry(options);
             if (original != null)
             {
-                Autodesk.Revit.DB.Transform instanceTransform = fi.GetTotalTransform();
+                Transform instanceTransform = fi.GetTotalTransform();
                 void Visit(GeometryElement items)
                 {
                     foreach (var obj in items)

@@ -1,7 +1,4 @@
-using Autodesk.Revit.DB;
-using System.Collections.Generic;
-using System.Security.Cryptography;
-using CoreIssue = SolraZo.Core.ExteriorIssue;
+using SolraZo.Core;
 
 namespace SolraZo.Revit;
 
@@ -9,8 +6,8 @@ namespace SolraZo.Revit;
 /// Equality compares list references, not contents; the lists stay mutable after construction.
 /// </summary>
 internal sealed record ExteriorInput(
-    List<SolraZo.Core.EnvelopeMesh> Meshes,
-    List<SolraZo.Core.EnvelopeOpening> Openings,
-    List<CoreIssue> Issues,
+    List<EnvelopeMesh> Meshes,
+    List<EnvelopeOpening> Openings,
+    List<ExteriorIssue> Issues,
     List<long> RemovedDetails,
-    SolraZo.Core.Point3 SourceOriginMm);
+    Point3 SourceOriginMm);

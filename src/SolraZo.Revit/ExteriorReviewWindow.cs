@@ -1,11 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WinMedia = System.Windows.Media;
 using System.Windows.Media.Media3D;
 using SolraZo.Core;
 using WpfPoint3D = System.Windows.Media.Media3D.Point3D;
-using Vector3D = System.Windows.Media.Media3D.Vector3D;
 
 namespace SolraZo.Revit;
 
@@ -48,7 +46,7 @@ public sealed class ExteriorReviewWindow : Window
         partsGrid.ItemsSource = result?.Parts;
         Grid.SetRow(partsGrid, 1); root.Children.Add(partsGrid);
         var attention = new ItemsControl { ItemsSource = issues };
-        var attentionPanel = new Border { BorderBrush = new SolidColorBrush(issues.Any(i => i.Blocking) ? WinMedia.Colors.DarkRed : WinMedia.Colors.DarkOrange), BorderThickness = new Thickness(2), Padding = new Thickness(8), Margin = new Thickness(0,4,0,0), Child = attention, Visibility = issues.Count > 0 ? Visibility.Visible : Visibility.Collapsed };
+        var attentionPanel = new Border { BorderBrush = new SolidColorBrush(issues.Any(i => i.Blocking) ? Colors.DarkRed : Colors.DarkOrange), BorderThickness = new Thickness(2), Padding = new Thickness(8), Margin = new Thickness(0,4,0,0), Child = attention, Visibility = issues.Count > 0 ? Visibility.Visible : Visibility.Collapsed };
         Grid.SetRow(attentionPanel, 2); root.Children.Add(attentionPanel);
         var foot = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new Thickness(0, 8, 0, 0) };
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold };
@@ -56,12 +54,12 @@ public sealed class ExteriorReviewWindow : Window
         // The confirmation starts unchecked, so export waits for the user to confirm the review;
         // with zero parts it cannot be checked, so export stays disabled.
         accept.IsChecked = false; accept.IsEnabled = partCount > 0;
-        var save = new Button { Content = "Continue to export", Margin = new Thickness(0, 8, 0, 0), IsEnabled = false };
+        var continueButton = new Button { Content = "Continue to export", Margin = new Thickness(0, 8, 0, 0), IsEnabled = false };
         var detail = new Button { Content = "Show detailed scope", Margin = new Thickness(0, 10, 0, 0), IsEnabled = detailAvailable };
         var scope = new Button { Content = "Change scope", Margin = new Thickness(0, 10, 0, 0), IsEnabled = !busy };
         var back = new Button { Content = "Back", Margin = new Thickness(0, 10, 0, 0), IsEnabled = !busy };
         var cancel = new Button { Content = "Cancel", Margin = new Thickness(0, 10, 0, 0), IsEnabled = !busy };
-        foot.Children.Add(status); foot.Children.Add(accept); foot.Children.Add(save); foot.Children.Add(detail); foot.Children.Add(scope); foot.Children.Add(back); foot.Children.Add(cancel);
+        foot.Children.Add(status); foot.Children.Add(accept); foot.Children.Add(continueButton); foot.Children.Add(detail); foot.Children.Add(scope); foot.Children.Add(back); foot.Children.Add(cancel);
         Grid.SetRow(foot, 3); root.Children.Add(foot);
 
         void Refresh()
@@ -71,7 +69,7 @@ public sealed class ExteriorReviewWindow : Window
             var pendingClosures = closures.Count(c => !c.Supported || !approvedClosures.Contains(c.Key));
             // Export needs all of these: confirmation, a result, no blocking issue, and no pending
             // closure.
-            save.IsEnabled = accept.IsChecked == true && result != null && !issues.Any(i => i.Blocking) && pendingClosures == 0;
+            continueButton.IsEnabled = accept.IsChecked == true && result != null && !issues.Any(i => i.Blocking) && pendingClosures == 0;
             status.Text = issues.Any(i => i.Blocking) ? "Export blocked: resolve the geometry issues listed below."
                 : pendingClosures > 0 ? $"{pendingClosures} enclosure closures need approval below."
                 : !(accept.IsChecked ?? false) ? "Review the model and check the confirmation above."
@@ -142,7 +140,7 @@ public sealed class ExteriorReviewWindow : Window
         accept.Checked += (_, _) => Refresh();
         accept.Unchecked += (_, _) => Refresh();
         Refresh();
-        save.Click += (_, _) => { Outcome = NavigationOutcome.Completed; DialogResult = true; Close(); };
+        continueButton.Click += (_, _) => { Outcome = NavigationOutcome.Completed; DialogResult = true; Close(); };
         cancel.Click += (_, _) => { Outcome = NavigationOutcome.Cancel; DialogResult = false; Close(); };
         scope.Click += (_, _) => { ReturnToScope = true; Outcome = NavigationOutcome.ReturnToScope; DialogResult = false; Close(); };
         // The detailed scope request closes with a false dialog result. Callers check Detailed
@@ -162,18 +160,18 @@ public sealed class ExteriorReviewWindow : Window
         } else {
             // The finished envelope is the print parts, each shifted back by its assembly offset into the shared frame.
             var mesh = new EnvelopeMesh([], [.. result.Parts.SelectMany(p => p.Triangles.Select(t => new Triangle(t.A + p.AssemblyOffsetMm, t.B + p.AssemblyOffsetMm, t.C + p.AssemblyOffsetMm)))]);
-            Action<string, IReadOnlyList<Triangle>, WinMedia.Color, bool>? add = null;
+            Action<string, IReadOnlyList<Triangle>, Color, bool>? add = null;
             Action<Vector3D, Vector3D>? setCamera = null;
             var group = new Model3DGroup();
             var toggles = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = System.Windows.VerticalAlignment.Top };
             viewHost.Children.Add(toggles);
             add = (name, triangles, color, on) => {
                 var wg = new MeshGeometry3D();
-                const int maxImportedTriangles = 100_000;
+                const int maxDrawnTriangles = 100_000;
                 // Large meshes are thinned by taking every stride-th triangle, so at most about
                 // 100,000 are drawn. For example, 250,000 triangles give a stride of 3 and about
                 // 83,334 drawn; 100,000 or fewer give a stride of 1 and all are drawn.
-                var stride = Math.Max(1, (int)Math.Ceiling(triangles.Count / (double)maxImportedTriangles));
+                var stride = Math.Max(1, (int)Math.Ceiling(triangles.Count / (double)maxDrawnTriangles));
                 for (var i = 0; i < triangles.Count; i += stride) {
                     foreach (var p in new[] { triangles[i].A, triangles[i].B, triangles[i].C }) {
                         wg.Positions.Add(new WpfPoint3D(p.X, p.Y, p.Z));
@@ -210,11 +208,11 @@ public sealed class ExteriorReviewWindow : Window
             // The largest axis span sizes the camera, so the whole envelope fits in every preset
             // view.
             var extent = Math.Max(bounds.MaxX - bounds.MinX, Math.Max(bounds.MaxY - bounds.MinY, bounds.MaxZ - bounds.MinZ));
-            var light = new DirectionalLight(WinMedia.Colors.White, new Vector3D(-1, -1, -0.8));
+            var light = new DirectionalLight(Colors.White, new Vector3D(-1, -1, -0.8));
             view.Children.Add(new ModelVisual3D { Content = group });
             view.Children.Add(new ModelVisual3D { Content = light });
             var buttons = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-            var direction = new[]{
+            var views = new (string Name, Vector3D Direction, Vector3D Up)[]{
                 ("Isometric", new Vector3D(-1.2,-1.2,-.8), new Vector3D(0,0,1)), ("Front", new Vector3D(0,-1,0),new Vector3D(0,0,1)),
                 ("Left", new Vector3D(-1,0,0),new Vector3D(0,0,1)), ("Right", new Vector3D(1,0,0),new Vector3D(0,0,1)), ("Top", new Vector3D(0,0,1),new Vector3D(0,1,0))
             };
@@ -223,14 +221,14 @@ public sealed class ExteriorReviewWindow : Window
             // direction puts the camera 20,000 mm out with a 13,000 mm wide view. The isometric
             // direction is not unit length, so it sits further out.
             setCamera = (dir, up) => view.Camera = new OrthographicCamera(center + dir * extent * 2, -dir, up, extent * 1.3);
-            foreach (var spec in direction) {
-                var button = new Button { Content = spec.Item1, Margin = new Thickness(2), Width = 100 };
-                button.Click += (_, _) => setCamera(spec.Item2, spec.Item3);
+            foreach (var spec in views) {
+                var button = new Button { Content = spec.Name, Margin = new Thickness(2), Width = 100 };
+                button.Click += (_, _) => setCamera(spec.Direction, spec.Up);
                 buttons.Children.Add(button);
             }
             viewHost.Children.Add(buttons);
             // The window opens on the isometric view.
-            setCamera(direction[0].Item2, direction[0].Item3);
+            setCamera(views[0].Direction, views[0].Up);
             toggles.Children.Add(new TextBlock { Text = "Show or hide geometry", FontWeight = FontWeights.Bold, Margin = new Thickness(8,0,0,4) });
         }
     }

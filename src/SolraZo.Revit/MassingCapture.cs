@@ -68,7 +68,7 @@ internal static class MassingCapture
             }
             meshes.Add(new SourceMesh(source.SourceKey, e.Id.Value, category, e.Name, xyz.ToArray(),
                 RevitSourceCollector.IsSiteDetail(e, source.IsSite),
-                RailPath: e is Railing railing ? Path(railing, place) : null));
+                RailPath: e is Railing railing ? RailPath(railing, place) : null));
         }
         var all = meshes.SelectMany(m => m.Xyz).ToArray();
         // The origin is the lowest corner of what was captured.
@@ -119,7 +119,7 @@ internal static class MassingCapture
     }
 
     /// <summary>The railing's path as a polyline through its curves' ends.</summary>
-    private static float[]? Path(Railing railing, Transform place)
+    private static float[]? RailPath(Railing railing, Transform place)
     {
         var curves = railing.GetPath();
         if (curves.Count == 0) return null;

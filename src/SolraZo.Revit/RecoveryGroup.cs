@@ -7,4 +7,4 @@ namespace SolraZo.Revit;
 /// <param name="Sources">Source solids that matched this solid.</param>
 internal sealed record RecoveryGroup(
     Autodesk.Revit.DB.Solid Solid,
-    System.Collections.Generic.IReadOnlyList<SourceSolid> Sources);
+    IReadOnlyList<SourceSolid> Sources);

@@ -26,11 +26,11 @@ public sealed class RemodelingWindow:Window{public RemodelingOptions Options{get
  var note=new TextBlock{TextWrapping=TextWrapping.Wrap,Foreground=System.Windows.Media.Brushes.DimGray,Margin=new Thickness(0,4,0,0)};
  note.Text="Note: simple slabs/ceilings (at most 4 boundary points with rectangular bounds) are reduced by subtracting the opposite end; exact footprints — including undercuts — are reduced only when the exact exterior contains the profile's opening. If the thinnest dimension is already within the professional tolerance it is reported as OK and left untouched. Curtain walls are never coarsened. For glazing, SolraZo thickens only the profile actually used instance by instance and restores it afterwards; components whose multicategory link cannot be established are kept as authored and reported, and structural-framing profile sections (stanchion_194x190_steel, hollow frame profiles, miter stiles) are used unchanged. A sealed insulating-glass (IGU) sandwich holds no air between printed panes; such a unit is reported for review, not inflated. A compound profile that holds panes captured inside its mullion/muntin section is reported as 'glazing beads unreadable' — its bars cannot be thickened without capturing the panes. Two or more profiles overlapping in the same place are treated the same way: thickening either one would either replace the pane entirely or print through it, so both are reported.";
  panel.Children.Add(note);
- var remoldScream=new Button{Content="Remold and print",Height=40,Margin=new Thickness(0,16,0,0),Background=System.Windows.Media.Brushes.Goldenrod};
+ var remodelAndPrint=new Button{Content="Remold and print",Height=40,Margin=new Thickness(0,16,0,0),Background=System.Windows.Media.Brushes.Goldenrod};
   // Accepting rebuilds the options from every control; the constructor argument order must match
   // the options record.
-  remoldScream.Click+=(_,_)=>{ Options=new((WindowTreatment)combo.SelectedIndex,doors.IsChecked==true,fallback.IsChecked==true,walls.IsChecked==true,floors.IsChecked==true,mullions.IsChecked==true); Outcome=NavigationOutcome.Continue;DialogResult=true;Close(); };
- panel.Children.Add(remoldScream);
+  remodelAndPrint.Click+=(_,_)=>{ Options=new((WindowTreatment)combo.SelectedIndex,doors.IsChecked==true,fallback.IsChecked==true,walls.IsChecked==true,floors.IsChecked==true,mullions.IsChecked==true); Outcome=NavigationOutcome.Continue;DialogResult=true;Close(); };
+ panel.Children.Add(remodelAndPrint);
  // Revert sets no DialogResult and keeps the options passed in, so callers must read Outcome
  // rather than the dialog result.
  var revert=new Button{Content="Revert to unmodified geometry",Height=32,Margin=new Thickness(0,8,0,0),ToolTip="Remove any prior replacement; document remains unchanged otherwise."};revert.Click+=(_,_)=>{Outcome=NavigationOutcome.Revert;Close();};panel.Children.Add(revert);

@@ -12,7 +12,7 @@ internal sealed record ReplacementProposal(
     GeometryReplacement Record,
     IReadOnlyList<Triangle> OriginalPreview,
     IReadOnlyList<Triangle> ProposedPreview,
-    bool OriginalIsBounds) : System.IDisposable
+    bool OriginalIsBounds) : IDisposable
 {
     /// <summary>
     /// Frees only the solid; a copy made with 'with' shares it, so dispose once.

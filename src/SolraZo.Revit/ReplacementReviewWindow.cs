@@ -11,15 +11,15 @@ namespace SolraZo.Revit;
 
 /// <summary>Side-by-side review for explicit print-copy replacements.</summary>
 public sealed class ReplacementReviewWindow : Window {
-  public ReplacementReviewWindow(GeometryReplacement record, IReadOnlyList<Triangle> original,
+  public ReplacementReviewWindow(GeometryReplacement replacement, IReadOnlyList<Triangle> original,
       IReadOnlyList<Triangle> proposed, bool originalIsBounds, bool previewOnly = false) {
     Layout.Style(this, "SolraZo | Review print-copy replacement", 960, 780);
     var panel = new StackPanel { Margin = new Thickness(24) };
     Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-    panel.Children.Add(Layout.Text($"Element {record.ElementId}   {record.Name}", 22));
-    panel.Children.Add(Layout.Text(record.Kind, 18));
-    var o = record.OriginalLocalBoundsMm;
-    var p = record.ReplacementLocalBoundsMm;
+    panel.Children.Add(Layout.Text($"Element {replacement.ElementId}   {replacement.Name}", 22));
+    panel.Children.Add(Layout.Text(replacement.Kind, 18));
+    var o = replacement.OriginalLocalBoundsMm;
+    var p = replacement.ReplacementLocalBoundsMm;
     panel.Children.Add(Layout.Text($"Local dimensions at print scale: {o.X:F2} x {o.Y:F2} x {o.Z:F2} mm   {p.X:F2} x {p.Y:F2} x {p.Z:F2} mm", 14));
     var grid = new Grid();
     grid.ColumnDefinitions.Add(new());
@@ -31,7 +31,7 @@ public sealed class ReplacementReviewWindow : Window {
     Viewport(originalIsBounds ? "Original bounds only - geometry unavailable" : "Original geometry",
         original, 0, Colors.SlateGray);
     Viewport("Proposed print copy - same view and scale", proposed, 1, Colors.SteelBlue);
-    foreach (var warning in record.Warnings) panel.Children.Add(Layout.Text(warning, 13));
+    foreach (var warning in replacement.Warnings) panel.Children.Add(Layout.Text(warning, 13));
     if (!previewOnly)
       panel.Children.Add(Layout.Text("Accept replaces this whole element in every split cell and reopens the cut preview. Cancel stops export; no element will be silently skipped.", 13));
     var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 18, 0, 0) };

@@ -35,30 +35,30 @@ public class ReportWindow : Window
         // Recomputed here from print size and profile, so the banner matches the numbers shown
         // above it.
         bool fits=Analyzer.Fits(report.PrintX,report.PrintY,report.PrintZ,report.Profile);
-        TextBlock bed=Layout.Text(fits?"BUILD VOLUME    Fits in an axis-aligned orientation. Review details below.":"BUILD VOLUME    Exceeds the configured bed. Review scale, orientation or splitting.",13); bed.Foreground=fits?Layout.Accent:new SolidColorBrush(Color.FromRgb(142,84,20)); header.Children.Add(bed);
-        StackPanel context2=new();
-        context2.Children.Add(Layout.Text(context,12));
+        TextBlock fitNote=Layout.Text(fits?"BUILD VOLUME    Fits in an axis-aligned orientation. Review details below.":"BUILD VOLUME    Exceeds the configured bed. Review scale, orientation or splitting.",13); fitNote.Foreground=fits?Layout.Accent:new SolidColorBrush(Color.FromRgb(142,84,20)); header.Children.Add(fitNote);
+        StackPanel contextPanel=new();
+        contextPanel.Children.Add(Layout.Text(context,12));
         // Bounds are in millimeters and divided by 1000 to show meters. Example: 24500 mm gives
         // 24.50 m.
-        context2.Children.Add(Layout.Text($"Original size: {report.ModelBoundsMm.X/1000:F2} x {report.ModelBoundsMm.Y/1000:F2} x {report.ModelBoundsMm.Z/1000:F2} m. Configured volume: {report.Profile.BedX:g} x {report.Profile.BedY:g} x {report.Profile.BedZ:g} mm.",12));
-        context2.Children.Add(Layout.Text("Preflight checks whole-element bounds and nominal wall/floor thickness. Review local details, supports and joints before printing. Source geometry stays unchanged.",12));
-        header.Children.Add(new Expander{Header="Analysis context & limits",Content=context2,Margin=new(0,0,0,16)});
+        contextPanel.Children.Add(Layout.Text($"Original size: {report.ModelBoundsMm.X/1000:F2} x {report.ModelBoundsMm.Y/1000:F2} x {report.ModelBoundsMm.Z/1000:F2} m. Configured volume: {report.Profile.BedX:g} x {report.Profile.BedY:g} x {report.Profile.BedZ:g} mm.",12));
+        contextPanel.Children.Add(Layout.Text("Preflight checks whole-element bounds and nominal wall/floor thickness. Review local details, supports and joints before printing. Source geometry stays unchanged.",12));
+        header.Children.Add(new Expander{Header="Analysis context & limits",Content=contextPanel,Margin=new(0,0,0,16)});
         DataGrid grid=new(){ItemsSource=report.Findings,IsReadOnly=true,AutoGenerateColumns=false,SelectionMode=DataGridSelectionMode.Extended,SelectionUnit=DataGridSelectionUnit.FullRow,CanUserAddRows=false,Margin=new(0,0,0,12),MaxHeight=320};
         DockPanel footer=new(){LastChildFill=false}; DockPanel.SetDock(footer,Dock.Bottom); root.Children.Add(footer);
         footer.Children.Add(Layout.Text("Next, SolraZo builds a solid print model: enclosed interiors are filled so thin walls do not have to stand alone, and free-standing parts thinner than your wall target are thickened. You review the result before anything is saved.",12));
         StackPanel actions=new(){Orientation=Orientation.Horizontal};
-        DockPanel footer2=new(){Margin=new(0,8,0,0)}; footer.Children.Add(footer2);
-        Button back=Layout.BackButton("← Back"); DockPanel.SetDock(back,Dock.Left); footer2.Children.Add(back);
+        DockPanel buttonRow=new(){Margin=new(0,8,0,0)}; footer.Children.Add(buttonRow);
+        Button back=Layout.BackButton("← Back"); DockPanel.SetDock(back,Dock.Left); buttonRow.Children.Add(back);
         // Back sets DialogResult false as well as Outcome, so the caller can tell it apart from
         // plain Cancel.
         back.Click+=(_,_)=>{Outcome=NavigationOutcome.Back;DialogResult=false;Close();};
-        DockPanel.SetDock(actions,Dock.Right); footer2.Children.Add(actions);
+        DockPanel.SetDock(actions,Dock.Right); buttonRow.Children.Add(actions);
         // An empty selection stops before the clipboard, so the previous clipboard text is kept.
-        Button copy=Layout.Button("Copy selected IDs"); copy.Click+=(_,_)=>{SelectedIds.Clear();SelectedIds.AddRange(grid.SelectedItems.Cast<Finding>().Select(f=>f.ElementId).Distinct());if(SelectedIds.Count==0){MessageBox.Show(this,"Select at least one report row first.","SolraZo");return;}System.Windows.Clipboard.SetText(string.Join(", ",SelectedIds));MessageBox.Show(this,$"Copied {SelectedIds.Count} element ID(s) to clipboard.","SolraZo");}; actions.Children.Add(copy);
+        Button copy=Layout.Button("Copy selected IDs"); copy.Click+=(_,_)=>{SelectedIds.Clear();SelectedIds.AddRange(grid.SelectedItems.Cast<Finding>().Select(f=>f.ElementId).Distinct());if(SelectedIds.Count==0){MessageBox.Show(this,"Select at least one report row first.","SolraZo");return;}Clipboard.SetText(string.Join(", ",SelectedIds));MessageBox.Show(this,$"Copied {SelectedIds.Count} element ID(s) to clipboard.","SolraZo");}; actions.Children.Add(copy);
         // The wrapper adds schemaVersion, a UTC timestamp, the context and a disclaimer beside the
         // report itself. Write and serialization errors appear in a message box instead of
         // escaping the click handler.
-        Button save2=Layout.Button("Save report."); save2.Click+=(_,_)=>{Microsoft.Win32.SaveFileDialog f=new(){Filter="JSON report (*.json)|*.json",FileName="SolraZo-print-report.json"};if(f.ShowDialog(this)!=true)return;try{File.WriteAllText(f.FileName,System.Text.Json.JsonSerializer.Serialize(new{schemaVersion=1,generatedUtc=DateTime.UtcNow,context,disclaimer="Preflight only; not a printability certification. Whole-element bounding boxes and nominal thickness only.",report},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));MessageBox.Show(this,"Report saved.","SolraZo");}catch(Exception e){MessageBox.Show(this,e.Message,"Could not save report");}}; actions.Children.Add(save2);
+        Button save=Layout.Button("Save report."); save.Click+=(_,_)=>{Microsoft.Win32.SaveFileDialog f=new(){Filter="JSON report (*.json)|*.json",FileName="SolraZo-print-report.json"};if(f.ShowDialog(this)!=true)return;try{File.WriteAllText(f.FileName,System.Text.Json.JsonSerializer.Serialize(new{schemaVersion=1,generatedUtc=DateTime.UtcNow,context,disclaimer="Preflight only; not a printability certification. Whole-element bounding boxes and nominal thickness only.",report},new System.Text.Json.JsonSerializerOptions{WriteIndented=true}));MessageBox.Show(this,"Report saved.","SolraZo");}catch(Exception e){MessageBox.Show(this,e.Message,"Could not save report");}}; actions.Children.Add(save);
         // IsDefault makes Enter trigger the build. The handler closes without setting
         // DialogResult, so callers must read Outcome.
         Button build=Layout.Button("Build print model →"); build.Name="BuildButton"; build.IsDefault=true; build.Background=Layout.Accent;build.Foreground=Brushes.White;build.BorderBrush=Layout.Accent; build.Click+=(_,_)=>{ExportRequested=true;Outcome=NavigationOutcome.Continue;Close();}; actions.Children.Add(build);

@@ -70,7 +70,7 @@ internal static class RevitSourceCollector
             if (!loaded)
                 err = linkType != null && !RevitLinkType.IsLoaded(hostDoc, linkType.Id) ? "Link is unloaded in Revit" : "Linked document file not found or inaccessible";
             var t = inst.GetTotalTransform();
-            var tMat = ToMatrix4(t);
+            var matrix = ToMatrix4(t);
             var nested = new List<LinkInstanceModel>();
             if (loaded && doc is not null)
             {
@@ -85,11 +85,11 @@ internal static class RevitSourceCollector
                     string? nErr = null;
                     if (!nLoaded)
                         nErr = nestedType != null && !RevitLinkType.IsLoaded(doc, nestedType.Id) ? "Nested link is unloaded" : "Nested link file not found";
-                    var nTotal = t.Multiply(nestedInst.GetTotalTransform());
-                    nested.Add(new LinkInstanceModel(nInstId, nLinkName, nInstName, nInstPath, nLoaded, nErr, ToMatrix4(nTotal), null));
+                    var nestedTransform = t.Multiply(nestedInst.GetTotalTransform());
+                    nested.Add(new LinkInstanceModel(nInstId, nLinkName, nInstName, nInstPath, nLoaded, nErr, ToMatrix4(nestedTransform), null));
                 }
             }
-            result.Add(new LinkInstanceModel(instId, linkName, instName, instPath, loaded, err, tMat, nested));
+            result.Add(new LinkInstanceModel(instId, linkName, instName, instPath, loaded, err, matrix, nested));
         }
         return result;
     }
@@ -152,13 +152,12 @@ internal static class RevitSourceCollector
             if (clip is not null && !Intersects(bounds, clip)) continue;
 
             string path = SourceIdentity.Host(e.Id.Value, hostDoc.Title).ToString();
-            bool isTgl = catId == (long)BuiltInCategory.OST_Topography || catId == (long)BuiltInCategory.OST_Toposolid;
-            bool isPav = isSite && (catId == (long)BuiltInCategory.OST_Hardscape || IsPaving(e));
+            bool isTerrain = catId == (long)BuiltInCategory.OST_Topography || catId == (long)BuiltInCategory.OST_Toposolid;
+            bool isPaving = isSite && (catId == (long)BuiltInCategory.OST_Hardscape || IsPaving(e));
 
-            var resolved = new SourceResolvedElement(e, hostDoc, Transform.Identity, path, isSite, "", isTgl);
-            resolvedMap[path] = resolved;
+            resolvedMap[path] = new SourceResolvedElement(e, hostDoc, Transform.Identity, path, isSite, "", isTerrain);
 
-            var decision = ArchitectureScope.Describe(e, hostDoc.Title, "", "", isSite, isTgl || isPav);
+            var decision = ArchitectureScope.Describe(e, hostDoc.Title, "", "", isSite, isTerrain || isPaving);
             decisions.Add(decision);
             if (decision.Choice == ScopeChoice.Include)
                 allBounds.Add(new Bounds(bounds.MinX*304.8, bounds.MinY*304.8, bounds.MinZ*304.8,
@@ -190,8 +189,8 @@ internal static class RevitSourceCollector
                     if (nLinkDoc is null) continue;
                     // The nested placement is the parent transform followed by the nested instance
                     // transform.
-                    var nT = t.Multiply(nested.GetTotalTransform());
-                    CollectFromLinkDoc(nLinkDoc, nT, nestedPath, nested.Name, draft, clip, resolvedMap, decisions, allBounds, progress);
+                    var nestedTransform = t.Multiply(nested.GetTotalTransform());
+                    CollectFromLinkDoc(nLinkDoc, nestedTransform, nestedPath, nested.Name, draft, clip, resolvedMap, decisions, allBounds, progress);
                 }
             }
         }
@@ -217,10 +216,10 @@ internal static class RevitSourceCollector
     {
         var linkEls = new FilteredElementCollector(linkDoc).WhereElementIsNotElementType()
             .Where(e => e.Category is not null && e.Category.CategoryType == CategoryType.Model).ToList();
-        int leCount = 0;
+        int scanned = 0;
         foreach (var e in linkEls)
         {
-            if (++leCount % 200 == 0) progress?.Invoke($"Reading {instanceName} {leCount:N0} / {linkEls.Count:N0}");
+            if (++scanned % 200 == 0) progress?.Invoke($"Reading {instanceName} {scanned:N0} / {linkEls.Count:N0}");
             long catId = e.Category?.Id.Value ?? 0;
             bool isSite = SiteCategories.Contains(catId) || IsSiteNamed(e);
 
@@ -237,13 +236,12 @@ internal static class RevitSourceCollector
             if (clip is not null && !Intersects(bounds, clip)) continue;
 
             string path = SourceIdentity.Linked(linkDoc.Title, linkPath, e.Id.Value).ToString();
-            bool isTgl = catId == (long)BuiltInCategory.OST_Topography || catId == (long)BuiltInCategory.OST_Toposolid;
-            bool isPav = isSite && (catId == (long)BuiltInCategory.OST_Hardscape || IsPaving(e));
+            bool isTerrain = catId == (long)BuiltInCategory.OST_Topography || catId == (long)BuiltInCategory.OST_Toposolid;
+            bool isPaving = isSite && (catId == (long)BuiltInCategory.OST_Hardscape || IsPaving(e));
 
-            var resolved = new SourceResolvedElement(e, linkDoc, transform, path, isSite, linkPath, isTgl);
-            resolvedMap[path] = resolved;
+            resolvedMap[path] = new SourceResolvedElement(e, linkDoc, transform, path, isSite, linkPath, isTerrain);
 
-            var decision = ArchitectureScope.Describe(e, linkDoc.Title, linkPath, instanceName, isSite, isTgl || isPav);
+            var decision = ArchitectureScope.Describe(e, linkDoc.Title, linkPath, instanceName, isSite, isTerrain || isPaving);
             decisions.Add(decision);
             if (decision.Choice == ScopeChoice.Include)
                 allBounds.Add(new Bounds(bounds.MinX*304.8, bounds.MinY*304.8, bounds.MinZ*304.8,

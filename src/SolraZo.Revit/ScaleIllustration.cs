@@ -23,10 +23,10 @@ internal sealed class ScaleIllustration : FrameworkElement
         for (var i = 0; i < 8; i++) { var y = 24 + i * 18d; dc.DrawLine(paper, new Point(0, y), new Point(width, y)); }
         // Size shrinks with the square root of the scale ratio and is clamped to 32..130. Example:
         // 1:100 gives 110, 1:400 gives 55, and 1:50 gives about 155, clamped to 130.
-        var bed = Math.Clamp(110 * Math.Sqrt(100 / denominator), 32, 130);
+        var blockSize = Math.Clamp(110 * Math.Sqrt(100 / denominator), 32, 130);
         var x = width * 0.48; var y0 = height * 0.70;
-        Point p1 = new(x - bed * .65, y0 - bed * .12), p2 = new(x, y0 + bed * .12), p3 = new(x + bed * .65, y0 - bed * .20), p4 = new(x, y0 - bed * .44);
-        var up = new Vector(0, -bed * .62);
+        Point p1 = new(x - blockSize * .65, y0 - blockSize * .12), p2 = new(x, y0 + blockSize * .12), p3 = new(x + blockSize * .65, y0 - blockSize * .20), p4 = new(x, y0 - blockSize * .44);
+        var up = new Vector(0, -blockSize * .62);
         // Closes each polygon. The fill outlines all faces in the same stroke, so the first point
         // is only passed to BeginFigure.
         void Section(Point[] pts, Color fill)
@@ -42,6 +42,6 @@ internal sealed class ScaleIllustration : FrameworkElement
         // Three storey lines at quarter heights across both visible side faces.
         for (var i = 1; i < 4; i++) { var f = up * (i / 4d); dc.DrawLine(grid, p1 + f, p2 + f); dc.DrawLine(grid, p2 + f, p3 + f); }
         // Base line at the block's full width, 24 units below the front corner.
-        dc.DrawLine(new Pen(new SolidColorBrush(Color.FromRgb(86, 205, 187)), 1), new Point(x - bed * .65, y0 + 24), new Point(x + bed * .65, y0 + 24));
+        dc.DrawLine(new Pen(new SolidColorBrush(Color.FromRgb(86, 205, 187)), 1), new Point(x - blockSize * .65, y0 + 24), new Point(x + blockSize * .65, y0 + 24));
     }
 }

@@ -13,7 +13,7 @@ public sealed class ScopeReviewWindow : Window
     private static readonly Color IncludedText = StudioTheme.Light.Good; private static readonly Color NeutralBack = Color.FromRgb(234, 242, 238);
     private static readonly Color CategoryBack = Color.FromRgb(227, 246, 238); private static readonly Color HighlightLine = Color.FromRgb(217, 162, 27);
     private readonly List<ScopeRow> rows;
-    private readonly Action<string> updateRailSummary; private readonly TextBlock readyCounter, reviewCounter, excludedCounter, totalSummary, errorText;
+    private readonly Action<string> updateRailSummary; private readonly TextBlock includedCounter, reviewCounter, excludedCounter, totalSummary, errorText;
     private readonly CheckBox unresolvedOnlyCheck; private readonly ComboBox categoryFilter, statusFilter, sourceFilter; private readonly Button findNextBtn;
     private readonly TextBlock beginnerSummaryBody; private readonly TextBlock beginnerSummaryStatus;
     private int lastFoundIndex = -1;
@@ -31,9 +31,9 @@ public sealed class ScopeReviewWindow : Window
         Content = shell; shell.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(280) }); shell.ColumnDefinitions.Add(new ColumnDefinition());
         var rail = Layout.CreateGuidedRail(3, "Scope review", out updateRailSummary); Grid.SetColumn(rail, 0); shell.Children.Add(rail);
         var root = new DockPanel { Margin = new Thickness(28, 22, 28, 18) }; Grid.SetColumn(root, 1); shell.Children.Add(root);
-        var top = new StackPanel(); DockPanel.SetDock(top, Dock.Bottom); root.Children.Add(top);
-        errorText = Layout.Text("", 12); errorText.Foreground = Brush(StudioTheme.Light.Bad); errorText.Margin = new Thickness(0,4,0,4); top.Children.Add(errorText);
-        var actions = new DockPanel { Margin = new Thickness(0, 6, 0, 0) }; top.Children.Add(actions);
+        var footer = new StackPanel(); DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer);
+        errorText = Layout.Text("", 12); errorText.Foreground = Brush(StudioTheme.Light.Bad); errorText.Margin = new Thickness(0,4,0,4); footer.Children.Add(errorText);
+        var actions = new DockPanel { Margin = new Thickness(0, 6, 0, 0) }; footer.Children.Add(actions);
         var back = Named(Layout.BackButton("← Back"), "BackButton"); DockPanel.SetDock(back, Dock.Left); actions.Children.Add(back);
         var cancel = Layout.Button("Cancel"); cancel.IsCancel = true; DockPanel.SetDock(cancel, Dock.Right); actions.Children.Add(cancel); cancel.Click += (_, _) => { Outcome = NavigationOutcome.Cancel; Close(); };
         var continueButton = Named(Layout.Button("Analyze approved scope →"), "ContinueButton"); continueButton.IsDefault = true; continueButton.Background = Layout.Accent; continueButton.Foreground = new SolidColorBrush(Brand.Mint); continueButton.BorderBrush = Layout.Accent; actions.Children.Add(continueButton);
@@ -46,9 +46,9 @@ public sealed class ScopeReviewWindow : Window
         var summaryGrid = new Grid(); summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); summaryGrid.ColumnDefinitions.Add(new ColumnDefinition());
         // The cast relies on Layout.Badge returning a Border whose child is the TextBlock holding
         // the counter text.
-        var includedCount = Layout.Badge("✓ Included: 0", IncludedBack, IncludedText); includedCount.Margin = new Thickness(0, 0, 10, 0); readyCounter = (TextBlock)((Border)includedCount).Child; Grid.SetColumn(includedCount, 0); summaryGrid.Children.Add(includedCount);
-        var reviewCount = Layout.Badge("⚠ Needs decision: 0", StudioTheme.Light.WarnBack, StudioTheme.Light.Warn); reviewCount.Margin = new Thickness(0, 0, 10, 0); reviewCounter = (TextBlock)((Border)reviewCount).Child; Grid.SetColumn(reviewCount, 1); summaryGrid.Children.Add(reviewCount);
-        var excludedCount = Layout.Badge("⊘ Excluded: 0", NeutralBack, Muted); excludedCount.Margin = new Thickness(0, 0, 10, 0); excludedCounter = (TextBlock)((Border)excludedCount).Child; Grid.SetColumn(excludedCount, 2); summaryGrid.Children.Add(excludedCount);
+        var includedBadge = Layout.Badge("✓ Included: 0", IncludedBack, IncludedText); includedBadge.Margin = new Thickness(0, 0, 10, 0); includedCounter = (TextBlock)includedBadge.Child; Grid.SetColumn(includedBadge, 0); summaryGrid.Children.Add(includedBadge);
+        var reviewBadge = Layout.Badge("⚠ Needs decision: 0", StudioTheme.Light.WarnBack, StudioTheme.Light.Warn); reviewBadge.Margin = new Thickness(0, 0, 10, 0); reviewCounter = (TextBlock)reviewBadge.Child; Grid.SetColumn(reviewBadge, 1); summaryGrid.Children.Add(reviewBadge);
+        var excludedBadge = Layout.Badge("⊘ Excluded: 0", NeutralBack, Muted); excludedBadge.Margin = new Thickness(0, 0, 10, 0); excludedCounter = (TextBlock)excludedBadge.Child; Grid.SetColumn(excludedBadge, 2); summaryGrid.Children.Add(excludedBadge);
         totalSummary = new TextBlock { Text = "0 elements in 0 groups", FontSize = 12, Foreground = Layout.Ink, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center }; Grid.SetColumn(totalSummary, 3); summaryGrid.Children.Add(totalSummary);
         summaryCard.Child = summaryGrid; header.Children.Add(summaryCard);
 
@@ -113,7 +113,7 @@ public sealed class ScopeReviewWindow : Window
             
             // Left-side content panel inside topRow
             var leftRowContent = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var badge = Layout.Badge("Status", System.Windows.Media.Colors.LightGray, System.Windows.Media.Colors.Black);
+            var badge = Layout.Badge("Status", Colors.LightGray, Colors.Black);
             row.StatusBadge = badge;
             row.StatusText = (TextBlock)badge.Child;
             // StatusBadge and StatusText must be assigned before this call, because it writes to
@@ -277,7 +277,7 @@ public sealed class ScopeReviewWindow : Window
         int unresolved = rows.Where(r => r.Choice == ScopeChoice.Review).Sum(r => r.Count);
         int excluded = rows.Where(r => r.Choice == ScopeChoice.Exclude).Sum(r => r.Count);
         int total = rows.Sum(r => r.Count);
-        readyCounter.Text = $"✓ Included: {included}";
+        includedCounter.Text = $"✓ Included: {included}";
         reviewCounter.Text = $"⚠ Needs decision: {unresolved}";
         excludedCounter.Text = $"⊘ Excluded: {excluded}";
         totalSummary.Text = $"{total} elements in {rows.Count} groups";
@@ -306,7 +306,7 @@ public sealed class ScopeReviewWindow : Window
     }
     private void ApplyFilter()
     {
-        bool unOnly = unresolvedOnlyCheck.IsChecked == true;
+        bool unresolvedOnly = unresolvedOnlyCheck.IsChecked == true;
         // Filters compare the displayed strings. A category or source whose name equals its "All"
         // entry text would therefore match everything. A null selection falls back to "All".
         string selectedCategory = categoryFilter.SelectedItem?.ToString() ?? "All categories";
@@ -317,7 +317,7 @@ public sealed class ScopeReviewWindow : Window
         {
             bool match = true;
             // Conditions are combined with AND; once one fails, the later checks are skipped.
-            if (unOnly && row.Choice != ScopeChoice.Review) match = false;
+            if (unresolvedOnly && row.Choice != ScopeChoice.Review) match = false;
             if (match && selectedCategory != "All categories" && row.Category != selectedCategory) match = false;
             if (match && selectedStatus != "All statuses")
             {

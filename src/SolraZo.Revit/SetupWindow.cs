@@ -29,7 +29,7 @@ public class SetupWindow : Window {
     private readonly TextBlock sourceDimLabel;
     private readonly TextBlock printedDimLabel;
     private readonly Button wallTargetBtn;
-    private readonly System.Action<string> updateRailSummary;
+    private readonly Action<string> updateRailSummary;
     private readonly TextBlock status;
     private readonly StackPanel stack;
     private readonly string summaryLabel;
@@ -50,8 +50,7 @@ public class SetupWindow : Window {
         summaryLabel = sourceSummary;
         // Initial rail text matches the default 1:100 scale and 0.4 mm nozzle. It is rewritten on
         // every printability refresh.
-        var guideRail = Layout.CreateGuidedRail(2, $"1:{100} · 0.4 mm nozzle · {summaryLabel}", out var updateRailSummary);
-        this.updateRailSummary = updateRailSummary;
+        var guideRail = Layout.CreateGuidedRail(2, $"1:100 · 0.4 mm nozzle · {summaryLabel}", out updateRailSummary);
         Grid.SetColumn(guideRail, 0);
         layout.Children.Add(guideRail);
         var main = new DockPanel { Margin = new Thickness(28, 24, 28, 20) };
@@ -76,7 +75,7 @@ public class SetupWindow : Window {
         // Outcome is set explicitly even though it defaults to Cancel, because a previous Back or
         // OK click may have changed it.
         cancel.Click += (_, _) => { Outcome = NavigationOutcome.Cancel; Close(); };
-            var ok = R(Layout.Button("Analyze model →"), "AnalyzeButton"); ok.IsDefault = true; ok.Background = Layout.Accent; ok.Foreground = Brushes.White; ok.BorderBrush = Layout.Accent; buttons.Children.Add(ok);
+            var ok = Named(Layout.Button("Analyze model →"), "AnalyzeButton"); ok.IsDefault = true; ok.Background = Layout.Accent; ok.Foreground = Brushes.White; ok.BorderBrush = Layout.Accent; buttons.Children.Add(ok);
         stack = new StackPanel();
         main.Children.Add(new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         var pageTitle = Layout.Text("PRINT SETUP", 11); pageTitle.Foreground = Layout.Accent; pageTitle.FontWeight = FontWeights.Bold;
@@ -84,7 +83,7 @@ public class SetupWindow : Window {
         var headline = Layout.Text("Configure your print", 26); headline.FontWeight = FontWeights.SemiBold; stack.Children.Add(headline);
         stack.Children.Add(Layout.Text("Choose model scale and printer limits. Wall thickness and printability update live.", 13));
 
-        // ADVANCED SETTINGS GATED BY REVIEW-MODE CONTRACT
+        // Advanced settings follow the Guided/Professional switch.
         advancedExpander = null;
 
         // Leaving professional mode collapses the advanced section. The callback tolerates a null
@@ -96,7 +95,7 @@ public class SetupWindow : Window {
 
         // CARD 1: MODEL SCALE
         var cardScale = Card("01  Model scale");
-        scale = R(new ComboBox {
+        scale = Named(new ComboBox {
             IsEditable = true,
             ItemsSource = new[] { "1:20", "1:25", "1:50", "1:75", "1:100", "1:150", "1:200", "1:250", "1:300", "1:400", "1:500", "1:600", "1:750", "1:1000", "1:2000" },
             Text = "1:100",
@@ -106,7 +105,7 @@ public class SetupWindow : Window {
 
         var preset = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) }; cardScale.Children.Add(preset);
         foreach (var n in new[] { 50, 100, 200, 500, 600, 1000 }) {
-            // Each preset writes to the editable text, which triggers the same telemetry refresh
+            // Each preset writes to the editable text, which triggers the same preview refresh
             // as typing.
             var b = Layout.Button("1:" + n); b.MinWidth = 60; b.Padding = new Thickness(8, 6, 8, 6); b.Click += (_, _) => scale.Text = "1:" + n;
             preset.Children.Add(b);
@@ -124,7 +123,7 @@ public class SetupWindow : Window {
 
         // CARD 2: PRINTER & BUILD VOLUME
         var cardPrinter = Card("02  Printer & build volume");
-        printer = R(new ComboBox { ItemsSource = new[] { "Custom FDM", "Bambu Lab A1", "Original Prusa MK4S" }, SelectedIndex = 0, Margin = new Thickness(0, 0, 0, 8) }, "PrinterPicker");
+        printer = Named(new ComboBox { ItemsSource = new[] { "Custom FDM", "Bambu Lab A1", "Original Prusa MK4S" }, SelectedIndex = 0, Margin = new Thickness(0, 0, 0, 8) }, "PrinterPicker");
         cardPrinter.Children.Add(printer);
 
         // Build volume dims placed inside Advanced Expander
@@ -133,7 +132,7 @@ public class SetupWindow : Window {
         string[] labels = { "Width   mm", "Depth   mm", "Height   mm", "Minimum wall   mm" };
         string[] values = { "220", "220", "250", "1.2" };
         for (int i = 0; i < 4; i++) {
-            inputs[i] = R(new TextBox { Text = values[i] }, new[] { "BuildWidth", "BuildDepth", "BuildHeight", "MinWall" }[i]);
+            inputs[i] = Named(new TextBox { Text = values[i] }, new[] { "BuildWidth", "BuildDepth", "BuildHeight", "MinWall" }[i]);
         }
         for (int i = 0; i < 3; i++) {
             var item = new StackPanel { Margin = new Thickness(0, 0, i == 2 ? 0 : 12, 0) };
@@ -149,7 +148,7 @@ public class SetupWindow : Window {
         nozzleRow.ColumnDefinitions.Add(new() { Width = new GridLength(160) });
         nozzleRow.ColumnDefinitions.Add(new());
         nozzleRow.Children.Add(new TextBlock { Text = "Nozzle diameter (mm):", VerticalAlignment = VerticalAlignment.Center });
-        nozzle = R(new ComboBox { IsEditable = true, ItemsSource = new[] { "0.2", "0.25", "0.3", "0.4", "0.5", "0.6", "0.8" }, Text = "0.4" }, "NozzlePicker");
+        nozzle = Named(new ComboBox { IsEditable = true, ItemsSource = new[] { "0.2", "0.25", "0.3", "0.4", "0.5", "0.6", "0.8" }, Text = "0.4" }, "NozzlePicker");
         Grid.SetColumn(nozzle, 1);
         nozzleRow.Children.Add(nozzle);
         wallStack.Children.Add(nozzleRow);
@@ -167,7 +166,7 @@ public class SetupWindow : Window {
             // refresh the preview.
             rb.Click += (_, _) => {
                 targetWallLines = lines;
-                UpdatePrintabilityTelemetry();
+                UpdatePrintabilityPreview();
             };
             wallLinesRow.Children.Add(rb);
         }
@@ -189,7 +188,7 @@ public class SetupWindow : Window {
         derivedBox.Child = derivedStack;
         wallStack.Children.Add(derivedBox);
 
-        wallTargetBtn = R(Layout.Button("Use derived target as wall target"), "WallTargetButton");
+        wallTargetBtn = Named(Layout.Button("Use derived target as wall target"), "WallTargetButton");
         wallTargetBtn.MinWidth = 200;
         wallStack.Children.Add(wallTargetBtn);
 
@@ -208,7 +207,7 @@ public class SetupWindow : Window {
 
         var scopeStack = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
         scopeStack.Children.Add(Layout.Text("Model scope:", 12));
-        scope = R(new ComboBox(), "ScopePicker");
+        scope = Named(new ComboBox(), "ScopePicker");
         scope.Items.Add(new ComboBoxItem { Content = $"Selected elements ({selectedCount})", IsEnabled = selectedCount > 0 });
         scope.Items.Add(new ComboBoxItem { Content = "Architectural elements in active 3D view" });
         // Item 0 is disabled when nothing is selected. Selected elements are chosen only if some
@@ -234,14 +233,14 @@ public class SetupWindow : Window {
         };
         // Typing in an editable ComboBox raises TextChanged from its inner TextBox. AddHandler
         // catches that bubbling routed event on the ComboBox itself.
-        scale.AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler((s, e) => UpdateScaleTelemetry()));
+        scale.AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler((s, e) => UpdateScalePreview()));
         // SelectionChanged on an editable ComboBox fires before its Text is updated. The refresh
         // is queued on the dispatcher so it reads the newly chosen value.
-        scale.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new System.Action(UpdateScaleTelemetry));
-        nozzle.AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler((s, e) => UpdatePrintabilityTelemetry()));
+        scale.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(UpdateScalePreview));
+        nozzle.AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler((s, e) => UpdatePrintabilityPreview()));
         // Queued for the same reason as the scale picker: Text lags behind the new selection.
-        nozzle.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new System.Action(UpdatePrintabilityTelemetry));
-        inputs[3].AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler((s, e) => UpdatePrintabilityTelemetry()));
+        nozzle.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(UpdatePrintabilityPreview));
+        inputs[3].AddHandler(TextBox.TextChangedEvent, new TextChangedEventHandler((s, e) => UpdatePrintabilityPreview()));
 
         wallTargetBtn.Click += (_, _) => {
             try {
@@ -253,7 +252,7 @@ public class SetupWindow : Window {
                 // Written in the current culture so that Parse reads it back on its first attempt.
                 inputs[3].Text = derived.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture);
                 status.Text = "";
-                UpdatePrintabilityTelemetry();
+                UpdatePrintabilityPreview();
             } catch { status.Text = "Enter a nozzle diameter between 0.2 and 0.8 mm."; }
         };
 
@@ -293,9 +292,9 @@ public class SetupWindow : Window {
             if (draft.Profile is not null) Profile = draft.Profile;
             Draft = draft;
             // Refreshes the callout and printability preview from the restored values.
-            UpdateScaleTelemetry();
+            UpdateScalePreview();
         } else {
-            this.UpdateScaleTelemetry();
+            UpdateScalePreview();
         }
     }
 
@@ -303,7 +302,7 @@ public class SetupWindow : Window {
     /// Accepts either a bare denominator or the "1:" form, so "1:87.5" and "87.5" both give 87.5.
     /// Surrounding whitespace is trimmed on both sides of the prefix.
     /// </summary>
-    public static double ParseScale(string value) { var text = value.Trim(); if (text.StartsWith("1:", System.StringComparison.Ordinal)) text = text[2..].Trim(); return Parse(text); }
+    public static double ParseScale(string value) { var text = value.Trim(); if (text.StartsWith("1:", StringComparison.Ordinal)) text = text[2..].Trim(); return Parse(text); }
     /// <summary>
     /// Tries the user's culture first, then falls back to the invariant culture. Text typed as
     /// "0.4" still parses where the decimal separator is a comma. A value neither culture accepts
@@ -315,9 +314,9 @@ public class SetupWindow : Window {
     /// name. The scope must already be set on the window, which is why the constructor sets it
     /// before any control is built.
     /// </summary>
-    private T R<T>(T control, string name) where T : FrameworkElement { control.Name = name; RegisterName(name, control); return control; }
+    private T Named<T>(T control, string name) where T : FrameworkElement { control.Name = name; RegisterName(name, control); return control; }
 
-    private void UpdateScaleTelemetry() {
+    private void UpdateScalePreview() {
         try {
             var scaleDenom = ParseScale(scale.Text);
             // Rejects zero, negative, NaN and infinite denominators before they reach the division
@@ -326,16 +325,16 @@ public class SetupWindow : Window {
             // The callout uses a fixed 10 m reference cube, which is 10000 mm. At 1:100 it prints
             // as 100 mm, and at 1:200 as 50 mm.
             double printedMm = 10000.0 / scaleDenom;
-            sourceDimLabel.Text = $"Source reference: 10.0 × 10.0 × 10.0 m";
+            sourceDimLabel.Text = "Source reference: 10.0 × 10.0 × 10.0 m";
             printedDimLabel.Text = $"Printed size at 1:{scaleDenom:g}: {printedMm:0.##} × {printedMm:0.##} × {printedMm:0.##} mm";
-            UpdatePrintabilityTelemetry();
+            UpdatePrintabilityPreview();
         } catch {
             sourceDimLabel.Text = "Custom scale entered.";
             printedDimLabel.Text = "Enter a valid positive scale denominator.";
         }
     }
 
-    private void UpdatePrintabilityTelemetry() {
+    private void UpdatePrintabilityPreview() {
         double nozzleDia = 0.4;
         // The nozzle is read invariant-first and then in the current culture. Anything outside
         // 0.2–0.8 mm, or unparseable, leaves the 0.4 mm default in place so the live preview
@@ -347,7 +346,7 @@ public class SetupWindow : Window {
 
         double scaleVal = 100.0;
         // An unreadable scale keeps 1:100 for the preview rather than blanking it. Error text for
-        // the scale is shown by UpdateScaleTelemetry.
+        // the scale is shown by UpdateScalePreview.
         try { scaleVal = ParseScale(scale.Text); } catch { }
 
         double derived = PrintabilityCalculator.DerivePrintedThickness(nozzleDia, targetWallLines);
@@ -394,5 +393,5 @@ public class SetupWindow : Window {
     }
     private Expander? advancedExpander;
 
-    private System.Windows.Controls.StackPanel Card(string title) { var card = new StackPanel(); var label = Layout.Text(title, 16); label.FontWeight = System.Windows.FontWeights.SemiBold; card.Children.Add(label); stack.Children.Add(Layout.Card(card)); return card; }
+    private StackPanel Card(string title) { var card = new StackPanel(); var label = Layout.Text(title, 16); label.FontWeight = FontWeights.SemiBold; card.Children.Add(label); stack.Children.Add(Layout.Card(card)); return card; }
 }

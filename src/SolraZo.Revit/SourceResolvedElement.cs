@@ -11,7 +11,7 @@ namespace SolraZo.Revit;
 /// <param name="AccumulatedTransform">Transform from document to World coordinates.</param>
 /// <param name="SourceKey">Stable identifier for matching elements across documents.</param>
 /// <param name="IsSite">Whether this element comes from the project site.</param>
-/// <param name="LinkInstancePath">Path of link instances leading to this element (e.g., "LinkA.rvt > LinkB.rvt").</param>
+/// <param name="LinkInstancePath">Path of link instances leading to this element (e.g. "50", or "50/77" when nested; empty in the host).</param>
 /// <param name="IsTerrain">True when <paramref name="Element"/> is a terrain element.</param>
 public record SourceResolvedElement(
 	Element Element,

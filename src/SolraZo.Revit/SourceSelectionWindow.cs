@@ -52,7 +52,7 @@ namespace SolraZo.Revit
             if (initialSummary != null) currentBounds = initialSummary.CombinedBoundsMm;
 
             Layout.Style(this, "SolraZo | What would you like to print?", width: 1040, height: 740);
-            // This must come before any Name call, which registers controls in this scope.
+            // This must come before any Named call, which registers controls in this scope.
             NameScope.SetNameScope(this, new NameScope());
 
             var root = new Grid();
@@ -90,8 +90,8 @@ namespace SolraZo.Revit
             summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             summaryGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             
-            countsSummary = Name(new TextBlock { Text = $"Included: 0 sources · Excluded: 0 sources", FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Layout.Ink }, "CountsSummary");
-            dimensionsSummary = Name(new TextBlock { Text = $"Combined dimensions: 0 × 0 × 0 mm", FontSize = 13, HorizontalAlignment = HorizontalAlignment.Right, Foreground = Layout.Ink }, "DimensionsSummary");
+            countsSummary = Named(new TextBlock { Text = "Included: 0 sources · Excluded: 0 sources", FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Layout.Ink }, "CountsSummary");
+            dimensionsSummary = Named(new TextBlock { Text = "Combined dimensions: 0 × 0 × 0 mm", FontSize = 13, HorizontalAlignment = HorizontalAlignment.Right, Foreground = Layout.Ink }, "DimensionsSummary");
             
             Grid.SetColumn(countsSummary, 0);
             summaryGrid.Children.Add(countsSummary);
@@ -114,7 +114,7 @@ namespace SolraZo.Revit
                 Outcome = NavigationOutcome.Cancel;
                 Close();
             };
-            var continueButton = Name(Layout.Button("Continue to print setup →"), "ContinueButton");
+            var continueButton = Named(Layout.Button("Continue to print setup →"), "ContinueButton");
             // Enter triggers Continue.
             continueButton.IsDefault = true;
             continueButton.Background = Layout.Accent;
@@ -159,7 +159,7 @@ namespace SolraZo.Revit
                 var idx = i;
                 var panel = new StackPanel { Margin = new Thickness(0, 0, i == 2 ? 0 : 10, 0) };
                 var radio = new RadioButton { Content = presetLabels[i], FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4) };
-                presetRadios[i] = Name(radio, "PresetRadio_" + i);
+                presetRadios[i] = Named(radio, "PresetRadio_" + i);
                 panel.Children.Add(presetRadios[i]);
                 panel.Children.Add(new TextBlock { Text = presetDescriptions[i], FontSize = 12, Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap });
                 Grid.SetColumn(panel, i);
@@ -172,7 +172,7 @@ namespace SolraZo.Revit
 
             // Core toggles
             var togglesStack = CreateCard("02  Building & site toggles");
-            buildingCheck = Name(new CheckBox
+            buildingCheck = Named(new CheckBox
             {
                 Content = "Building elements (walls, floors, roofs, doors, windows, stairs, columns)",
                 IsChecked = true,
@@ -181,7 +181,7 @@ namespace SolraZo.Revit
             }, "BuildingToggle");
             togglesStack.Children.Add(buildingCheck);
 
-            siteCheck = Name(new CheckBox
+            siteCheck = Named(new CheckBox
             {
                 Content = "Site elements (terrain & paving included by default; planting, roads, and generic objects reviewed)",
                 IsChecked = false,
@@ -209,7 +209,7 @@ namespace SolraZo.Revit
             }
 
             var extentStack = CreateCard("04  Geometry extent");
-            extentPicker = Name(new ComboBox(), "ExtentPicker");
+            extentPicker = Named(new ComboBox(), "ExtentPicker");
             extentPicker.Items.Add(new ComboBoxItem { Content = "Current non-template 3D view (respects visibility and section box)" });
             extentPicker.Items.Add(new ComboBoxItem
             {
@@ -257,12 +257,12 @@ namespace SolraZo.Revit
             terrainBaseNumeric.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(180) });
             terrainBaseNumeric.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(140) });
             terrainBaseNumeric.Children.Add(new TextBlock { Text = "Base thickness (mm):", VerticalAlignment = VerticalAlignment.Center });
-            terrainBaseThicknessInput = Name(new TextBox { Text = Draft.TerrainBaseThicknessMm.ToString("F1", CultureInfo.InvariantCulture) }, "TerrainBaseThickness");
+            terrainBaseThicknessInput = Named(new TextBox { Text = Draft.TerrainBaseThicknessMm.ToString("F1", CultureInfo.InvariantCulture) }, "TerrainBaseThickness");
             Grid.SetColumn(terrainBaseThicknessInput, 1);
             terrainBaseNumeric.Children.Add(terrainBaseThicknessInput);
             terrainBaseContentStack.Children.Add(terrainBaseNumeric);
 
-            terrainBaseApprovalCheck = Name(new CheckBox
+            terrainBaseApprovalCheck = Named(new CheckBox
             {
                 Content = "Approve terrain-base construction (vertical walls + flat underside)",
                 IsChecked = Draft.TerrainBaseApproved,
@@ -377,7 +377,7 @@ namespace SolraZo.Revit
         /// RegisterName needs the NameScope set on the window beforehand. A name used twice makes
         /// registration throw.
         /// </summary>
-        private T Name<T>(T control, string name) where T : FrameworkElement
+        private T Named<T>(T control, string name) where T : FrameworkElement
         {
             control.Name = name;
             RegisterName(name, control);
@@ -466,8 +466,8 @@ namespace SolraZo.Revit
             if (building && !site && !anyLinks) return SourcePreset.BuildingOnly;
             if (building && site && !anyLinks) return SourcePreset.BuildingAndSite;
             // This is reached only when building and site are both on and at least one link is
-            // checked. All loaded links must be checked. With no links at all, line 412 has
-            // already matched.
+            // checked. All loaded links must be checked. With no links at all, the
+            // BuildingAndSite check above has already matched.
             if (building && site && allLinks && (linkCheckboxes.Count == 0 || anyLinks)) return SourcePreset.BuildingLinksAndSite;
             
             return SourcePreset.Custom;
@@ -475,8 +475,7 @@ namespace SolraZo.Revit
 
         private void SyncPresetFromToggles()
         {
-            var detected = DetermineCurrentPreset();
-            UpdatePresetRadios(detected);
+            UpdatePresetRadios(DetermineCurrentPreset());
         }
 
         private void UpdatePresetRadios(SourcePreset preset)

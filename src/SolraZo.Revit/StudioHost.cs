@@ -11,7 +11,7 @@ namespace SolraZo.Revit;
 /// </summary>
 internal sealed class StudioHost : IStudioHost
 {
-    private UIApplication? io;
+    private UIApplication? app;
     /// <summary>
     /// This instance is passed to both scope collection and capture.
     /// </summary>
@@ -23,11 +23,11 @@ internal sealed class StudioHost : IStudioHost
 
     public StudioHost(UIApplication app)
     {
-        io = app;
+        this.app = app;
         viewId = -1;
     }
 
-    private UIDocument UI => io!.ActiveUIDocument;
+    private UIDocument UI => app!.ActiveUIDocument;
     private Document Doc => UI.Document;
 
     public string ProjectTitle => Doc.Title;
@@ -75,12 +75,12 @@ internal sealed class StudioHost : IStudioHost
 
     private List<PrintView> CollectViews()
     {
-        var views = new FilteredElementCollector(Doc).OfClass(typeof(View)).Cast<View>().Where(Printable).ToList();
+        var printable = new FilteredElementCollector(Doc).OfClass(typeof(View)).Cast<View>().Where(Printable).ToList();
         // 3D views come first, then sections, each sorted by name. A section always counts as
         // having a box.
-        return views.OfType<View3D>().OrderBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase)
+        return printable.OfType<View3D>().OrderBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase)
                     .Select(v => new PrintView(v.Id.Value, v.Name, false, v.IsSectionBoxActive))
-                .Concat(views.Where(v => v is not View3D).OrderBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase)
+                .Concat(printable.Where(v => v is not View3D).OrderBy(v => v.Name, StringComparer.CurrentCultureIgnoreCase)
                     .Select(v => new PrintView(v.Id.Value, v.Name, true, true)))
                 .ToList();
     }

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SolraZo.Core;
-using WPF = System.Windows.Controls;
 
 // The studio: the floating Settings window. Plain code instead of XAML.
 
@@ -182,7 +181,7 @@ public sealed partial class StudioWindow : Window
             panel.Children.Add(new TextBlock { Text = extra, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
         if (topic.Default != null)
             panel.Children.Add(new TextBlock { Text = "Default: " + topic.Default,
-                FontSize = Indent, Foreground = B(theme.Muted), Margin = new Thickness(0, 6, 0, 0) });
+                FontSize = 12, Foreground = B(theme.Muted), Margin = new Thickness(0, 6, 0, 0) });
         panel.Children.Add(new TextBlock
         {
             Text = named ? "Click the name or press F1 to read more on solrazo.example"
@@ -248,7 +247,7 @@ public sealed partial class StudioWindow : Window
     };
 
     // Follows a measurement field on a row, so its unit reads after the number.
-    WPF.StackPanel WithUnit(FrameworkElement control, string unit) => new()
+    StackPanel WithUnit(FrameworkElement control, string unit) => new()
     {
         Orientation = Orientation.Horizontal,
         Children = { control, UnitText(unit) },
@@ -256,17 +255,17 @@ public sealed partial class StudioWindow : Window
 
     // A text box that shows grey example text while it is empty. The grey text
     // is a separate label laid over the box, so reading the box never sees it.
-    WPF.Grid Placeholder(WPF.TextBox box, string text)
+    Grid Placeholder(TextBox box, string text)
     {
         // The label ignores the mouse, so clicks on it reach the box underneath.
-        var shown = new WPF.TextBlock
+        var shown = new TextBlock
         {
             Text = text, FontSize = 12.5, Foreground = B(theme.Muted),
             Margin = new Thickness(9, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false,
         };
         void Refresh() => shown.Visibility = box.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-        var grid = new WPF.Grid();
+        var grid = new Grid();
         grid.Children.Add(box);
         // Added after the box, so it is drawn on top.
         grid.Children.Add(shown);
@@ -297,12 +296,12 @@ public sealed partial class StudioWindow : Window
         return b;
     }
 
-    WPF.DockPanel SubHeading(string text)
+    DockPanel SubHeading(string text)
     {
         var line = new Border { Height = 1, Background = B(theme.Border), VerticalAlignment = VerticalAlignment.Center };
         var label = new TextBlock
         {
-            Text = text, FontSize = Indent, FontWeight = FontWeights.SemiBold,
+            Text = text, FontSize = 12, FontWeight = FontWeights.SemiBold,
             Foreground = B(theme.Muted), Margin = new Thickness(0, 0, 8, 0),
         };
         // The label docks left and the line fills the rest of the width.
@@ -315,25 +314,25 @@ public sealed partial class StudioWindow : Window
     }
 
     // A numbered card: a chip with the step, the step name and a box for the step's parts.
-    WPF.StackPanel Card(Panel parent, string number, string title)
+    StackPanel Card(Panel parent, string number, string title)
     {
-        var body = new WPF.StackPanel();
-        var head = new WPF.StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+        var body = new StackPanel();
+        var head = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
         head.Children.Add(new ChamferBorder
         {
             Width = 24, Height = 24, Cut = 6, Fill = B(theme.Accent), Margin = new Thickness(0, 0, 10, 0),
             Child = new TextBlock
             {
                 Text = number, Foreground = B(theme.AccentText), FontWeight = FontWeights.ExtraBold,
-                FontSize = Indent, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+                FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             },
         });
         head.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
         body.Children.Add(head);
         parent.Children.Add(new ChamferBorder
         {
-            Child = body, Fill = B(theme.Panel), Stroke = B(theme.Border), Cut = Indent,
-            Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 0, 0, Indent),
+            Child = body, Fill = B(theme.Panel), Stroke = B(theme.Border), Cut = 12,
+            Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 0, 0, 12),
         });
         return body;
     }
@@ -416,7 +415,7 @@ public sealed partial class StudioWindow : Window
             // When ticked, the stored relief is kept if it is positive, otherwise it becomes 0.6;
             // when unticked it is 0. For example, stored 0 and ticked gives 0.6, stored 1.5 and
             // ticked stays 1.5.
-            double site = siteBox.IsChecked == true ? options.SiteReliefMm > 0 ? options.SiteReliefMm : 0.6 : 0;
+            double site = siteBox.IsChecked == true ? options.SiteReliefMm > 0 ? options.SiteReliefMm : MassingOptions.DefaultSiteRelief : 0;
             bool planMode = planModelBox.IsChecked == true;
             planCutRow.Visibility = planMode ? Visibility.Visible : Visibility.Collapsed;
             stairsRow.Visibility = planMode ? Visibility.Collapsed : Visibility.Visible;
@@ -444,7 +443,7 @@ public sealed partial class StudioWindow : Window
                 standInBox.IsChecked == true,
                 mergeBox.IsChecked == true,
                 overhangBox.IsChecked == true,
-                Parse(bridgeBox.Text) ?? 20,
+                Parse(bridgeBox.Text) ?? MassingOptions.DefaultOverhangBridge,
                 stairsBox.SelectedIndex != 1,
                 options.Railings);
             // Validate runs before the assignment, so options only ever holds a set that passed.

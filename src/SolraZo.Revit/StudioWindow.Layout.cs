@@ -117,16 +117,16 @@ public sealed partial class StudioWindow : Window
         var settingsPanel = new StackPanel { Margin = new Thickness(16, 0, 12, 8) };
         var what = Card(settingsPanel, "1", "What to print");
         var presetBar = new WrapPanel();
-        presets = new[]
+        presets = new (SourcePreset Preset, string Label, string Topic)[]
         {
             (SourcePreset.BuildingOnly, "Building", "building"), (SourcePreset.BuildingAndSite, "Building + site", "building-site"),
             (SourcePreset.BuildingLinksAndSite, "Building + links + site", "links-site"),
         }.Select(p =>
         {
-            var b = Segment(p.Item2, "Preset", "Preset" + p.Item1);
-            b.IsChecked = draft.Preset == p.Item1;
-            AttachHelp(b, p.Item3);
-            b.Checked += PresetChecked(p.Item1);
+            var b = Segment(p.Label, "Preset", "Preset" + p.Preset);
+            b.IsChecked = draft.Preset == p.Preset;
+            AttachHelp(b, p.Topic);
+            b.Checked += PresetChecked(p.Preset);
             presetBar.Children.Add(b);
             return b;
         }).ToArray();
@@ -352,7 +352,7 @@ public sealed partial class StudioWindow : Window
         progressTime = UnitText("", 0);
         progressOverlay = new ChamferBorder
         {
-            Fill = B(theme.Panel), Stroke = B(theme.Border), Cut = Indent, Padding = new Thickness(20, 16, 20, 16),
+            Fill = B(theme.Panel), Stroke = B(theme.Border), Cut = 12, Padding = new Thickness(20, 16, 20, 16),
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed,
             Child = new StackPanel { Children = { progressText, progressTime, Command("Cancel", CancelClicked) } },
         };
@@ -852,10 +852,10 @@ public sealed partial class StudioWindow : Window
                 var pieces = MassingSection.Cut(l.Mesh, z, PrintLayerMm, cancel);
                 var cap = Color.Multiply(l.Color, 0.7f);
                 cap.A = 255;
-                return (l.Key, new[] { Geometry(pieces.Below, l.Color, lines, 0), Geometry(pieces.Cap, cap, 0, 0) });
+                return (l.Key, Models: new[] { Geometry(pieces.Below, l.Color, lines, 0), Geometry(pieces.Cap, cap, 0, 0) });
             }).ToList(), cancel);
             if (version != cutVersion) return;
-            GeometryModel3D[] Of(params string[] keys) => cut.Where(c => keys.Contains(c.Key)).SelectMany(c => c.Item2).ToArray();
+            GeometryModel3D[] Of(params string[] keys) => cut.Where(c => keys.Contains(c.Key)).SelectMany(c => c.Models).ToArray();
             // Overhang fill is what stands in for supports; closed gaps bridge openings.
             section = (Of("Model", "Thickened", "Furniture"), Of("Overhang"), Of("Sealed"));
             Draw(cut);

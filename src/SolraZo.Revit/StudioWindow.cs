@@ -1,12 +1,9 @@
 using System.Windows;
 using System.Windows.Media;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfBrush = System.Windows.Media.SolidColorBrush;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using SolraZo.Core;
-using System.Windows.Media.Effects;
 
 namespace SolraZo.Revit;
 

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ControlsPanel=System.Windows.Controls.Panel;
 
 namespace SolraZo.Revit;
 
@@ -44,7 +43,7 @@ internal sealed class WorkProgressWindow:Window{
     // step begins.
     window.ContentRendered+=(_,_)=>{
       window.watch.Start();timer.Start();
-      if(background)System.Threading.Tasks.Task.Run(()=>work(window.Report,window.cancellation.Token)).ContinueWith(task=>{
+      if(background)Task.Run(()=>work(window.Report,window.cancellation.Token)).ContinueWith(task=>{
         // A single inner exception is unwrapped from the AggregateException so callers see the
         // exception that the work threw.
         if(task.IsFaulted)error=task.Exception!.InnerExceptions.Count==1?task.Exception.InnerException:task.Exception;

@@ -58,10 +58,10 @@ internal sealed class WorkflowSession : IDisposable
     public List<GeometryFailure> Failures { get; } = [];
     public Dictionary<long,long> TriangleContributions { get; } = [];
     /// <summary>
-    /// Default massing options hold a ThinPartPolicy default value, two true flags and 0.6. Fields
+    /// Default massing options hold ThinPartPolicy.Thicken, two true flags and 0.6. Fields
     /// left null remain unset here.
     /// </summary>
-    public MassingOptions MassingOptions { get; set; } = new MassingOptions(null, null, default(ThinPartPolicy), true, true, 0.6);
+    public MassingOptions MassingOptions { get; set; } = new MassingOptions(null, null, ThinPartPolicy.Thicken, true, true, 0.6);
     public GeometrySnapshot? GeometrySnapshot { get; set; }
     public ExportOptionsDraft? ExportOptionsDraft { get; set; }
     public MassingInput? MassingInput { get; set; }

@@ -1,6 +1,6 @@
 /* Stands in for SolraZo.Engine.dll, the native massing engine, on Linux: an ELF library under the
    engine's file name with its three exports, solrazo_build, solrazo_license and solrazo_free, over
-   the MassingWire version-15 bytes (002_SolraZoCore/src/MassingWire.cs).
+   the MassingWire version-15 bytes (src/SolraZo.Core/MassingWire.cs).
    Build reads the request and answers from it: one tile holding the captured triangles scaled to
    print millimetres, with its check figures computed from those triangles. It FILLS, SEALS AND
    THICKENS NOTHING, clips nothing and splits nothing: an open source mesh comes back open, with a

@@ -1,5 +1,5 @@
 using System; using System.Globalization; using System.Text.Json; using SolraZo.Core;
-static class ProseImmersionTest {
+static class RepresentationSessionTest {
  public static void Run() {
   Assert.Equal(ScopeRules.Default(false,false,"Pool Table Real","Pool Table Real"),ScopeChoice.Exclude);
   // Builds a Corrupt issue for element 1 so that only the action, choice and approval flag vary

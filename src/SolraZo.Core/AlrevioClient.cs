@@ -178,7 +178,7 @@ public sealed class AlrevioClient
     {
         // The limit is 95 × 1,048,576 = 99,614,720 bytes, checked before any bytes leave the
         // machine.
-        if (file.Length > 95L * 1048576)
+        if (file.Length > AlrevioConfig.MaxFileBytes)
             throw new AlrevioException($"The print file is {file.Length / 1048576.0:0} MB; "
                 + "alrevio.store takes up to 95 MB. "
                 + "Save it and send it to ALREVIO another way (e.g. a shared folder).");

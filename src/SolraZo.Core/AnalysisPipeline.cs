@@ -44,5 +44,5 @@ public static class Analyzer
     /// orientations: 300x50x100 against 200x250x400 becomes 50,100,300 against 200,250,400 and
     /// fits. The 1e-8 slack keeps exact fits from failing on rounding.
     /// </summary>
-    public static bool Fits(double x,double y,double z,PrintProfile p){ var a=FrameworkCompat.Order(new[]{x,y,z}).ToArray(); var b=FrameworkCompat.Order(new[]{p.BedX,p.BedY,p.BedZ}).ToArray(); return FrameworkCompat.Zip(a,b).All(v=>v.Item1<=v.Item2+1e-8); }
+    public static bool Fits(double x,double y,double z,PrintProfile p){ var a=new[]{x,y,z}.Order().ToArray(); var b=new[]{p.BedX,p.BedY,p.BedZ}.Order().ToArray(); return a.Zip(b).All(v=>v.First<=v.Second+1e-8); }
 }

@@ -12,9 +12,9 @@ public static class DoorGeometryRules
             subcategory.ToLowerInvariant(), @"[^\p{L}\p{N}]+", " ").Trim();
         // Punctuation becomes spaces, so "Door-Swing" matches "swing"; the phrases match as
         // substrings, so "mounting spaces" counts too.
-        return FrameworkCompat.Split(norm, ' ', StringSplitOptions.RemoveEmptyEntries)
+        return norm.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                    .Any(w => w == "swing" || w == "swings" || w == "clearance" || w == "clearances")
-            || norm.AsSpan().Contains("mounting space".AsSpan(), StringComparison.Ordinal)
-            || norm.AsSpan().Contains("opening zone".AsSpan(), StringComparison.Ordinal);
+            || norm.Contains("mounting space", StringComparison.Ordinal)
+            || norm.Contains("opening zone", StringComparison.Ordinal);
     }
 }

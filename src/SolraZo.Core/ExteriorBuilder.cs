@@ -67,10 +67,10 @@ public static class ExteriorBuilder
                 // faces are still tested.
                 var low = grid.At(new Point3(box.MinX - h, box.MinY - h, box.MinZ - h));
                 var high = grid.At(new Point3(box.MaxX + h, box.MaxY + h, box.MaxZ + h));
-                int sealed_ = 0;
-                for (int z = Math.Max(0, low.Item3); z <= Math.Min(grid.Z - 1, high.Item3); z++)
-                    for (int y = Math.Max(0, low.Item2); y <= Math.Min(grid.Y - 1, high.Item2); y++)
-                        for (int x = Math.Max(0, low.Item1); x <= Math.Min(grid.X - 1, high.Item1); x++)
+                int carved = 0;
+                for (int z = Math.Max(0, low.z); z <= Math.Min(grid.Z - 1, high.z); z++)
+                    for (int y = Math.Max(0, low.y); y <= Math.Min(grid.Y - 1, high.y); y++)
+                        for (int x = Math.Max(0, low.x); x <= Math.Min(grid.X - 1, high.x); x++)
                         {
                             var p = grid.Center(x, y, z);
                             if (opening.Contains(p, 0, options.RecessDepthMm, 0) && ExteriorGrid.Solid(grid.Get(x, y, z)))
@@ -78,7 +78,7 @@ public static class ExteriorBuilder
                                 // Cells in the recess are reset to outdoor air, so later probes
                                 // treat the recess as outside.
                                 grid.Cells[grid.Index(x, y, z)] = 4;
-                                sealed_++;
+                                carved++;
                             }
                         }
                 // The recess backing must be supported at the minimum printable wall thickness.
@@ -101,7 +101,7 @@ public static class ExteriorBuilder
                         "Recess backing does not meet the minimum thickness. Reduce recess depth or repair the enclosure; no outward frame was added.",true));
                 // Below three cells across there is no interior cell left to carve, so the opening
                 // counts as unresolved.
-                if (sealed_ == 0 || opening.Width < 3 * h || opening.Height < 3 * h)
+                if (carved == 0 || opening.Width < 3 * h || opening.Height < 3 * h)
                     issues.Add(new(
                         "UnresolvedOpening",[opening.ElementId],
                         "Opening cannot be resolved at this sampling pitch.",true));
@@ -112,8 +112,8 @@ public static class ExteriorBuilder
         {
             // Probing the inner side past the seal depth; outdoor air there too means the opening
             // passes straight through.
-            var outside = grid.Get(opening.Center - ExteriorGeometry.Multiply(opening.Outward, opening.SealDepth + 2 * h));
-            if (outside == 4)
+            var innerCell = grid.Get(opening.Center - ExteriorGeometry.Multiply(opening.Outward, opening.SealDepth + 2 * h));
+            if (innerCell == 4)
                 issues.Add(new ExteriorIssue(
                     "OutdoorPassage",
                     [opening.ElementId],
@@ -127,7 +127,7 @@ public static class ExteriorBuilder
         var parts = ExteriorSurface.Components(surface, sources.SelectMany(s => s.SourceIds).Concat(safeOpenings.Select(o => o.ElementId)).Distinct().ToArray(), cancel);
 
         progress("Checking exterior deviation");
-        var source_distance = new SurfaceDistance(envelopeTriangles.Concat(openingMeshes.SelectMany(s => s.Triangles)));
+        var sourceDistance = new SurfaceDistance(envelopeTriangles.Concat(openingMeshes.SelectMany(s => s.Triangles)));
         double maxError = 0;
         foreach (Point3 sample in surface.SelectMany(t => new[] { t.A, t.B, t.C }).Distinct())
         {
@@ -136,8 +136,7 @@ public static class ExteriorBuilder
             // deviation maximum.
             if (safeOpenings.Any(o => o.Contains(sample, 0, options.RecessDepthMm, h)))
                 continue;
-            double distance = source_distance.Distance(sample, h * 2);
-            maxError = Math.Max(maxError, distance);
+            maxError = Math.Max(maxError, sourceDistance.Distance(sample, h * 2));
         }
         // The 1e-6 slack keeps samples lying exactly one pitch away from being reported.
         if (maxError > h + 1e-6)
@@ -165,21 +164,21 @@ public static class ExteriorBuilder
                     continue;
                 if (exposedSurface.Distance(center, h * 2) > h + 1e-6)
                     foreach (long id in source.SourceIds) unresolved.Add(id);
-                bool thin = false;
+                bool inSolid = false;
                 double measured = 0;
                 // Walks inward, counting the first solid run; the walk stops at MinWall + 2h, so
                 // longer runs are not measured further.
                 for (double d = h; d <= profile.MinWall + 2 * h; d += h)
                     if (ExteriorGrid.Solid(grid.Get(center - ExteriorGeometry.Multiply(normal, d))))
                     {
-                        thin = true;
+                        inSolid = true;
                         measured += h;
                     }
-                    else if (thin)
+                    else if (inSolid)
                         break;
                 // One cell of slack allows for voxel rounding; for example MinWall 1.0, h 0.25
                 // flags runs under 0.75.
-                if (thin && measured < profile.MinWall - h)
+                if (inSolid && measured < profile.MinWall - h)
                     foreach (long id in source.SourceIds) lost.Add(id);
             }
         }

@@ -29,7 +29,7 @@ public sealed class ExteriorGrid
     /// Anything beyond the grid reads as outdoor air, so probes near the edge never throw.
     /// </summary>
     public byte Get(int x,int y,int z)=>x<0||y<0||z<0||x>=X||y>=Y||z>=Z?(byte)4:Cells[Index(x,y,z)];
-    public byte Get(Point3 p){var i=At(p);return Get(i.Item1,i.Item2,i.Item3);}
+    public byte Get(Point3 p){var i=At(p);return Get(i.x,i.y,i.z);}
     /// <summary>
     /// Solid covers envelope (1), opening (2) and enclosed void (8), and leaves out outdoor air
     /// (4).
@@ -105,19 +105,19 @@ public sealed class ExteriorGrid
             // Any cell still 0 after the outdoor flood belongs to an enclosed void and starts a
             // new region.
             if(Cells[i]!=0)continue;
-            tail=0;head=0;int a=X,b=Y,c=Z,sx=0,sy=0,sz=0;
+            tail=0;head=0;int minX=X,minY=Y,minZ=Z,maxX=0,maxY=0,maxZ=0;
             void Inner(int n){if(Cells[n]==0){Cells[n]=8;queue[tail++]=n;}}
             Inner(i);
             while(head<tail)
             {
                 int n=queue[head++];int x=n%X,y=(n/X)%Y,z=n/(X*Y);
-                a=Math.Min(a,x);b=Math.Min(b,y);c=Math.Min(c,z);sx=Math.Max(sx,x);sy=Math.Max(sy,y);sz=Math.Max(sz,z);Neighbors(n,Inner);
+                minX=Math.Min(minX,x);minY=Math.Min(minY,y);minZ=Math.Min(minZ,z);maxX=Math.Max(maxX,x);maxY=Math.Max(maxY,y);maxZ=Math.Max(maxZ,z);Neighbors(n,Inner);
                 if(head%262144==0)cancel.ThrowIfCancellationRequested();
             }
             // Region bounds run over whole cells, so the maximum edge is at index + 1.
             regions.Add(new FilledRegion(tail,new Bounds(
-                Origin.X+a*H,Origin.Y+b*H,Origin.Z+c*H,
-                Origin.X+(sx+1)*H,Origin.Y+(sy+1)*H,Origin.Z+(sz+1)*H)));
+                Origin.X+minX*H,Origin.Y+minY*H,Origin.Z+minZ*H,
+                Origin.X+(maxX+1)*H,Origin.Y+(maxY+1)*H,Origin.Z+(maxZ+1)*H)));
         }
         return regions;
     }

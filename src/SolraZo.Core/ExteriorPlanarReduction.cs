@@ -153,7 +153,7 @@ internal static class ExteriorPlanarReduction
             var holes = loops.Where(Hole).ToList();
             if (outer == null || holes.Count == 0 || loops.Count(Outer) != 1)
                 return null;
-            var constraints = new List<(Lattice, Lattice)>();
+            var constraints = new List<(Lattice From, Lattice To)>();
             foreach (var l in loops)
                 for (int i = 0; i < l.Count; i++)
                     constraints.Add((L(l[i]), L(l[(i + 1) % l.Count])));
@@ -193,10 +193,10 @@ internal static class ExteriorPlanarReduction
                         candidates.Add((j, dx * dx + dy * dy + dz * dz));
                     }
                     candidates.Sort((a, b) => a.Length.CompareTo(b.Length));
-                    int query = Math.Min(64, candidates.Count);
-                    for (int query2 = 0; query2 < query; query2++)
+                    int tries = Math.Min(64, candidates.Count);
+                    for (int k = 0; k < tries; k++)
                     {
-                        int i = candidates[query2].Index;
+                        int i = candidates[k].Index;
                         var rp = L(ring2[(i + ring2.Count - 1) % ring2.Count]);
                         var r = L(ring2[i]);
                         var rn = L(ring2[(i + 1) % ring2.Count]);
@@ -206,7 +206,7 @@ internal static class ExteriorPlanarReduction
                             continue;
                         bool blocked = false;
                         foreach (var c in constraints)
-                            if (c.Item1 != h && c.Item2 != h && c.Item1 != r && c.Item2 != r && SegmentsIntersect(h, r, c.Item1, c.Item2, normal))
+                            if (c.From != h && c.To != h && c.From != r && c.To != r && SegmentsIntersect(h, r, c.From, c.To, normal))
                             {
                                 blocked = true;
                                 break;

@@ -278,7 +278,7 @@ public sealed class SurfaceDistance
             if (n.Faces is { } faces)
             {
                 foreach (var t in faces)
-                    best = Math.Min(best, Square(p, t));
+                    best = Math.Min(best, SquaredDistance(p, t));
                 return;
             }
 
@@ -296,39 +296,39 @@ public sealed class SurfaceDistance
         return Math.Sqrt(best);
     }
 
-    static double Square(Point3 p, Triangle t)
+    static double SquaredDistance(Point3 p, Triangle t)
     {
         // Ericson's closest point on a closed triangle.
-        static double Len(Point3 s) => Dot(s, s);
+        static double LengthSquared(Point3 s) => Dot(s, s);
         var ab = t.B - t.A;
         var ac = t.C - t.A;
         var ap = p - t.A;
         var d1 = Dot(ab, ap);
         var d2 = Dot(ac, ap);
-        if (d1 <= 0 && d2 <= 0) return Len(ap);
+        if (d1 <= 0 && d2 <= 0) return LengthSquared(ap);
         var bp = p - t.B;
         var d3 = Dot(ab, bp);
         var d4 = Dot(ac, bp);
-        if (d3 >= 0 && d4 <= d3) return Len(bp);
+        if (d3 >= 0 && d4 <= d3) return LengthSquared(bp);
         var vc = d1 * d4 - d3 * d2;
         if (vc <= 0 && d1 >= 0 && d3 <= 0)
-            return Len(p - (t.A + ExteriorGeometry.Multiply(ab, d1 / (d1 - d3))));
+            return LengthSquared(p - (t.A + ExteriorGeometry.Multiply(ab, d1 / (d1 - d3))));
         var cp = p - t.C;
         var d5 = Dot(ab, cp);
         var d6 = Dot(ac, cp);
-        if (d6 >= 0 && d5 <= d6) return Len(cp);
+        if (d6 >= 0 && d5 <= d6) return LengthSquared(cp);
         var vb = d5 * d2 - d1 * d6;
         if (vb <= 0 && d2 >= 0 && d6 <= 0)
-            return Len(p - (t.A + ExteriorGeometry.Multiply(ac, d2 / (d2 - d6))));
+            return LengthSquared(p - (t.A + ExteriorGeometry.Multiply(ac, d2 / (d2 - d6))));
         var va = d3 * d6 - d5 * d4;
         if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0)
-            return Len(p - (t.B + ExteriorGeometry.Multiply(t.C - t.B, (d4 - d3) / (d4 - d3 + d5 - d6))));
+            return LengthSquared(p - (t.B + ExteriorGeometry.Multiply(t.C - t.B, (d4 - d3) / (d4 - d3 + d5 - d6))));
         // Only reached when the point projects inside the triangle. A degenerate triangle with a
         // zero total gives an infinite or NaN result here.
         var denominator = 1 / (va + vb + vc);
         var v = vb * denominator;
         var w = vc * denominator;
-        return Len(p - (t.A + ExteriorGeometry.Multiply(ab, v) + ExteriorGeometry.Multiply(ac, w)));
+        return LengthSquared(p - (t.A + ExteriorGeometry.Multiply(ab, v) + ExteriorGeometry.Multiply(ac, w)));
     }
 
     internal static double Dot(Point3 a, Point3 b) => EnvelopeOpening.Dot(a, b);

@@ -10,7 +10,7 @@ namespace SolraZo.Core;
 /// </summary>
 public static class FrameworkAssemblies
 {
-    static readonly string Folder = System.IO.Path.GetDirectoryName(typeof(FrameworkAssemblies).Assembly.Location)!;
+    static readonly string Folder = Path.GetDirectoryName(typeof(FrameworkAssemblies).Assembly.Location)!;
     static bool installed;
 
     public static void Install()
@@ -24,7 +24,7 @@ public static class FrameworkAssemblies
     static Assembly? Resolve(object? sender, ResolveEventArgs args)
     {
         var requested = new AssemblyName(args.Name);
-        var path = System.IO.Path.Combine(Folder, requested.Name + ".dll");
+        var path = Path.Combine(Folder, requested.Name + ".dll");
         if (!File.Exists(path)) return null;
         try
         {

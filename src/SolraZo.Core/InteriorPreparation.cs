@@ -1,10 +1,8 @@
 namespace SolraZo.Core;
 
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Threading;
 
 public static class InteriorPreparation {
@@ -22,7 +20,7 @@ public static class InteriorPreparation {
         if (interiorCells == 0) issues.Add(new("NoEnclosedInterior", Array.Empty<long>(), "No enclosed interior was found. Repair the enclosure or review supported local closures; a global bounding mass is never substituted.", true));
         // An opening counts as open when any non-degenerate triangle has outdoor air two pitches
         // along its unnormalised face normal, scaled to length 2*h.
-        bool OpenAt(IReadOnlyList<Triangle> ts) => ts.Any(t => { var n=ExteriorGeometry.Multiply(t.A+t.B+t.C,1/3.0); var ab=Point3.Cross(t.B-t.A,t.C-t.A); return ab.Length>0 && enclosure.Get(n+ExteriorGeometry.Multiply(ab,2*h/ab.Length))==Outdoor; });
+        bool OpenAt(IReadOnlyList<Triangle> ts) => ts.Any(t => { var center=ExteriorGeometry.Multiply(t.A+t.B+t.C,1/3.0); var normal=Point3.Cross(t.B-t.A,t.C-t.A); return normal.Length>0 && enclosure.Get(center+ExteriorGeometry.Multiply(normal,2*h/normal.Length))==Outdoor; });
         var exclusionProposals = new List<ClosureProposal>();
         foreach (var e in exclusions) {
             if (e.Original.Count == 0 || OpenAt(e.Original)) { exclusionProposals.Add(e); if (!e.Supported) issues.Add(new("MissingEnclosure", e.ElementIds, "Excluded enclosure has no supported bounded planar closure. Retain or repair the element.", true)); }
@@ -57,8 +55,8 @@ public static class InteriorPreparation {
         if (recess) foreach (var o in openingProposals) {
             // The search box uses the larger of seal depth and recess depth, padded by one pitch
             // on every side, and is clamped to the grid in the loops below.
-            var product = PrintMesh.BoundsOf(ExteriorGeometry.Box(o with { SealDepth = Math.Max(o.SealDepth, options.RecessDepthMm) }));
-            var lo=repaired.At(new(product.MinX-h,product.MinY-h,product.MinZ-h)); var hi=repaired.At(new(product.MaxX+h,product.MaxY+h,product.MaxZ+h)); int n=0;
+            var box = PrintMesh.BoundsOf(ExteriorGeometry.Box(o with { SealDepth = Math.Max(o.SealDepth, options.RecessDepthMm) }));
+            var lo=repaired.At(new(box.MinX-h,box.MinY-h,box.MinZ-h)); var hi=repaired.At(new(box.MaxX+h,box.MaxY+h,box.MaxZ+h)); int n=0;
             for(int k=Math.Max(0,lo.z);k<=Math.Min(repaired.Z-1,hi.z);k++) for(int j=Math.Max(0,lo.y);j<=Math.Min(repaired.Y-1,hi.y);j++) for(int i=Math.Max(0,lo.x);i<=Math.Min(repaired.X-1,hi.x);i++)
                 if(o.Contains(repaired.Center(i,j,k),0,options.RecessDepthMm,0) && ExteriorGrid.Solid(repaired.Get(i,j,k))) { repaired.Cells[repaired.Index(i,j,k)]=Outdoor; n++; }
             // A recess may not leave an unsupported printed shell: the backing behind it must reach the minimum wall.
@@ -76,10 +74,10 @@ public static class InteriorPreparation {
         var ids = printable.SelectMany(m => m.SourceIds).Concat(exclusionProposals.SelectMany(c => c.ElementIds)).Distinct().ToArray();
         progress($"Validating {exterior.Count:N0} exterior triangles and separating components");
         var separated = ExteriorSurface.Components(exterior, ids, cancel);
-        var all2 = printable.SelectMany(m => m.Triangles).Concat(exclusionProposals.Where(c => c.Supported).SelectMany(c => c.Patch)).ToArray();
-        progress($"Building surface indexes for exterior accuracy checks");
+        var sourceTriangles = printable.SelectMany(m => m.Triangles).Concat(exclusionProposals.Where(c => c.Supported).SelectMany(c => c.Patch)).ToArray();
+        progress("Building surface indexes for exterior accuracy checks");
         double maxErr = 0;
-        var source = new SurfaceDistance(all2); var output=new SurfaceDistance(exterior);
+        var source = new SurfaceDistance(sourceTriangles); var exteriorDistance=new SurfaceDistance(exterior);
         var lost = new HashSet<long>(); var thin = new HashSet<long>();
         var points = exterior.SelectMany(t => new[] { t.A, t.B, t.C }).Distinct();
         foreach (var p in points) {
@@ -94,17 +92,17 @@ public static class InteriorPreparation {
         foreach(var t in m.Triangles) {
             // Degenerate triangles have no normal and are skipped. Otherwise the normal is made
             // unit length so the probe steps below are in millimetres.
-            cancel.ThrowIfCancellationRequested(); var p=ExteriorGeometry.Multiply(t.A+t.B+t.C,1/3.0); var ab=Point3.Cross(t.B-t.A,t.C-t.A); if(ab.Length==0)continue; ab=ExteriorGeometry.Multiply(ab,1/ab.Length);
+            cancel.ThrowIfCancellationRequested(); var p=ExteriorGeometry.Multiply(t.A+t.B+t.C,1/3.0); var normal=Point3.Cross(t.B-t.A,t.C-t.A); if(normal.Length==0)continue; normal=ExteriorGeometry.Multiply(normal,1/normal.Length);
             // Only source faces that see outdoor air two pitches out are checked, except those
             // inside a recessed opening's reach.
-            if(repaired.Get(p+ExteriorGeometry.Multiply(ab,2*h))==Outdoor && !(recess&&openingProposals.Any(o=>o.Contains(p,0,Math.Max(o.SealDepth,options.RecessDepthMm),h)))) {
-                if(output.Distance(p,2*h)>h+1e-6) foreach(var id in m.SourceIds) lost.Add(id);
+            if(repaired.Get(p+ExteriorGeometry.Multiply(normal,2*h))==Outdoor && !(recess&&openingProposals.Any(o=>o.Contains(p,0,Math.Max(o.SealDepth,options.RecessDepthMm),h)))) {
+                if(exteriorDistance.Distance(p,2*h)>h+1e-6) foreach(var id in m.SourceIds) lost.Add(id);
                 // March inward from h up to MinWall + 2h, counting solid cells from the first
                 // solid hit until the first gap. For example, with h = 1 and MinWall = 3, two
-                // solid cells give blocked = 2, which is not below 3 - 1, so the face is not
+                // solid cells give measured = 2, which is not below 3 - 1, so the face is not
                 // flagged.
-                bool positive=false;double blocked=0;for(double d=h;d<=profile.MinWall+2*h;d+=h){ if(ExteriorGrid.Solid(repaired.Get(p-ExteriorGeometry.Multiply(ab,d)))){positive=true;blocked+=h;}else if(positive)break;}
-                if(positive && blocked<profile.MinWall-h) foreach(var id in m.SourceIds) thin.Add(id);
+                bool inSolid=false;double measured=0;for(double d=h;d<=profile.MinWall+2*h;d+=h){ if(ExteriorGrid.Solid(repaired.Get(p-ExteriorGeometry.Multiply(normal,d)))){inSolid=true;measured+=h;}else if(inSolid)break;}
+                if(inSolid && measured<profile.MinWall-h) foreach(var id in m.SourceIds) thin.Add(id);
             }
         }
         if(lost.Count>0) issues.Add(new("LostExteriorDetail",lost.ToArray(),"Retained exterior detail exceeds the sampling tolerance. Refine resolution or explicitly simplify/exclude these elements.",true));

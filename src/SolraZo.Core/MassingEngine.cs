@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace SolraZo.Core;
 
-/// <summary>Engine orchestration. Revit-free and safe on revit-test-runner's main thread.</summary>
+/// <summary>Engine orchestration. Revit-free and safe on Revit's main thread.</summary>
 public static class MassingEngine
 {
     /// <summary>Run the native engine over a source value captured on Revit's main thread.</summary>
@@ -14,7 +14,7 @@ public static class MassingEngine
         MassingOptions options,
         Action<string>? progress,
         CancellationToken cancel,
-        long maxDetail = 110000000L)
+        long maxDetail = MassingOptions.DefaultMaxDetail)
     {
         profile.Validate();
         options.Validate();
@@ -77,7 +77,7 @@ public static class MassingEngine
                 minZ = Math.Min(minZ, mesh.Xyz[v + 2]); maxZ = Math.Max(maxZ, mesh.Xyz[v + 2]);
             }
         // With no vertices at all, the minimum stays at positive infinity.
-        if (!FrameworkCompat.IsFinite(minX))
+        if (!double.IsFinite(minX))
             throw new ArgumentException("No source geometry was captured.");
         return new Bounds(minX * scale, minY * scale, minZ * scale,
                           maxX * scale, maxY * scale, maxZ * scale);

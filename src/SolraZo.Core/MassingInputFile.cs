@@ -51,25 +51,25 @@ public static class MassingInputFile
         if (version is not (1 or 2 or 3)) throw new InvalidDataException("Not a SolraZo capture file.");
         var origin = new Point3(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
         int sourceElements = reader.ReadInt32();
-        int meshes = reader.ReadInt32();
-        var list = new List<SourceMesh>(meshes);
-        for (int i = 0; i < meshes; i++)
+        int meshCount = reader.ReadInt32();
+        var meshes = new List<SourceMesh>(meshCount);
+        for (int i = 0; i < meshCount; i++)
         {
             string key = reader.ReadString();
-            long element = reader.ReadInt64();
+            long elementId = reader.ReadInt64();
             string category = reader.ReadString();
             string name = reader.ReadString();
             var xyz = new float[reader.ReadInt32()];
             for (int j = 0; j < xyz.Length; j++) xyz[j] = reader.ReadSingle();
             // v1 captures predate the role and site-detail flags: keep them importable.
-            list.Add(version >= 2
-                ? new SourceMesh(key, element, category, name, xyz, reader.ReadBoolean(), (MeshRole)reader.ReadInt32())
-                : new SourceMesh(key, element, category, name, xyz, false, MeshRole.Other));
+            meshes.Add(version >= 2
+                ? new SourceMesh(key, elementId, category, name, xyz, reader.ReadBoolean(), (MeshRole)reader.ReadInt32())
+                : new SourceMesh(key, elementId, category, name, xyz, false, MeshRole.Other));
         }
         var problems = JsonSerializer.Deserialize<List<SourceProblem>>(reader.ReadString()) ?? new();
         Bounds? clip = null;
         // v1/v2 captures predate the extraction bound.
         if (version >= 3 && reader.ReadBoolean()) clip = new Bounds(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
-        return new MassingInput(list, problems, origin, sourceElements, clip);
+        return new MassingInput(meshes, problems, origin, sourceElements, clip);
     }
 }

@@ -34,7 +34,7 @@ public static class MassingLegend
         var total = r.Tiles.Sum(t => t.Check.VolumeMm3);
         var unit = r.UnitVolumeMm3;
         // The kit's volume: the layer-0 tiles, counted only when a kit was built.
-        var solidVolume = r.KitPieces.Count > 0
+        var kitVolume = r.KitPieces.Count > 0
             ? r.Tiles.Where(t => t.Layer == 0).Sum(t => t.Check.VolumeMm3)
             : 0;
 
@@ -46,7 +46,7 @@ public static class MassingLegend
         var thickened = r.ThickenedAmount * unit;
         var sealed_ = r.SealedAmount * unit;
         var overhang = r.OverhangAmount * unit;
-        var parts = thickened + sealed_ + overhang + solidVolume;
+        var parts = thickened + sealed_ + overhang + kitVolume;
 
         // The parts cannot claim more than the whole, otherwise the model
         // row would go negative.
@@ -58,23 +58,23 @@ public static class MassingLegend
             thickened *= scale;
             sealed_ *= scale;
             overhang *= scale;
-            solidVolume *= scale;
+            kitVolume *= scale;
             parts = total;
         }
 
         // Clamped so the model row never shows a negative volume.
-        var solid = Math.Max(0, total - parts);
+        var modelVolume = Math.Max(0, total - parts);
 
         var p = r.Preview;
         // The furniture sits on the tail of the model's index buffer, so its
         // indices are taken off the end of the model mesh.
         var model = p.Model;
-        var jointCount = p.Furniture.Indices.Length;
+        var furnitureIndexCount = p.Furniture.Indices.Length;
         // If the furniture has more indices than the model, the model mesh is kept whole.
-        if (jointCount > 0 && jointCount <= model.Indices.Length)
+        if (furnitureIndexCount > 0 && furnitureIndexCount <= model.Indices.Length)
         {
             // The vertex array is kept as it is; only the trailing indices are dropped.
-            var kept = model.Indices.Length - jointCount;
+            var kept = model.Indices.Length - furnitureIndexCount;
             model = new MassingMesh(model.Vertices,
                 model.Indices.Take(kept).ToArray());
         }
@@ -83,7 +83,7 @@ public static class MassingLegend
         {
             new("Model", "Your model",
                 "Walls, floors, roofs and everything else from Revit, with enclosed interiors filled solid.",
-                solid, Share(solid), model),
+                modelVolume, Share(modelVolume), model),
 
             new("Thickened", "Thickened",
                 "Parts thinner than the thinnest printable wall, made thick enough to print.",
@@ -99,7 +99,7 @@ public static class MassingLegend
 
             new("Furniture", "Furniture kit",
                 "Furniture printed as separate numbered pieces on their own plates.",
-                solidVolume, Share(solidVolume), p.Furniture),
+                kitVolume, Share(kitVolume), p.Furniture),
         };
 
         // Empty rows are dropped, except the model itself.

@@ -13,17 +13,17 @@ namespace SolraZo.Core
         ThinPartPolicy ThinParts = ThinPartPolicy.Thicken,
         bool SplitToFit = true,
         bool FlatBase = true,
-        double SiteReliefMm = 0.6,
+        double SiteReliefMm = MassingOptions.DefaultSiteRelief,
         bool SmartSplit = false,
         bool AlignToBuilding = true,
         bool PlanModel = false,
-        double PlanCutMm = 1200.0,
+        double PlanCutMm = MassingOptions.DefaultPlanCut,
         bool FurnitureKit = true,
         bool KitGenericModels = false,
         bool KitStandIns = true,
         bool KitMergeSmall = false,
         bool PrintableOverhangs = false,
-        double OverhangBridgeMm = 20.0,
+        double OverhangBridgeMm = MassingOptions.DefaultOverhangBridge,
         bool RemoveInteriorStairs = true,
         RailingStyle Railings = RailingStyle.Auto)
     {
@@ -73,20 +73,20 @@ namespace SolraZo.Core
             // A null pitch or seal-gap width is not checked and passes. Checks run in order and
             // throw on the first bad setting, so only one message reaches the host. The negated
             // range test also rejects NaN and infinities.
-            if (PitchMm is { } p && !(FrameworkCompat.IsFinite(p) && p >= 0.02 && p <= 5.0))
+            if (PitchMm is { } p && !(double.IsFinite(p) && p >= 0.02 && p <= 5.0))
                 throw new ArgumentException("Resolution must be between 0.02 and 5 mm.");
             // Zero is accepted here, unlike pitch, whose 0.02 mm floor keeps it above zero.
-            if (SealGapsMm is { } s && !(FrameworkCompat.IsFinite(s) && s >= 0.0 && s <= 50.0))
+            if (SealGapsMm is { } s && !(double.IsFinite(s) && s >= 0.0 && s <= 50.0))
                 throw new ArgumentException("Sealed gap width must be between 0 and 50 mm.");
             // Zero is valid and means the fully flat terrain base.
-            if (!(FrameworkCompat.IsFinite(SiteReliefMm) && SiteReliefMm >= 0.0 && SiteReliefMm <= 5.0))
+            if (!(double.IsFinite(SiteReliefMm) && SiteReliefMm >= 0.0 && SiteReliefMm <= 5.0))
                 throw new ArgumentException("Raised site detail must be between 0 and 5 mm.");
             // Zero is allowed. The upper bound follows MaxOverhangBridge, so the message tracks
             // it.
-            if (!(FrameworkCompat.IsFinite(OverhangBridgeMm) && OverhangBridgeMm >= 0.0 && OverhangBridgeMm <= MaxOverhangBridge))
+            if (!(double.IsFinite(OverhangBridgeMm) && OverhangBridgeMm >= 0.0 && OverhangBridgeMm <= MaxOverhangBridge))
                 throw new ArgumentException(string.Format(
                     "Open spans must be between 0 and {0:0} mm.", MaxOverhangBridge));
-            if (!(FrameworkCompat.IsFinite(PlanCutMm) && PlanCutMm >= MinPlanCut && PlanCutMm <= MaxPlanCut))
+            if (!(double.IsFinite(PlanCutMm) && PlanCutMm >= MinPlanCut && PlanCutMm <= MaxPlanCut))
                 throw new ArgumentException(string.Format(
                     "The plan cut height must be between {0:0.0} and {1:0.0} m above the floor.",
                     MinPlanCut / 1000.0, MaxPlanCut / 1000.0));

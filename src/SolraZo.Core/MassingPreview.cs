@@ -21,18 +21,18 @@ public sealed record MassingPreview(
 {
     /// <summary>The overhang fill, or an empty mesh when there is none.</summary>
     public MassingMesh Overhang => OverhangFill ?? new MassingMesh(
-        System.Array.Empty<float>(), System.Array.Empty<int>());
+        Array.Empty<float>(), Array.Empty<int>());
 
     /// <summary>The furniture mesh, or an empty mesh when there is none.</summary>
     public MassingMesh Furniture => FurnitureMesh ?? new MassingMesh(
-        System.Array.Empty<float>(), System.Array.Empty<int>());
+        Array.Empty<float>(), Array.Empty<int>());
 }
 
 /// <summary>
 /// Raised when the massing cannot be calculated at its pitch; carries the
 /// suggested pitch to retry with.
 /// </summary>
-public sealed class MassingTooLargeException : System.Exception
+public sealed class MassingTooLargeException : Exception
 {
     /// <summary>Creates the exception with its message and the suggested pitch.</summary>
     public MassingTooLargeException(string message, double suggestedPitch)

@@ -38,7 +38,7 @@ public static class MassingSection
         if (cell <= 0) throw new ArgumentOutOfRangeException(nameof(cell));
         // The plane is raised a little, so triangles that merely touch it are
         // counted below it.
-        var below = z + cell * 0.001;
+        var planeZ = z + cell * 0.001;
 
         var lower = new List<float>();
         var upper = new List<float>();
@@ -60,7 +60,7 @@ public static class MassingSection
             {
                 var baseIndex = idx[i + k] * 3;
                 tri[k] = (v[baseIndex], v[baseIndex + 1], v[baseIndex + 2]);
-                if (tri[k].Z < below) n++;
+                if (tri[k].Z < planeZ) n++;
             }
 
             if (n == 3) { Add(lower, tri[0], tri[1], tri[2]); continue; }
@@ -74,13 +74,13 @@ public static class MassingSection
             {
                 // With one vertex below, that vertex is picked; with two below, the single vertex
                 // above is picked.
-                if ((tri[k].Z < below) == odd) { start = k; break; }
+                if ((tri[k].Z < planeZ) == odd) { start = k; break; }
             }
             var a = tri[start];
             var b = tri[(start + 1) % 3];
             var c = tri[(start + 2) % 3];
-            var ab = At(a, b, below);
-            var ac = At(a, c, below);
+            var ab = At(a, b, planeZ);
+            var ac = At(a, c, planeZ);
 
             // All three pieces keep the winding order of the original triangle.
             Add(odd ? lower : upper, a, ab, ac);
@@ -93,7 +93,7 @@ public static class MassingSection
         }
 
         // The cap lies at the raised height, matching the split vertices, not at z itself.
-        var (cap, capArea) = Fill(slivers, below, cell, cancel);
+        var (cap, capArea) = Fill(slivers, planeZ, cell, cancel);
         return new MassingSectionCut(Mesh(lower), Mesh(upper), cap, capArea);
     }
 
@@ -130,9 +130,9 @@ public static class MassingSection
         List<(double ax, double ay, double bx, double by)> segments,
         double z, double cell, CancellationToken cancel)
     {
-        void Emit(List<float> quads, ref double area, (double, double) span, double y0, double y1)
+        void Emit(List<float> quads, ref double area, (double X0, double X1) span, double y0, double y1)
         {
-            float x0 = (float)span.Item1, x1 = (float)span.Item2;
+            float x0 = (float)span.X0, x1 = (float)span.X1;
             var a = (float)y0; var b = (float)y1; var c = (float)z;
             // Upward normal: counter-clockwise as seen from above.
             quads.AddRange(new[]
@@ -140,7 +140,7 @@ public static class MassingSection
                 x0, a, c, x1, a, c, x1, b, c,
                 x0, a, c, x1, b, c, x0, b, c,
             });
-            area += (span.Item2 - span.Item1) * (y1 - y0);
+            area += (span.X1 - span.X0) * (y1 - y0);
         }
 
         var quads = new List<float>();
@@ -169,7 +169,7 @@ public static class MassingSection
         }
 
         // Open runs: each span and the row edge it started at.
-        var deltas = new Dictionary<(double, double), double>();
+        var openRuns = new Dictionary<(double, double), double>();
         // Crossings of the current row, reused from row to row.
         var xs = new List<double>();
 
@@ -208,16 +208,16 @@ public static class MassingSection
             }
 
             // Close every run that stopped here.
-            foreach (var key in deltas.Keys.Where(s => !spans.Contains(s)).ToList())
+            foreach (var key in openRuns.Keys.Where(s => !spans.Contains(s)).ToList())
             {
                 // A run ends at the lower edge of the first row that no longer has its span.
-                Emit(quads, ref total, key, deltas[key], y0);
-                deltas.Remove(key);
+                Emit(quads, ref total, key, openRuns[key], y0);
+                openRuns.Remove(key);
             }
 
             // Runs that just started are measured from here.
             foreach (var s in spans)
-                if (!deltas.ContainsKey(s)) deltas[s] = y0;
+                if (!openRuns.ContainsKey(s)) openRuns[s] = y0;
         }
 
         return (Mesh(quads), total);

@@ -35,7 +35,6 @@ public static class MassingStl
         // no longer exists.
         try
         {
-            MeshCheck verified;
             using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024))
             {
                 Write(stream, result.Tiles.Select(t => t.Mesh).ToList(), origin, "SolraZo solid print model | millimetres | import at 100%", progress, cancel);
@@ -43,11 +42,11 @@ public static class MassingStl
             progress?.Invoke("Verifying the saved STL");
             // Verification reads the saved bytes, float rounding included, rather than the
             // in-memory meshes.
-            verified = Verify(temp, cancel);
+            var verified = Verify(temp, cancel);
             if (!verified.Watertight) throw new InvalidOperationException($"The saved STL failed verification ({verified.OpenOrNonManifoldEdges} open edges, {verified.DegenerateTriangles} degenerate triangles). Nothing was published.");
             // Last cancellation point; once the move has run, the export counts as published.
             cancel.ThrowIfCancellationRequested();
-            FrameworkCompat.Move(temp, dest, overwrite: true);
+            File.Move(temp, dest, overwrite: true);
             return new MassingExportSummary(dest, 1, verified.Triangles, verified.Shells, verified.Bounds, verified);
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
@@ -70,7 +69,7 @@ public static class MassingStl
             using (var zipStream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write))
             using (var zip = new System.IO.Compression.ZipArchive(zipStream, System.IO.Compression.ZipArchiveMode.Create))
             {
-                var manifest = new List<object>();
+                var partEntries = new List<object>();
                 // Any named tile switches the manifest rule and README to the storey wording; the
                 // plan check below takes precedence over it.
                 bool named = result.Tiles.Any(t => t.Name.Length > 0);
@@ -81,7 +80,7 @@ public static class MassingStl
                 {
                     cancel.ThrowIfCancellationRequested();
                     // Numbers stay in file order, which is also the print and layout order.
-                    var fileName = PartName(tile);
+                    var fileName = PartFileName(tile);
                     progress?.Invoke("Writing " + fileName);
                     // In create mode the archive allows only one open entry at a time, so this
                     // entry's stream must be closed before the next CreateEntry. Write leaves the
@@ -94,7 +93,7 @@ public static class MassingStl
                     var b = tile.Check.Bounds;
                     // Positions are relative to the shared origin. Part bounds starting at (150,
                     // 40, 30) with origin (100, 40, 0) give (50, 0, 30).
-                    manifest.Add(new
+                    partEntries.Add(new
                     {
                         File = fileName,
                         Storey = tile.Name,
@@ -115,9 +114,9 @@ public static class MassingStl
                         Units = "millimetres",
                         Scale = "1:" + profile.Scale.ToString("g", CultureInfo.InvariantCulture),
                         DetailMm = result.PitchMm,
-                        Parts = manifest,
+                        Parts = partEntries,
                         Kit = result.KitPieces.Select(k => new { k.Number, k.Name, k.Floor,
-                            Plate = result.Tiles.FirstOrDefault(t => t.Number == k.Plate) is { } kp ? PartName(kp) : "",
+                            Plate = result.Tiles.FirstOrDefault(t => t.Number == k.Plate) is { } kp ? PartFileName(kp) : "",
                             k.Outline, k.ElementId }),
                         Rule = plan
                             ? "Plan model: each storey is cut at plan height as well as under its slab. Every STL keeps its assembled position. Print each flat side down and stack them in file order; lift off the parts above a cut to show that floor's plan."
@@ -151,7 +150,7 @@ public static class MassingStl
                     // Only layers above zero are building parts; layer-0 tiles are the furniture
                     // plates listed below.
                     foreach (var tile in result.Tiles)
-                        if (tile.Layer > 0) readme.WriteLine($"{PartName(tile)}  {(tile.Name.Length > 0 ? tile.Name + ", " : "")}column {tile.Column}, row {tile.Row}, layer {tile.Layer}  {tile.Check.Bounds.X:0.#} x {tile.Check.Bounds.Y:0.#} x {tile.Check.Bounds.Z:0.#} mm");
+                        if (tile.Layer > 0) readme.WriteLine($"{PartFileName(tile)}  {(tile.Name.Length > 0 ? tile.Name + ", " : "")}column {tile.Column}, row {tile.Row}, layer {tile.Layer}  {tile.Check.Bounds.X:0.#} x {tile.Check.Bounds.Y:0.#} x {tile.Check.Bounds.Z:0.#} mm");
                     var kit = result.KitPieces;
                     if (kit.Count > 0)
                     {
@@ -160,7 +159,7 @@ public static class MassingStl
                         readme.WriteLine($"Furniture kit: {kit.Count} piece{(kit.Count == 1 ? "" : "s")} on {plateCount} plate{(plateCount == 1 ? "" : "s")}, one floor per plate. Print each plate as it is: the pieces already stand base down.");
                         readme.WriteLine("Each piece goes into the matching outline cut into its floor; the outline carries the piece's number, and pieces with a flat base also have it on their underside. Identical pieces share a number, so any of them fits.");
                         foreach (var plate in result.Tiles.Where(t => t.Layer == 0))
-                            readme.WriteLine($"{PartName(plate)}  {plate.Name}  {plate.Check.Shells} piece{(plate.Check.Shells == 1 ? "" : "s")}");
+                            readme.WriteLine($"{PartFileName(plate)}  {plate.Name}  {plate.Check.Shells} piece{(plate.Check.Shells == 1 ? "" : "s")}");
                         readme.WriteLine("Number  Piece  Floor  Plate");
                         // Identical pieces share a number, so each number is listed once with its
                         // count.
@@ -173,7 +172,7 @@ public static class MassingStl
                                 .Distinct().Select(n =>
                                 {
                                     var tile = result.Tiles.FirstOrDefault(t => t.Number == n);
-                                    return tile is null ? "-" : PartName(tile);
+                                    return tile is null ? "-" : PartFileName(tile);
                                 }));
                             string floor = string.Join(", ", g.Select(k => k.Floor.Length > 0 ? k.Floor : "-").Distinct());
                             // The number is right-aligned to six characters. A flag is added if
@@ -184,12 +183,12 @@ public static class MassingStl
                 }
             }
             cancel.ThrowIfCancellationRequested();
-            FrameworkCompat.Move(temp, dest, overwrite: true);
+            File.Move(temp, dest, overwrite: true);
             var bounds = result.PrintBoundsMm;
             // The parts' combined bounds are reported from the print bounds, moved to start at
             // 0,0,0 to match the shifted coordinates.
-            var verified = new MeshCheck((int)triangles, 0, shells, 0, 0, true, 0, 0, new Bounds(0, 0, 0, bounds.X, bounds.Y, bounds.Z));
-            return new MassingExportSummary(dest, result.Tiles.Count, triangles, shells, verified.Bounds, verified);
+            var summaryCheck = new MeshCheck((int)triangles, 0, shells, 0, 0, true, 0, 0, new Bounds(0, 0, 0, bounds.X, bounds.Y, bounds.Z));
+            return new MassingExportSummary(dest, result.Tiles.Count, triangles, shells, summaryCheck.Bounds, summaryCheck);
         }
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
@@ -290,7 +289,7 @@ public static class MassingStl
     }
 
     /// <summary>The name a part is saved under inside the bundle.</summary>
-    internal static string PartName(MassingTile tile) =>
+    internal static string PartFileName(MassingTile tile) =>
         tile.Name.Length > 0
             ? $"part-{tile.Number:D2}-{tile.Name.ToLowerInvariant().Replace(' ', '-')}.stl"
             : $"part-{tile.Number:D2}.stl";

@@ -62,14 +62,14 @@ public static class MassingThreeMf
             // column 1, row 1: X = 307.2 + 128 = 435.2 and Y = -307.2 + 128 = -179.2.
             var plateX = (i % cols * profile.BedX * 1.2) + (profile.BedX / 2);
             var plateY = (-(i / cols) * profile.BedY * 1.2) + (profile.BedY / 2);
-            var gridX = (b.MinX + b.MaxX) / 2;
-            var gridY = (b.MinY + b.MaxY) / 2;
-            var gridZ = (b.MinZ + b.MaxZ) / 2;
+            var centreX = (b.MinX + b.MaxX) / 2;
+            var centreY = (b.MinY + b.MaxY) / 2;
+            var centreZ = (b.MinZ + b.MaxZ) / 2;
             // Assembled positions are measured from the minimum corner of the print bounds, so the
             // reassembled model starts at the origin.
-            var assembledX = gridX - o.MinX;
-            var assembledY = gridY - o.MinY;
-            var assembledZ = gridZ - o.MinZ;
+            var assembledX = centreX - o.MinX;
+            var assembledY = centreY - o.MinY;
+            var assembledZ = centreZ - o.MinZ;
             // The mesh is centred on its bounds, so its lowest point is at minus half of b.Z.
             // Lifting by b.Z / 2 puts it on the plate at Z = 0.
             placements.Add(new Placement(i + 1, PartName(t), plateX, plateY, b.Z / 2, assembledX, assembledY, assembledZ));
@@ -278,7 +278,7 @@ public static class MassingThreeMf
             // This is checked once more after the archive is complete, so a late cancel still
             // leaves no file at the target.
             cancel.ThrowIfCancellationRequested();
-            FrameworkCompat.Move(temp, target, true);
+            File.Move(temp, target, true);
         }
         finally
         {
@@ -290,8 +290,8 @@ public static class MassingThreeMf
         var o = result.PrintBoundsMm;
         // Bounds span the print bounds from the origin and are not measured from the written
         // meshes. The other check fields are fixed.
-        var summaryMesh = new MeshCheck((int)tris, 0, shells, 0, 0, true, 0, 0, new Bounds(0, 0, 0, o.X, o.Y, o.Z));
-        return new MassingExportSummary(target, result.Tiles.Count, tris, shells, summaryMesh.Bounds, summaryMesh);
+        var summaryCheck = new MeshCheck((int)tris, 0, shells, 0, 0, true, 0, 0, new Bounds(0, 0, 0, o.X, o.Y, o.Z));
+        return new MassingExportSummary(target, result.Tiles.Count, tris, shells, summaryCheck.Bounds, summaryCheck);
     }
 
     /// <summary>A flat, valid 3MF: every part as its own object at its plate position, with no
@@ -375,7 +375,7 @@ public static class MassingThreeMf
                 }
             }
             cancel.ThrowIfCancellationRequested();
-            FrameworkCompat.Move(temp, target, true);
+            File.Move(temp, target, true);
         }
         finally
         {
@@ -383,8 +383,8 @@ public static class MassingThreeMf
         }
 
         var o = result.PrintBoundsMm;
-        var summaryMesh = new MeshCheck((int)tris, 0, shells, 0, 0, true, 0, 0, new Bounds(0, 0, 0, o.X, o.Y, o.Z));
-        return new MassingExportSummary(target, result.Tiles.Count, tris, shells, summaryMesh.Bounds, summaryMesh);
+        var summaryCheck = new MeshCheck((int)tris, 0, shells, 0, 0, true, 0, 0, new Bounds(0, 0, 0, o.X, o.Y, o.Z));
+        return new MassingExportSummary(target, result.Tiles.Count, tris, shells, summaryCheck.Bounds, summaryCheck);
     }
 
     private static void WriteMesh(Stream stream, MassingMesh mesh, int id, string uuid, double cx, double cy, double cz, CancellationToken cancel)
@@ -482,7 +482,7 @@ public static class MassingThreeMf
     /// still gets distinct UUIDs. The result depends only on the part index, so writing the same
     /// input twice gives the same UUIDs. For example, id 3 in role 1 gives "00000003-0001-…".
     /// </summary>
-    private static string Uuid(int id, int kind) => $"{id:x8}-{kind:x4}-4000-8000-5052494e5442";
+    private static string Uuid(int id, int role) => $"{id:x8}-{role:x4}-4000-8000-5052494e5442";
 
     private static string Int(int i) => i.ToString(CultureInfo.InvariantCulture);
 

@@ -5,20 +5,20 @@ using System.Text;
 
 namespace SolraZo.Core;
 
-/// <summary>The C# half of the named-memory wire format. Changing anything here means changing
-/// Wire.cpp too, and the version check will refuse a mismatched pair, which is the right answer:
+/// <summary>The C# half of the engine's wire format. Changing anything here means changing
+/// the engine too, and the version check will refuse a mismatched pair, which is the right answer:
 /// a silently misread mesh is a wrong print.</summary>
 public static class MassingWire
 {
     /// <summary>
     /// Both ends check magic and version first. Any change to field order or types must bump
-    /// Version here and in Wire.cpp together.
+    /// Version here and in the engine together.
     /// </summary>
     const int RequestMagic = 0x51504D4D;
     const int ResultMagic = 0x52504D4D;
     const int Version = 15;
 
-    /// <summary>What Revit hands the worker.</summary>
+    /// <summary>What Revit hands the engine.</summary>
     public static byte[] Request(MassingInput input, PrintProfile profile, MassingOptions options, long maxDetail)
     {
         // The writer is disposed before ms.ToArray(), which flushes it. leaveOpen keeps the stream
@@ -104,7 +104,7 @@ public static class MassingWire
 
             // A null Openings list is sent as a count of zero and comes back as an empty array,
             // not null.
-            var openings = input.Openings ?? System.Array.Empty<OpeningChoice>();
+            var openings = input.Openings ?? Array.Empty<OpeningChoice>();
             w.Write(openings.Count);
             foreach (var o in openings) { w.Write(o.X); w.Write(o.Y); w.Write(o.Z); w.Write(o.Open); }
         }
@@ -371,13 +371,13 @@ public static class MassingWire
     /// The count is in elements, not bytes, followed by the raw floats in host byte order. Example:
     /// 3 floats are 4 + 12 bytes.
     /// </summary>
-    static void Floats(BinaryWriter w, float[] a) { w.Write(a.Length); FrameworkCompat.Write(w, MemoryMarshal.AsBytes(a.AsSpan())); }
+    static void Floats(BinaryWriter w, float[] a) { w.Write(a.Length); w.Write(MemoryMarshal.AsBytes(a.AsSpan())); }
     /// <summary>
     /// The array is sized from the count, then filled directly through its byte view.
     /// </summary>
-    static float[] Floats(BinaryReader r) { var a = new float[r.ReadInt32()]; FrameworkCompat.Read(r, MemoryMarshal.AsBytes(a.AsSpan())); return a; }
-    static void Ints(BinaryWriter w, int[] a) { w.Write(a.Length); FrameworkCompat.Write(w, MemoryMarshal.AsBytes(a.AsSpan())); }
-    static int[] Ints(BinaryReader r) { var a = new int[r.ReadInt32()]; FrameworkCompat.Read(r, MemoryMarshal.AsBytes(a.AsSpan())); return a; }
+    static float[] Floats(BinaryReader r) { var a = new float[r.ReadInt32()]; r.BaseStream.ReadExactly(MemoryMarshal.AsBytes(a.AsSpan())); return a; }
+    static void Ints(BinaryWriter w, int[] a) { w.Write(a.Length); w.Write(MemoryMarshal.AsBytes(a.AsSpan())); }
+    static int[] Ints(BinaryReader r) { var a = new int[r.ReadInt32()]; r.BaseStream.ReadExactly(MemoryMarshal.AsBytes(a.AsSpan())); return a; }
 
     /// <summary>
     /// Vertices then indices, each with its own count.

@@ -49,12 +49,12 @@ public sealed record MeshCheck(
         for (int v = 0; v < vertices; v++)
         {
             float x = positions[v * 3], y = positions[v * 3 + 1], z = positions[v * 3 + 2];
-            if (!FrameworkCompat.IsFinite(x) || !FrameworkCompat.IsFinite(y) || !FrameworkCompat.IsFinite(z))
+            if (!float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(z))
                 finite = false;
             else
             {
-                minX = System.Math.Min(minX, x); minY = System.Math.Min(minY, y); minZ = System.Math.Min(minZ, z);
-                maxX = System.Math.Max(maxX, x); maxY = System.Math.Max(maxY, y); maxZ = System.Math.Max(maxZ, z);
+                minX = Math.Min(minX, x); minY = Math.Min(minY, y); minZ = Math.Min(minZ, z);
+                maxX = Math.Max(maxX, x); maxY = Math.Max(maxY, y); maxZ = Math.Max(maxZ, z);
             }
         }
         // Vertices with identical coordinates are welded into one; shells are
@@ -97,7 +97,7 @@ public sealed record MeshCheck(
             edges[t * 3 + 1] = ((long)b << 32) | (uint)c;
             edges[t * 3 + 2] = ((long)c << 32) | (uint)a;
         }
-        System.Array.Sort(edges);
+        Array.Sort(edges);
         int nonManifoldEdges = 0;
         for (int e = 0; e < edges.Length; e++)
         {
@@ -107,7 +107,7 @@ public sealed record MeshCheck(
             if (e + 1 < edges.Length && edges[e + 1] == edge) { nonManifoldEdges++; continue; }
             // Swapping the halves gives the same pair in reverse direction.
             long opposite = ((edge & 0xFFFFFFFFL) << 32) | (uint)(edge >> 32);
-            int index = System.Array.BinarySearch(edges, opposite);
+            int index = Array.BinarySearch(edges, opposite);
             // No opposite edge, or more than one copy of it.
             if (index < 0 || (index + 1 < edges.Length && edges[index + 1] == opposite)
                 || (index > 0 && edges[index - 1] == opposite))
@@ -143,7 +143,7 @@ public sealed record MeshCheck(
             // After the union all three corners share one root, so the first corner names the
             // shell.
             int shell = Root(a);
-            shellVolume[shell] = FrameworkCompat.GetValueOrDefault(shellVolume, shell) + volume;
+            shellVolume[shell] = shellVolume.GetValueOrDefault(shell) + volume;
         }
         // The negated test also counts a zero or NaN volume as inverted.
         int inverted = shellVolume.Values.Count(x => !(x > 0));

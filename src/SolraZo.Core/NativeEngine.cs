@@ -101,7 +101,7 @@ internal static class NativeEngine
             var registration = cancel.Register(() => *flag = 1);
             try
             {
-                var status = 0;
+                int status;
                 byte* output = null;
                 long length = 0;
                 fixed (byte* bytes = request)
@@ -109,8 +109,7 @@ internal static class NativeEngine
                     status = build(
                         bytes, request.Length, progressPointer, flag, &output, &length);
                 }
-                var payload = Take(output, length);
-                return (status, payload);
+                return (status, Take(output, length));
             }
             finally
             {

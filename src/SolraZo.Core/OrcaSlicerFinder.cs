@@ -56,7 +56,7 @@ public static class OrcaSlicerFinder
                 .Max();
 
             if (build is not null)
-                found.Add(new SlicerInstall("OrcaSlicer", storeAlias, build, Store: true));
+                found.Add(new SlicerInstall(SlicerInstall.Orca, storeAlias, build, Store: true));
         }
 
         // The registered icon path is preferred. The Program Files location is only a fallback
@@ -68,7 +68,7 @@ public static class OrcaSlicerFinder
         // An unreadable desktop version becomes 0.0, so any Store build with a version outranks
         // it.
         if (desktopExe is not null && exists(desktopExe))
-            found.Add(new SlicerInstall("OrcaSlicer", desktopExe,
+            found.Add(new SlicerInstall(SlicerInstall.Orca, desktopExe,
                 ParseVersion(desktopVersion) ?? new System.Version(0, 0), Store: false));
 
         // The sort is stable, so on equal versions the Store entry, added first, wins. With

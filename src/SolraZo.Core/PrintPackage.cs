@@ -35,7 +35,7 @@ public static class PrintPackage{
          replacements=replacements??Array.Empty<GeometryReplacement>(),
 concept="0.5.0",
 modelState=requiresSlicerRepair?"RequiresSlicerUnionRepair":"ExportedForSlicerReview",
-         remodeling=remodeling,
+         remodeling,
          units="millimeters",project,generated=DateTime.UtcNow,sourceOriginMm,
          transform="STL local vertex + AssemblyOffsetMm = assembled print coordinate. Multiply by scale and add SourceOriginMm to recover Revit model millimeters.",
          profile=report.Profile,grid=new{plan.Columns,plan.Rows,plan.Layers},cells=plan.Cells,planNotes=plan.Notes,
@@ -82,5 +82,5 @@ var labels=parts.Where(p=>p.Cell==cell.Number).Select(p=>p.Id).ToArray();
  /// The encoding is UTF-8 without a byte order mark, so manifest.json and assembly.html start
  /// directly with their content.
  /// </summary>
- static void Entry(ZipArchive zip,string name,string content){using var input=zip.CreateEntry(name).Open();using var writer=new StreamWriter(input,new UTF8Encoding(false));writer.Write(content);}
+ static void Entry(ZipArchive zip,string name,string content){using var stream=zip.CreateEntry(name).Open();using var writer=new StreamWriter(stream,new UTF8Encoding(false));writer.Write(content);}
 }

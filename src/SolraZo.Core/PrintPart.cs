@@ -3,12 +3,11 @@ using System.Collections.Immutable;
 
 namespace SolraZo.Core;
 
-// A printable part of a PrintAssembly. Most assemblies are single-part; only
+// A printable part of the model. Most models are single-part; only
 // oversized (overhanging) element cells are split into tiled parts.
 //
 // AssemblyOffsetMm and Triangles are the mm-frame fields. Id is unique
-// (<ElementId>-<Cell> + tile suffix), the durable key a renderer uses to join
-// a part with device telemetry.
+// (P0001-style), the key the part package names the part's files by.
 public record PrintPart(
     string Id,
     int Cell,

@@ -10,8 +10,8 @@ namespace SolraZo.Core
     // via `failed` when `keepFailed` (best-effort), or propagated when not. `canJoin`
     // lets callers skip operations known to be impossible without invoking the callback.
     public static void Add<T>(List<T> groups, T item,
-      System.Func<T, T, T> union, bool keepFailed, System.Action<System.Exception> failed,
-      System.Func<T, T, bool> canJoin = null) where T : class
+      Func<T, T, T> union, bool keepFailed, Action<Exception> failed,
+      Func<T, T, bool> canJoin = null) where T : class
     {
       // Works on a copy so that groups is left untouched when a propagated exception escapes.
       var merged = new List<T>(groups);
@@ -32,7 +32,7 @@ namespace SolraZo.Core
             // Restart from the start because the grown item may now overlap items already passed.
             i = 0;
           }
-          catch (System.InvalidOperationException ex) when (keepFailed)
+          catch (InvalidOperationException ex) when (keepFailed)
           {
             skip.Add(existing);
             failed(ex);

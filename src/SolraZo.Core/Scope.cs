@@ -16,7 +16,7 @@ public sealed class RepresentationSession {
     public IReadOnlyList<RepresentationDecision> Decisions=>decisions.Values.ToArray();
     public bool Resolved(RepresentationIssue issue)=>decisions.TryGetValue((issue.ElementId,issue.Reason),out var d)&&IsResolved(d);
     /// <summary>
-    /// Pending never counts as resolved, and an approximate replacement counts only once
+    /// ChooseAction, with no action chosen yet, never counts as resolved, and an approximate replacement counts only once
     /// ReplacementApproved is set.
     /// </summary>
     public static bool IsResolved(RepresentationDecision d)=>d.Action!=RepresentationAction.ChooseAction&&(d.Action!=RepresentationAction.ReviewApproximateReplacements||d.ReplacementApproved);
@@ -33,7 +33,7 @@ public sealed class RepresentationSession {
         =>issues.GroupBy(i=>(i.Category,i.Family,i.Type,i.Reason));
     public static RepresentationDecisionGroup[] Summarize(IEnumerable<RepresentationDecision> items)=>
         items.GroupBy(d=>(d.Issue.Category,d.Issue.Family,d.Issue.Type,d.Issue.Reason,d.Action))
-        .Select(g=>new RepresentationDecisionGroup(g.Key.Item1,g.Key.Item2,g.Key.Item3,g.Key.Item4,g.Key.Item5,g.Select(d=>d.Issue.ElementId).Distinct().ToArray())).ToArray();
+        .Select(g=>new RepresentationDecisionGroup(g.Key.Category,g.Key.Family,g.Key.Type,g.Key.Reason,g.Key.Action,g.Select(d=>d.Issue.ElementId).Distinct().ToArray())).ToArray();
 }
 
 public static class ScopeRules {

@@ -54,7 +54,7 @@ public static class SiteFloors
             hi = floorLevelZ + AboveGroundMm;
         }
 
-        var generics = items.Where(i => i.Kind is Kind.Floor or Kind.Roof).ToList();
+        var floorsAndRoofs = items.Where(i => i.Kind is Kind.Floor or Kind.Roof).ToList();
         foreach (var f in floors)
         {
             var b = f.Box;
@@ -68,7 +68,7 @@ public static class SiteFloors
             // Covered when another floor or roof starts more than ClearanceMm above this floor's
             // top and its footprint holds this floor's XY centre; with a top at 0, an element
             // starting at exactly 1000 does not count, but one at 1001 does.
-            var overlapped = generics.Any(c =>
+            var overlapped = floorsAndRoofs.Any(c =>
                 c.Index != f.Index && c.Box.MinZ > b.MaxZ + ClearanceMm
                 && cx >= c.Box.MinX && cx <= c.Box.MaxX
                 && cy >= c.Box.MinY && cy <= c.Box.MaxY);

@@ -14,7 +14,7 @@ public static class SplitPlanner
             // Cell count per axis is the extent divided by the bed size, rounded up; for example
             // 410 over a bed of 200 gives 3.
             double v = Math.Ceiling(extent / limit);
-            if (!double.IsFinite(v) || v > 256)
+            if (!double.IsFinite(v) || v > ExportBudget.MaxCells)
                 throw new ArgumentException("This scale needs too many split cells. Use a smaller physical model or select less geometry (maximum 256 cells).");
             // A zero count is raised to 1 so that at least one cell always exists.
             return Math.Max(1, (int)v);
@@ -24,7 +24,7 @@ public static class SplitPlanner
         int nz = split ? Count(bounds.Z, profile.BedZ) : 1;
         // Each axis stays within 256 on its own, but the product can still exceed it, so the total
         // is checked in long arithmetic to avoid int overflow.
-        if ((long)nx * ny * nz > 256)
+        if ((long)nx * ny * nz > ExportBudget.MaxCells)
             throw new ArgumentException("More than 256 split cells would be needed. Increase the scale denominator or narrow the selection.");
         // Each cut array holds one more boundary than its axis count, so cell cx spans xs[cx] to
         // xs[cx + 1].

@@ -15,7 +15,7 @@ public sealed class StudioSettings
     /// <summary>
     /// Defaults used when no settings file exists or a stored one omits this property.
     /// </summary>
-    public MassingOptions Options { get; set; } = new(null, null, ThinPartPolicy.Thicken, true, true, 0.6);
+    public MassingOptions Options { get; set; } = new(null, null, ThinPartPolicy.Thicken, true, true, MassingOptions.DefaultSiteRelief);
 
     // User-saved custom printers. Kept SEPARATE
     // from the built-in PrinterPresets.All, which stays immutable.
@@ -28,7 +28,7 @@ public sealed class StudioSettings
 
     public Dictionary<string, StudioProjectSettings> Projects { get; set; } = new();
 
-    // Where the last save was written — opening the Print to Reality dialog
+    // Where the last save was written — opening the save dialog
     // next time starts in the same folder.
     public string? LastSaveFolder { get; set; }
 

@@ -48,7 +48,7 @@ namespace SolraZo.Core
             if (!double.IsFinite(thicknessMm) || thicknessMm <= 0.0)
                 return new TerrainBaseProposal(false, "Base thickness must be greater than zero.", thicknessMm, 0.0, 0.0, false, 0, 0, Array.Empty<Triangle>(), Array.Empty<Triangle>(), Array.Empty<Triangle>(), false);
 
-            // 1. Calculate Minimum Z (Base Z)
+            // The lowest terrain point, and the base Z below it
             var minZ = double.MaxValue;
             foreach (var t in terrainTriangles)
             {
@@ -58,7 +58,7 @@ namespace SolraZo.Core
             // and thickness 5 give baseZ 7.
             var baseZ = minZ - thicknessMm;
 
-            // 2. Identify Edge Adjacency and Boundaries
+            // Edge adjacency and boundary edges
             var edgeCounts = new Dictionary<string, (int count, Point3 start, Point3 end)>();
             foreach (var t in terrainTriangles)
             {
@@ -96,7 +96,7 @@ namespace SolraZo.Core
             if (boundaryEdges.Count < 3)
                 return new TerrainBaseProposal(false, "Terrain has no closed perimeter boundary.", thicknessMm, minZ, baseZ, false, 0, 0, Array.Empty<Triangle>(), Array.Empty<Triangle>(), Array.Empty<Triangle>(), false);
 
-            // 3. Trace Boundary Loops safely (Ambiguity & Manifold Checks)
+            // Boundary loops, with ambiguity and manifold checks
             var adjacency = new Dictionary<string, (Point3 start, Point3 end)>();
             var inDegree = new Dictionary<string, int>();
 
@@ -154,7 +154,7 @@ namespace SolraZo.Core
             if (loops.Count == 0)
                 return new TerrainBaseProposal(false, "No valid closed boundary loops found.", thicknessMm, minZ, baseZ, false, 0, 0, Array.Empty<Triangle>(), Array.Empty<Triangle>(), Array.Empty<Triangle>(), false);
 
-            // 4. Organize Outer and Hole Loops Explicitly (Reject Ambiguous Topologies)
+            // Outer and hole loops; ambiguous topologies are rejected
             var outerLoops = new List<List<Point3>>();
             var holeLoops = new List<List<Point3>>();
 
@@ -182,7 +182,7 @@ namespace SolraZo.Core
             var finalOuter = outerLoops[0];
             var totalBasePerimeterVertices = finalOuter.Count + holeLoops.Sum(h => h.Count);
 
-            // 5. Vertical Side Walls (Two Triangles per Quad)
+            // Vertical side walls, two triangles per quad
             var sideWalls = new List<Triangle>();
             void AddWalls(IReadOnlyList<Point3> pts)
             {
@@ -203,10 +203,8 @@ namespace SolraZo.Core
             AddWalls(finalOuter);
             foreach (var h in holeLoops) AddWalls(h);
 
-            // 6. Base Planar Triangulation with Hole Support
-            var baseCaps = new List<Triangle>();
-            var capTriangles = TriangulatePolygonWithHoles(finalOuter, holeLoops, baseZ);
-            baseCaps.AddRange(capTriangles);
+            // The flat base, triangulated around its holes
+            var baseCaps = TriangulatePolygonWithHoles(finalOuter, holeLoops, baseZ);
 
             // The output order is terrain first, then walls, then the base cap.
             var finalTriangles = new List<Triangle>(terrainTriangles.Count + sideWalls.Count + baseCaps.Count);
@@ -345,11 +343,11 @@ namespace SolraZo.Core
             var d1 = Sign(pt, v1, v2);
             var d2 = Sign(pt, v2, v3);
             var d3 = Sign(pt, v3, v1);
-            var has_neg = (d1 < 0) || (d2 < 0) || (d3 < 0);
-            var has_pos = (d1 > 0) || (d2 > 0) || (d3 > 0);
+            var hasNegative = (d1 < 0) || (d2 < 0) || (d3 < 0);
+            var hasPositive = (d1 > 0) || (d2 > 0) || (d3 > 0);
             // A point on an edge or corner has a zero sign, so it counts as inside and blocks the
             // ear.
-            return !(has_neg && has_pos);
+            return !(hasNegative && hasPositive);
         }
 
         private static double Sign(Point3 p1, Point3 p2, Point3 p3) => (p1.X - p3.X) * (p2.Y - p3.Y) - (p2.X - p3.X) * (p1.Y - p3.Y);

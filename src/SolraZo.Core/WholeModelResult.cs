@@ -1,6 +1,6 @@
 namespace SolraZo.Core;
 
-/// <summary>전체모델 결과 요약.</summary>
+/// <summary>Summary of a whole-model STL export.</summary>
 public record WholeModelResult(
     int Files,
     int Components,

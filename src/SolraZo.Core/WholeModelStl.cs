@@ -1,5 +1,4 @@
 using System.Text;
-using static SolraZo.Core.PrintMesh;
 
 namespace SolraZo.Core;
 /// <summary>
@@ -14,7 +13,7 @@ public static class WholeModelStl
         cancellation.ThrowIfCancellationRequested(); if (decisions is not null && decisions.Any(d => !RepresentationSession.IsResolved(d))) throw new ArgumentException("Resolve every representation issue before export.");
         // Triangle counts are summed as long so large models cannot overflow before the budget
         // check.
-        long triangles = components.Sum(p => (long)p.Triangles.Count); ExportBudget.Check(components.Count, triangles, null, null);
+        long triangles = components.Sum(p => (long)p.Triangles.Count); ExportBudget.Check(components.Count, triangles);
         if (components.Count == 0 || triangles == 0) throw new ArgumentException("No geometry to export.");
         // Models above the review threshold need explicit approval; smaller ones export without
         // it.
